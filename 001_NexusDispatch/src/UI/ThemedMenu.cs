@@ -1,0 +1,6 @@
+using RAGENativeUI;
+using RAGENativeUI.Elements;
+
+namespace NexusDispatch.UI
+{
+}
