@@ -623,7 +623,7 @@ namespace EltaRen
                 }
                 if (v == null || !v.Exists()) return;
 
-                var record = VehicleRecord.SnapshotFrom(v, context: "Traffic Stop");
+                var record = VehicleRecord.SnapshotFrom(v, contactType: "Traffic Stop");
                 VehiclesStore.Add(record);
                 Log.Info($"Pullover started — vehicle captured: plate={record.Plate}, owner={record.OwnerName ?? "?"}");
 

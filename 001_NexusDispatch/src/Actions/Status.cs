@@ -53,7 +53,7 @@ namespace NexusDispatch.Actions
                 // Backup is dismissed and the audio starts before the pursuit ends, so the reply
                 // is heard while the scene is being torn down.
                 GameThread.Post(() => BackupHandler.Code4());
-                SoundHandler.Play(audio, removeFromQueue: true);
+                SoundHandler.Play(audio);
 
                 GameThread.Post(() =>
                 {
@@ -64,7 +64,7 @@ namespace NexusDispatch.Actions
                         ExternalFunctions.UltimateBackupFunctions.Dismiss();
                     if (ExternalPluginHandler.IsPolicingRedefinedRunning)
                         ExternalFunctions.PolicingRedefinedFunctions.Dismiss();
-                    Staging.StagingHandler.CancelAll();
+                    NexusDispatch.Staging.StagingHandler.CancelAll();
                 });
 
                 // Give other plugins a short beat to react to the pursuit-end before we kill the callout

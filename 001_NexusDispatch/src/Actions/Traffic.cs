@@ -22,9 +22,7 @@ namespace NexusDispatch.Actions
 
             try
             {
-                // Slow passes slow: false and Stop passes slow: true; this mapping is kept as
-                // written.
-                TrafficHandler.Start(slow: false);
+                TrafficHandler.Start(stop: false);
             }
             catch (Exception e)
             {
@@ -38,7 +36,7 @@ namespace NexusDispatch.Actions
 
             try
             {
-                TrafficHandler.Start(slow: true);
+                TrafficHandler.Start(stop: true);
             }
             catch (Exception e)
             {

@@ -1,5 +1,5 @@
+using LSPD_First_Response;
 using LSPD_First_Response.Mod.API;
-using NexusDispatch.API;
 using NexusDispatch.Handlers;
 using NexusDispatch.Util;
 using Rage;
@@ -224,11 +224,11 @@ namespace NexusDispatch.ExternalFunctions
 
             GameFiber.Sleep(500);
 
-            Events.FireActionEvent("code3");
+            API.Events.FireActionEvent("code3");
 
             GameFiber.Sleep(500);
 
-            Events.FireActionEvent("ems");
+            API.Events.FireActionEvent("ems");
         }
 
         /// <summary>

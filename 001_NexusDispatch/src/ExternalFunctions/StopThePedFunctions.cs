@@ -35,7 +35,7 @@ namespace NexusDispatch.ExternalFunctions
                     Logging.Debug($"{AssemblyName} assembly not loaded — calls will throw NotSupported", AssemblyName);
                     return;
                 }
-                _funcsType = asm.GetType(TypeFullName, throwError: false, ignoreCase: false);
+                _funcsType = asm.GetType(TypeFullName, throwOnError: false, ignoreCase: false);
                 if (_funcsType == null)
                 {
                     Logging.Warning($"{AssemblyName} loaded but {TypeFullName} type missing — API drift?", AssemblyName);

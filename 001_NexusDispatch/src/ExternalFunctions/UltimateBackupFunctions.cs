@@ -45,7 +45,7 @@ namespace NexusDispatch.ExternalFunctions
                     return;
                 }
 
-                _funcsType = asm.GetType(TypeFullName, throwError: false);
+                _funcsType = asm.GetType(TypeFullName, throwOnError: false);
                 if (_funcsType == null)
                 {
                     Logging.Warning($"{AssemblyName} loaded but {TypeFullName} type missing — API drift?", AssemblyName);

@@ -4,6 +4,8 @@ using System.Collections.Generic;
 
 namespace NexusDispatch.GrammarStuff
 {
+    using Staging = NexusDispatch.Actions.Staging;
+
     /// <summary>
     /// Static table that pairs each spoken grammar keyword with the action it runs when the keyword
     /// is recognised.

@@ -6,7 +6,6 @@ using NexusDispatch.Voip;
 using NexusDispatch.Handlers;
 using Rage;
 using IPT.Common;
-using IPT.Common.Data.Incidents;
         
 namespace NexusDispatch.Handlers
 {

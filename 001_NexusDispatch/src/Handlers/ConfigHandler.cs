@@ -10,11 +10,6 @@ using NexusDispatch.Util;
 
 namespace NexusDispatch.Handlers
 {
-	/// <summary>
-	/// Parsed from [Display] StatusUIStyle case-insensitively; Card is the default.
-	/// </summary>
-	public enum StatusUIStyle { Text, Card }
-
     /// <summary>
     /// Holds every setting as a public static field. The initializers apply only when neither INI
     /// file sets the key, and LogConfig prints each public static field.
@@ -203,6 +198,7 @@ namespace NexusDispatch.Handlers
 		// NexusNET VOIP (T1)
 		public static bool EnableVoip = false;
 		public static string VoipServer = "wss://voip.radio-relay.example/ws";
+		public static string ActivationServer = "";
 
 		// T7: silence dispatcher/backup audio while the officer's NexusNET chatter
 		// is playing, so radio chatter and dispatch TTS do not overlap.
@@ -519,7 +515,7 @@ namespace NexusDispatch.Handlers
 			ShowTargetPlate = SafeRead(() => ini.ReadBoolean("Display", "ShowTargetPlate", ShowTargetPlate), ShowTargetPlate, "Display:ShowTargetPlate");
 			StatusUIStyle = SafeRead(() =>
 			{
-				// Parsed case-insensitively after trimming, so "card" and " Text " are both
+				// Parsed case-insensitively after trimming, so "card" and " Modern " are both
 				// accepted. Unrecognised text keeps the current style without a warning.
 				var raw = ini.ReadString("Display", "StatusUIStyle", StatusUIStyle.ToString())?.Trim();
 				return Enum.TryParse<StatusUIStyle>(raw, true, out var parsed) ? parsed : StatusUIStyle;
@@ -665,6 +661,7 @@ namespace NexusDispatch.Handlers
 
 			EnableVoip = SafeRead(() => ini.ReadBoolean("Voip", "EnableVoip", EnableVoip), EnableVoip, "Voip:EnableVoip");
 			VoipServer = SafeRead(() => ini.ReadString("Voip", "VoipServer", VoipServer), VoipServer, "Voip:VoipServer");
+			ActivationServer = SafeRead(() => ini.ReadString("Cloud", "ActivationServer", ActivationServer), ActivationServer, "Cloud:ActivationServer");
 			SilenceDispatchDuringChatter = SafeRead(() => ini.ReadBoolean("Voip", "SilenceDispatchDuringChatter", SilenceDispatchDuringChatter), SilenceDispatchDuringChatter, "Voip:SilenceDispatchDuringChatter");
 			// A null read becomes "" before Trim, so Trim cannot throw on a missing value.
 			VoipDefaultLobbyName = SafeRead(() => (ini.ReadString("Voip", "DefaultLobbyName", VoipDefaultLobbyName) ?? "").Trim(), VoipDefaultLobbyName, "Voip:DefaultLobbyName");

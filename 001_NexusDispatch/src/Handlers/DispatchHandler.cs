@@ -10,6 +10,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Reflection;
+using Events = NexusDispatch.API.Events;
+using Logging = NexusDispatch.Util.Logging;
 
 namespace NexusDispatch.Handlers
 {
@@ -204,7 +206,7 @@ namespace NexusDispatch.Handlers
         /// The wait is in milliseconds, and a value of zero or less skips the sleep. The call runs
         /// on its own fiber, so it returns at once.
         /// </summary>
-        internal static void OfferBackup(BackupRequestType backupType, int wait, string sound = null)
+        internal static void OfferBackup(BackupRequestType backupType, int wait, string overrideAudio = null)
         {
             GameFiber.StartNew(delegate ()
             {
@@ -237,9 +239,9 @@ namespace NexusDispatch.Handlers
                         break;
                 }
 
-                if (!string.IsNullOrEmpty(sound))
+                if (!string.IsNullOrEmpty(overrideAudio))
                 {
-                    SoundHandler.Play(sound, false, true);
+                    SoundHandler.Play(overrideAudio, false, true);
                 }
             }, string.Format("nexusdispatch-offerbackup-{0}", System.Guid.NewGuid()));
         }

@@ -49,7 +49,7 @@ namespace NexusDispatch.Handlers
             foreach (var fallback in FallbackOrder)
             {
                 if (fallback == preferred) continue;
-                if (Attempt(fallback, callNative, callBejo, callPR))
+                if (Attempt(fallback, callNative, callBejo, callPR, useStopThePed))
                 {
                     break;
                 }

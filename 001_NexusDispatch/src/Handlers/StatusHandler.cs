@@ -48,14 +48,15 @@ namespace NexusDispatch.Handlers
 
         /// <summary>
         /// The status change runs in this order: IPT.Common status, LSPDFR availability, radio
-        /// sound, then the MDT publish.
+        /// sound, then the MDT publish. With setBackOnDuty false the LSPDFR availability is left as it is.
         /// </summary>
-        public static void SetStatus(PlayerStatus status, bool playSound, bool showNotification)
+        public static void SetStatus(PlayerStatus status, bool playSound = true, bool showNotification = true, bool setBackOnDuty = true)
         {
+            bool handleAvailability = ConfigHandler.HandleAvailability && setBackOnDuty;
             // The notification shows only when both the config and the caller allow it.
-            ApplyStatus(status, ConfigHandler.ShowNotifications && showNotification, ConfigHandler.HandleAvailability);
+            ApplyStatus(status, ConfigHandler.ShowNotifications && showNotification, handleAvailability);
 
-            if (ConfigHandler.HandleAvailability)
+            if (handleAvailability)
             {
                 ApplyAvailability(status);
             }

@@ -229,7 +229,7 @@ namespace NexusDispatch.Staging
                     }
 
                     // Radio confirmation.
-                    SoundHandler.Play("copy", polite: false, safezone: true);
+                    SoundHandler.Play("copy");
                     Notify("~b~Staging",
                         $"{UnitSpawner.Label(type)} en route to perimeter ({existing + 1} staged).");
                 }

@@ -18,7 +18,7 @@ namespace NexusDispatch.Util
         /// Prefixes the status label with a colour code: ~g~ green, ~o~ orange, ~r~ red, ~y~
         /// yellow, ~w~ white. Unlisted values show white "Unknown".
         /// </summary>
-        public static string ToColorString(PlayerStatus status)
+        public static string ToColorString(this PlayerStatus status)
         {
             switch (status)
             {

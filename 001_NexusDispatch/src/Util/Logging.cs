@@ -1,6 +1,7 @@
 using NexusDispatch.Handlers;
 using Rage;
 using System;
+using System.Runtime.CompilerServices;
 
 namespace NexusDispatch.Util
 {
@@ -12,22 +13,22 @@ namespace NexusDispatch.Util
 
 
 
-        public static void Debug(string message, string caller, Exception ex = null)
+        public static void Debug(string message, [CallerMemberName] string caller = "", Exception ex = null)
         {
             Log(LoggingLevel.DEBUG, message, caller, ex);
         }
 
-        public static void Error(string message, string caller, Exception ex = null)
+        public static void Error(string message, [CallerMemberName] string caller = "", Exception ex = null)
         {
             Log(LoggingLevel.ERROR, message, caller, ex);
         }
 
-        public static void Info(string message, string caller, Exception ex = null)
+        public static void Info(string message, [CallerMemberName] string caller = "", Exception ex = null)
         {
             Log(LoggingLevel.INFO, message, caller, ex);
         }
 
-        public static void Warning(string message, string caller, Exception ex = null)
+        public static void Warning(string message, [CallerMemberName] string caller = "", Exception ex = null)
         {
             Log(LoggingLevel.WARNING, message, caller, ex);
         }

@@ -17,7 +17,7 @@ namespace NexusDispatch.Voip {
 
         public OpusEncoderWrap() {
             // 16 kHz mono with 20 ms frames means exactly 320 samples per Encode call.
-            _enc         = OpusEncoder.Create(16_000, 1, OpusApplication.OPUS_APPLICATION_VOIP);
+            _enc         = new OpusEncoder(16_000, 1, OpusApplication.OPUS_APPLICATION_VOIP);
             _enc.Bitrate = 20_000;
         }
 
@@ -48,7 +48,7 @@ namespace NexusDispatch.Voip {
         /// </summary>
         private readonly short[]     _buf = new short[320 * 6];
 
-        public OpusDecoderWrap() { _dec = OpusDecoder.Create(16_000, 1); }
+        public OpusDecoderWrap() { _dec = new OpusDecoder(16_000, 1); }
 
         public short[] Decode(byte[] data, int offset, int len) {
             int n     = _dec.Decode(data, offset, len, _buf, 0, _buf.Length, false);

@@ -5,18 +5,6 @@ using EltaRen.Core;
 
 namespace EltaRen.Data
 {
-    internal class ChargeDefinition
-    {
-        public string Id { get; set; }
-        public string Group { get; set; }
-        public string Name { get; set; }
-        public int DefaultWeight { get; set; }
-        public string DefaultSeverity { get; set; }
-        public bool DefaultCitable { get; set; }
-        public int DefaultCitationFine { get; set; }
-        public bool IsBuiltIn { get; set; }
-    }
-
     /// <summary>
     /// Composes a prompt block that teaches the AI which charges and
     /// citations this department uses. Pulled at prompt-build time so the

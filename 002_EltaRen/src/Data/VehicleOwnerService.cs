@@ -205,7 +205,7 @@ namespace EltaRen.Data {
             try {
                 // jsonResponse asks for a JSON object; ParseReply still tolerates fences and plain
                 // text in case the model answers otherwise.
-                var raw = Reports.OpenAiClient.SendChat(Secrets.OpenAiModel, Secrets.OpenAiKey, messages, jsonResponse: true, temperature: 0.7);
+                var raw = Reports.OpenAiClient.SendChat(Secrets.OpenAiModel, Secrets.OpenAiKey, messages, jsonMode: true, temperature: 0.7);
                 return ParseReply(raw);
             } catch (Exception ex) {
                 error = ex.Message;

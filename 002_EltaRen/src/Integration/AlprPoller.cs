@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using EltaRen.Core;
 using EltaRen.Data;
-using EltaRen.State;
 using Rage;
 
 namespace EltaRen.Integration

@@ -160,11 +160,11 @@ namespace EltaRen.Integration
                 // roster can give different senders over time.
                 var s = roster.FirstOrDefault(sup =>
                     string.Equals(sup.ResolvedSpecialty(), spec, StringComparison.OrdinalIgnoreCase)
-                    && ChatRoster.StatusOf(sup.Slot) == ChatSupervisorStatus.Active);
+                    && ChatRoster.StatusOf(sup.Slot, DateTime.Now) == ChatSupervisorStatus.Active);
                 if (s != null) return s;
             }
             return roster.FirstOrDefault(s =>
-                ChatRoster.StatusOf(s.Slot) == ChatSupervisorStatus.Active);
+                ChatRoster.StatusOf(s.Slot, DateTime.Now) == ChatSupervisorStatus.Active);
         }
 
         private static string BuildPingBody(PatrolZoneTracker.OutOfZoneNotice notice, string supRank, string supName)

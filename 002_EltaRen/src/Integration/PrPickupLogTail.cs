@@ -326,7 +326,7 @@ namespace EltaRen.Integration
             ActivityLog.Log("id_check",
                 "Picked up firearm: " + weaponLabel,
                 serial != null ? string.Format("SN {0} · {1}", serial, status) : status.ToString(),
-                linkedPedId: dropper?.IdentityKey, linkedPedName: dropper?.FullName);
+                pedId: dropper?.IdentityKey, pedName: dropper?.FullName);
         }
 
         /// <summary>

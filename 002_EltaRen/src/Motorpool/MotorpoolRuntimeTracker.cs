@@ -23,7 +23,7 @@ namespace EltaRen.Motorpool
         private const double OilDecayPerMile = 1.0 / 6.0;
         private const double MetresPerMile = 1609.344;
 
-        private static Fiber _fiber;
+        private static GameFiber _fiber;
         /// <summary>
         /// volatile so a Stop() from another thread is seen by the loop's while check.
         /// </summary>

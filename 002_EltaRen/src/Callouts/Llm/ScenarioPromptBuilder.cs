@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using EltaRen.Reports.OpenAiClient;
+using static EltaRen.Reports.OpenAiClient;
 
 namespace EltaRen.Callouts.Llm
 {

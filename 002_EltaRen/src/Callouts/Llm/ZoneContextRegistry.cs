@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Rage;
-using EltaRen.Companion;
 using EltaRen.Core;
-using EltaRen.LawEnforcement;
 
 namespace EltaRen.Callouts.Llm
 {

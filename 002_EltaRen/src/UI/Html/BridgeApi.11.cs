@@ -2,15 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using EltaRen.Calls;
-using EltaRen.Commendations;
 using EltaRen.Core;
-using EltaRen.Pursuits;
-using EltaRen.Settings;
-using EltaRen.StopThePed;
-using EltaRen.Timesheet;
-using EltaRen.UI.Panels;
-using EltaRen.UnitStatus;
 
 namespace EltaRen.UI.Html
 {
@@ -173,6 +165,25 @@ namespace EltaRen.UI.Html
             };
 
             return response;
+        }
+
+        /// <summary>Rank name for a fleet rank requirement in the officer's department; "" when none is needed or the lookup fails.</summary>
+        private static string RankNameOrEmpty(int rankIndex)
+        {
+            if (rankIndex <= 0) return "";
+            try { return Progression.Ranks.RankName(Core.UserSettingsStore.Snapshot()?.Department ?? "LSPD", rankIndex); }
+            catch { return ""; }
+        }
+
+        /// <summary>The officer's current rank name (the progression store's rank, manual when progression is off).</summary>
+        private static string CurrentUserRankName()
+        {
+            try
+            {
+                int rank = Progression.ProgressionStore.Snapshot()?.CurrentRankIndex ?? 0;
+                return Progression.Ranks.RankName(Core.UserSettingsStore.Snapshot()?.Department ?? "LSPD", rank);
+            }
+            catch { return ""; }
         }
 
         /// <summary>

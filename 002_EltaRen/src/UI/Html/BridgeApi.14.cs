@@ -18,10 +18,8 @@ using EltaRen.Core;
 using EltaRen.Data;
 using EltaRen.Integration;
 using EltaRen.Callouts;
-using EltaRen.StopThePed;
 using EltaRen.Court;
 using EltaRen.Progression;
-using EltaRen.Callsign;
 using EltaRen.Chat;
 using EltaRen.Inbox;
 using EltaRen.Activity;
@@ -355,7 +353,7 @@ namespace EltaRen.UI.Html
                     ["slot"]         = idx++,
                     // DayDocket reads "Day Docket"; any other shift
                     // reads "Night Docket".
-                    ["specialty"]    = p.Shift == NightSpecialty.DayDocket
+                    ["specialty"]    = p.Shift == JudgeShift.Day
                         ? "Day Docket" : "Night Docket",
                     ["name"]         = p.FullName ?? "",
                     ["lastName"]     = p.LastName ?? "",
@@ -891,7 +889,7 @@ namespace EltaRen.UI.Html
                     fullName: clean,
                     dob: dob,
                     gender: gender,
-                    source: "Records Search");
+                    contactType: "Records Search");
                 // The synthesised record is stored as search-only, so the next search for the same
                 // name finds it in the first pass and returns synthesized = false.
                 synth.SearchableOnly = true;

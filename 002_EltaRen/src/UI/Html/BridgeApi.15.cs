@@ -16,7 +16,6 @@ namespace EltaRen.UI.Html
     /// </summary>
     internal partial class BridgeApi : IDisposable
     {
-        private readonly System.Windows.Threading.Dispatcher _uiDispatcher;
         /// <summary>
         /// Shares an opened person record with the NPC assistant. Every outcome, including an
         /// exception, returns a dictionary with "pushed", so the page always gets a reply; a

@@ -7,10 +7,7 @@ using System.Windows.Input;
 using EltaRen.Chat;
 using EltaRen.Core;
 using EltaRen.Data;
-using EltaRen.Extraction;
-using EltaRen.Foot;
 using EltaRen.Integration;
-using EltaRen.NetworkData;
 using EltaRen.Progression;
 
 namespace EltaRen.UI.Html

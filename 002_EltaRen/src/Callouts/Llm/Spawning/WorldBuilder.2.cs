@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using EltaRen.Callouts.Llm.Classification;
 using Rage;
 using Rage.Native;
 

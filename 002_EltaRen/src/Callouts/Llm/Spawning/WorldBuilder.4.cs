@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using EltaRen.Core;
-using EltaRen.Gta;
 using Rage;
 using Rage.Native;
 

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using EltaRen.Core;
 using EltaRen.Integration;
 using Rage;
@@ -254,5 +255,10 @@ namespace EltaRen.Callouts.Llm.Spawning
             result.Peds.Add(ped);
             return ped;
         }
+
+        /// <summary>Scenario label for the cast tracker: display name, else type, else summary, else the callout id.</summary>
+        private static string GuessScenarioName(ScenarioPlan plan, string calloutId) =>
+            new[] { plan?.scenario_display_name, plan?.scenario_type, plan?.scenario_summary }
+                .FirstOrDefault(s => !string.IsNullOrWhiteSpace(s)) ?? calloutId;
     }
 }

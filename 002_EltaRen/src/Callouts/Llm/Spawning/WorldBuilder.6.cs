@@ -379,6 +379,21 @@ namespace EltaRen.Callouts.Llm.Spawning
             return ped;
         }
 
+        /// <summary>Caller ped: holds its spot and waves in a loop so the officer sees who called.</summary>
+        private static void ApplyCallerWaveBehavior(global::Rage.Ped ped)
+        {
+            try
+            {
+                if (ped == null || !ped.Exists()) return;
+                ped.Tasks.Clear();
+                ped.BlockPermanentEvents = true;
+                new global::Rage.AnimationDictionary("friends@frj@ig_1").LoadAndWait();
+                global::Rage.Native.NativeFunction.Natives.TASK_PLAY_ANIM(ped, "friends@frj@ig_1", "wave_a", 4f, -4f, -1, 1, 0f, false, false, false);
+                global::Rage.Native.NativeFunction.Natives.SET_PED_KEEP_TASK(ped, true);
+            }
+            catch (Exception ex) { Log.Warn("WorldBuilder.ApplyCallerWaveBehavior threw — " + ex.Message); }
+        }
+
         /// <summary>
         /// Moves a ped that stands on or near a road off to the side:
         ///   - skip peds that don't exist or sit in a vehicle

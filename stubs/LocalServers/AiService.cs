@@ -1,0 +1,247 @@
+// Stand-in for the AI service both plug-ins call (OpenAI-compatible, base http://127.0.0.1:18080/v1). No speech
+// recognition or language model here; every answer is worked out from the request by these rules:
+// - POST /v1/audio/transcriptions (multipart, part "file" = WAV): {"text": the WAV's LIST/INFO "ICMT" entry}, "" when it has none.
+// - POST /v1/dispatch/intent {transcript, actions[], callsign, peers_active}: the actions whose names (without '_') equal
+//   1-3 adjacent words of the transcript run together ("code 4" -> code4, "stage ems" -> stage_ems), longest first;
+//   {"actions","confidence":0.9|0,"reason","note":transcript|null,"none"}.
+// - POST /v1/chat/completions: plain -> "Copy: <last user message, shortened>"; response_format json_object -> the first
+//   JSON template found in the messages ({"body": "<...>"}), placeholders filled (text -> the plain reply, "<int ...>" -> 0);
+//   json_schema -> an instance of the schema sent (enum -> first value, minimal strings/numbers/arrays).
+// Every endpoint needs an "Authorization: Bearer <anything>" header (401 without); the value is not checked.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
+
+static class AiService
+{
+    internal static (int, object) Handle(HttpListenerRequest req, byte[] body)
+    {
+        if (req.HttpMethod != "POST") return (405, Program.Error("method_not_allowed", "POST only"));
+        if ((req.Headers["Authorization"] ?? "").Trim().Length <= "Bearer".Length) return (401, Program.Error("invalid_api_key", "No API key provided."));
+        switch (req.Url.AbsolutePath.TrimEnd('/'))
+        {
+            case "/v1/audio/transcriptions": return (200, new Dictionary<string, object> { ["text"] = WavComment(MultipartFile(req.ContentType, body)) });
+            case "/v1/dispatch/intent": return (200, Intent(Program.ParseObject(body)));
+            case "/v1/chat/completions": return (200, Chat(Program.ParseObject(body)));
+        }
+        return (404, Program.Error("not_found", req.Url.AbsolutePath));
+    }
+
+    #region Transcription
+    static byte[] MultipartFile(string contentType, byte[] body)
+    {
+        var m = Regex.Match(contentType ?? "", "boundary=\"?([^\";]+)\"?");
+        if (!m.Success) throw new FormatException("not multipart/form-data");
+        string text = Encoding.GetEncoding(28591).GetString(body);   // byte-for-byte
+        foreach (string part in text.Split(new[] { "--" + m.Groups[1].Value }, StringSplitOptions.None))
+        {
+            int head = part.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+            if (head < 0 || !Regex.IsMatch(part.Substring(0, head), "name=\"?file\"?[;\\s\r]", RegexOptions.IgnoreCase)) continue;
+            return Encoding.GetEncoding(28591).GetBytes(part.Substring(head + 4, part.Length - head - 4 - 2));   // minus the CRLF before the boundary
+        }
+        throw new FormatException("no \"file\" part");
+    }
+
+    /// <summary>The ICMT text of a RIFF/WAVE file's LIST/INFO chunk, "" when there is none.</summary>
+    static string WavComment(byte[] wav)
+    {
+        if (wav.Length < 12 || Encoding.ASCII.GetString(wav, 0, 4) != "RIFF" || Encoding.ASCII.GetString(wav, 8, 4) != "WAVE") throw new FormatException("not a WAV file");
+        for (int p = 12, size; p + 8 <= wav.Length && (size = BitConverter.ToInt32(wav, p + 4)) >= 0 && p + 8 + size <= wav.Length; p += 8 + size + (size & 1))
+        {
+            if (Encoding.ASCII.GetString(wav, p, 4) != "LIST" || size < 4 || Encoding.ASCII.GetString(wav, p + 8, 4) != "INFO") continue;
+            for (int q = p + 12, n; q + 8 <= p + 8 + size && (n = BitConverter.ToInt32(wav, q + 4)) >= 0 && q + 8 + n <= p + 8 + size; q += 8 + n + (n & 1))
+                if (Encoding.ASCII.GetString(wav, q, 4) == "ICMT") return Encoding.UTF8.GetString(wav, q + 8, n).TrimEnd('\0').Trim();
+        }
+        return "";
+    }
+    #endregion
+
+    #region Intent
+    static object Intent(Dictionary<string, object> req)
+    {
+        string transcript = req.Str("transcript") ?? "";
+        var names = ((req.TryGetValue("actions", out var a) ? a as object[] : null) ?? new object[0]).OfType<string>()
+            .GroupBy(n => n.Replace("_", "").ToLowerInvariant()).ToDictionary(g => g.Key, g => g.First());
+        var words = Regex.Matches(transcript.ToLowerInvariant(), "[a-z0-9]+").Cast<Match>().Select(m => m.Value).ToList();
+        var found = new List<string>();
+        for (int i = 0; i < words.Count; i++)
+            for (int len = Math.Min(3, words.Count - i); len >= 1; len--)
+                if (names.TryGetValue(string.Concat(words.Skip(i).Take(len)), out var name))
+                {
+                    if (!found.Contains(name)) found.Add(name);
+                    i += len - 1;
+                    break;
+                }
+        return new Dictionary<string, object>
+        {
+            ["actions"] = found,
+            ["confidence"] = found.Count > 0 ? 0.9 : 0.0,
+            ["reason"] = found.Count > 0 ? "action words in the transcript: " + string.Join(", ", found) : "no action word in the transcript",
+            ["note"] = found.Count > 0 ? transcript.Trim() : null,
+            ["none"] = found.Count == 0,
+        };
+    }
+    #endregion
+
+    #region Chat completions
+    static object Chat(Dictionary<string, object> req)
+    {
+        var messages = ((req.TryGetValue("messages", out var m) ? m as object[] : null) ?? new object[0]).OfType<Dictionary<string, object>>().ToList();
+        string Content(Dictionary<string, object> msg) => msg.TryGetValue("content", out var c) ? c as string
+            ?? string.Join("\n", (c as object[] ?? new object[0]).OfType<Dictionary<string, object>>().Select(p => p.Str("text"))) : "";
+        string lastUser = messages.LastOrDefault(x => x.Str("role") == "user") is Dictionary<string, object> u ? Content(u) : "";
+        string firstLine = lastUser.Trim().Split('\n')[0].Trim();
+        string reply = "Copy: " + (firstLine.Length > 120 ? firstLine.Substring(0, 120) + "..." : firstLine);
+
+        var format = req.TryGetValue("response_format", out var f) ? f as Dictionary<string, object> : null;
+        string content;
+        if (format?.Str("type") == "json_schema")
+        {
+            var js = format.TryGetValue("json_schema", out var j) ? j as Dictionary<string, object> : null;
+            var schema = (js != null && js.TryGetValue("schema", out var s) ? s as Dictionary<string, object> : null) ?? throw new FormatException("json_schema.schema missing");
+            content = Program.Json.Serialize(Instance(schema, schema, reply, 0));
+        }
+        else if (format?.Str("type") == "json_object")
+        {
+            object template = messages.OrderBy(x => x.Str("role") == "system" ? 0 : 1).Select(Content).Select(FindTemplate).FirstOrDefault(t => t != null);
+            content = Program.Json.Serialize(template != null ? Fill(template, reply) : new Dictionary<string, object> { ["reply"] = reply });
+        }
+        else content = reply;
+
+        int prompt = messages.Sum(x => Content(x).Length) / 4, completion = content.Length / 4;
+        return new Dictionary<string, object>
+        {
+            ["id"] = "chatcmpl-local-" + Environment.TickCount,
+            ["object"] = "chat.completion",
+            ["created"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
+            ["model"] = req.Str("model") ?? "",
+            ["choices"] = new[] { new Dictionary<string, object> { ["index"] = 0, ["message"] = new Dictionary<string, object> { ["role"] = "assistant", ["content"] = content }, ["finish_reason"] = "stop" } },
+            ["usage"] = new Dictionary<string, object> { ["prompt_tokens"] = prompt, ["completion_tokens"] = completion, ["total_tokens"] = prompt + completion },
+        };
+    }
+
+    /// <summary>An instance of a JSON schema: $ref/const/enum/anyOf followed, all properties filled, minimal values.</summary>
+    static object Instance(Dictionary<string, object> s, Dictionary<string, object> root, string text, int depth)
+    {
+        if (depth > 32) return null;
+        if (s.Str("$ref") is string r)
+            return Instance(r.TrimStart('#', '/').Split('/').Aggregate(root, (d, k) => d[k.Replace("~1", "/").Replace("~0", "~")] as Dictionary<string, object>), root, text, depth + 1);
+        if (s.TryGetValue("const", out var c)) return c;
+        if (s.TryGetValue("enum", out var e) && e is object[] en && en.Length > 0) return en[0];
+        foreach (var key in new[] { "anyOf", "oneOf", "allOf" })
+            if (s.TryGetValue(key, out var any) && any is object[] opts && opts.Length > 0)
+                return Instance(opts.OfType<Dictionary<string, object>>().FirstOrDefault(o => o.Str("type") != "null") ?? (Dictionary<string, object>)opts[0], root, text, depth + 1);
+        string type = s.TryGetValue("type", out var t) ? t as string ?? (t as object[])?.OfType<string>().FirstOrDefault(x => x != "null") : s.ContainsKey("properties") ? "object" : null;
+        double Num(string k, double def) => s.TryGetValue(k, out var v) && v != null ? Convert.ToDouble(v) : def;
+        switch (type)
+        {
+            case "object":
+                var props = s.TryGetValue("properties", out var p) ? p as Dictionary<string, object> : null;
+                return props?.ToDictionary(kv => kv.Key, kv => Instance(kv.Value as Dictionary<string, object> ?? new Dictionary<string, object>(), root, text, depth + 1)) ?? new Dictionary<string, object>();
+            case "array":
+                var items = s.TryGetValue("items", out var i) ? i as Dictionary<string, object> : null;
+                return Enumerable.Range(0, (int)Num("minItems", 0)).Select(_ => items == null ? null : Instance(items, root, text, depth + 1)).ToList();
+            case "string":
+                string str = text;
+                int max = (int)Num("maxLength", int.MaxValue), min = (int)Num("minLength", 0);
+                if (str.Length > max) str = str.Substring(0, max);
+                return str.PadRight(min, '.');
+            case "integer": return (long)Math.Ceiling(Math.Min(Num("minimum", 0), Num("maximum", double.MaxValue)));
+            case "number": return Math.Min(Num("minimum", 0), Num("maximum", double.MaxValue));
+            case "boolean": return false;
+        }
+        return null;
+    }
+
+    /// <summary>The first brace block in <paramref name="text"/> that reads as a JSON-like template with at least one key.</summary>
+    static object FindTemplate(string text)
+    {
+        for (int at = text.IndexOf('{'); at >= 0; at = text.IndexOf('{', at + 1))
+        {
+            int i = at;
+            try { if (new TemplateReader(text).Value(ref i) is Dictionary<string, object> d && d.Count > 0) return d; } catch (IndexOutOfRangeException) { }
+        }
+        return null;
+    }
+
+    /// <summary>Placeholder strings ("<...>", "...", "…") become the reply text; literal strings and other values stay.</summary>
+    static object Fill(object v, string text)
+    {
+        switch (v)
+        {
+            case Dictionary<string, object> d: return d.ToDictionary(kv => kv.Key, kv => Fill(kv.Value, text));
+            case List<object> l: return l.Select(x => Fill(x, text)).ToList();
+            case string s: return s.Contains("<") || s.Contains("...") || s.Contains("…") || s.Trim().Length == 0 ? text : s;
+            default: return v;
+        }
+    }
+
+    /// <summary>Lenient reader for JSON shapes written in prompts: bare placeholders (&lt;int or null&gt;, ...) allowed.</summary>
+    sealed class TemplateReader
+    {
+        readonly string s;
+        public TemplateReader(string s) { this.s = s; }
+
+        public object Value(ref int i)
+        {
+            Ws(ref i);
+            char c = s[i];
+            if (c == '{')
+            {
+                var d = new Dictionary<string, object>();
+                for (i++; ; )
+                {
+                    Ws(ref i);
+                    if (s[i] == '}') { i++; return d; }
+                    if (s[i] == ',') { i++; continue; }
+                    if (s[i] != '"') return null;
+                    string key = Str(ref i);
+                    Ws(ref i);
+                    if (s[i] != ':') return null;
+                    i++;
+                    d[key] = Value(ref i);
+                    Junk(ref i);
+                }
+            }
+            if (c == '[')
+            {
+                var l = new List<object>();
+                for (i++; ; )
+                {
+                    Ws(ref i);
+                    if (s[i] == ']') { i++; return l; }
+                    if (s[i] == ',') { i++; continue; }
+                    int before = i;
+                    var v = Value(ref i);
+                    if (v != null) l.Add(v);
+                    if (i == before) i++;
+                    Junk(ref i);
+                }
+            }
+            if (c == '"') return Str(ref i);
+            int start = i;
+            while (i < s.Length && ",}]\n".IndexOf(s[i]) < 0) i++;
+            string bare = s.Substring(start, i - start).Trim();
+            if (double.TryParse(bare, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var n)) return n;
+            if (bare == "true" || bare == "false") return bare == "true";
+            if (Regex.IsMatch(bare, "int|number|float|count", RegexOptions.IgnoreCase)) return 0;
+            if (Regex.IsMatch(bare, "bool", RegexOptions.IgnoreCase)) return false;
+            return null;
+        }
+
+        string Str(ref int i)
+        {
+            var sb = new StringBuilder();
+            for (i++; s[i] != '"'; i++) sb.Append(s[i] == '\\' ? s[++i] : s[i]);
+            i++;
+            return sb.ToString();
+        }
+
+        void Ws(ref int i) { while (char.IsWhiteSpace(s[i])) i++; }
+        void Junk(ref int i) { while (i < s.Length && ",}]".IndexOf(s[i]) < 0 && s[i] != '"') i++; }
+    }
+    #endregion
+}

@@ -1,0 +1,161 @@
+// Stand-in for the game host's Game, GameFiber and key-state API (namespace Rage): shown text is printed as one line on stdout,
+// fibers are real threads, key and controller state comes from the runner's commands.
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Windows.Forms;
+namespace Rage
+{
+    public static class Game
+    {
+        internal static Player player;
+        static readonly object mk = new object();
+        public static Player LocalPlayer { get { lock (mk) return player ?? (player = new Player(new Ped("mp_m_freemode_01", new Vector3(425f, -980f, 30f), 90f) { IsPersistent = true, RelationshipGroup = "PLAYER" })); } }
+        public static event EventHandler<GraphicsEventArgs> FrameRender, RawFrameRender;
+        internal static void RaiseFrame(GraphicsEventArgs e) { Raise(FrameRender, e); Raise(RawFrameRender, e); }
+        static void Raise(EventHandler<GraphicsEventArgs> h, GraphicsEventArgs e)
+        {
+            if (h == null) return;
+            foreach (EventHandler<GraphicsEventArgs> d in h.GetInvocationList())
+                try { d(null, e); } catch (Exception ex) { Host.Out("error", "frame handler " + d.Method.DeclaringType + "." + d.Method.Name + ": " + ex.Message); }
+        }
+        public static uint FrameCount => (uint)Host.Frame;
+        public static uint GameTime => (uint)Host.Clock.ElapsedMilliseconds;
+        public static float FrameTime => 1f / 30f;
+        public static float TimeScale { get; set; } = 1f;
+        public static bool IsPaused { get; set; }
+        public static bool IsLoading => false;
+        public static Size Resolution => HostFrame.Size;
+        public static class Console { public static bool IsOpen { get; set; } public static void Print(string s) => Host.Out("console", s); }
+
+        public static uint DisplayNotification(string text) => Host.Show("notify", text);
+        public static uint DisplayNotification(string textureDictionary, string textureName, string title, string subtitle, string text)
+            => Host.Show("notify", $"{title} | {subtitle} | {text}");
+        public static void RemoveNotification(uint handle) { }
+        public static void DisplaySubtitle(string text) => DisplaySubtitle(text, 2500);
+        public static void DisplaySubtitle(string text, int duration) => Host.Show("subtitle", text);
+        public static void DisplayHelp(string text) => Host.Show("help", text);
+        public static void DisplayHelp(string text, int duration) => Host.Show("help", text);
+        public static void DisplayHelp(string text, bool keep) => Host.Show("help", text);
+        public static void HideHelp() { }
+        public static void LogTrivial(string text) => Host.Out("log", text);
+        public static void LogTrivialDebug(string text) => Host.Out("log", text);
+        public static void LogVerbose(string text) => Host.Out("log", text);
+        public static void LogExtremelyVerbose(string text) => Host.Out("log", text);
+
+        public static bool IsKeyDown(Keys k) => KeyStates.Pressed(Code(k));
+        public static bool IsKeyDownRightNow(Keys k) => KeyStates.IsDown(Code(k));
+        public static bool IsControllerButtonDown(ControllerButtons b) => KeyStates.Pressed(1000 + (int)b);
+        public static bool IsControllerButtonDownRightNow(ControllerButtons b) => KeyStates.IsDown(1000 + (int)b);
+        public static bool IsControllerConnected => true;
+        static int Code(System.Windows.Forms.Keys k) => (int)(k & System.Windows.Forms.Keys.KeyCode);
+        internal static readonly KeyState KeyStates = new KeyState();
+
+        public static Texture CreateTextureFromFile(string path)
+        {
+            try { return System.IO.File.Exists(path) ? new Texture(Image.FromFile(path)) : null; } catch { return null; }
+        }
+    }
+
+    /// <summary>The runner's key and controller-button state (keys by Windows VK code, buttons at 1000+value), mirrored into the user32 stand-in.</summary>
+    internal sealed class KeyState
+    {
+        readonly bool[] down = new bool[2000];
+        readonly int[] presses = new int[2000];
+        [ThreadStatic] static Dictionary<int, (int seen, long frame)> mine;
+        [DllImport("user32.dll", EntryPoint = "StandInSetKey")] static extern void NativeSet(int vk, int down);
+        static bool nativeOk = true;
+        public bool IsDown(int c) => c >= 0 && c < down.Length && down[c];
+        /// <summary>True in the frame a press is first seen by the calling thread (each thread sees each press once).</summary>
+        public bool Pressed(int c)
+        {
+            if (c < 0 || c >= down.Length) return false;
+            var m = mine ?? (mine = new Dictionary<int, (int, long)>());
+            int n = presses[c];
+            if (!m.TryGetValue(c, out var s)) m[c] = s = (down[c] ? n - 1 : n, -1);
+            if (n > s.seen) { m[c] = (n, Host.Frame); return true; }
+            return s.frame == Host.Frame;
+        }
+        public void Set(int c, bool d)
+        {
+            if (c < 0 || c >= down.Length) return;
+            if (d && !down[c]) presses[c]++;
+            down[c] = d;
+            if (c < 256 && nativeOk) try { NativeSet(c, d ? 1 : 0); } catch (Exception e) { nativeOk = false; Host.Out("error", "user32 stand-in not reached: " + e.Message); }
+            int g = c == 160 || c == 161 ? 16 : c == 162 || c == 163 ? 17 : c == 164 || c == 165 ? 18 : -1;
+            if (g > 0) Set(g, d || IsDown(c ^ 1));
+        }
+    }
+
+    public sealed class GameFiber
+    {
+        [ThreadStatic] static GameFiber current;
+        readonly Thread thread; readonly ManualResetEvent wake = new ManualResetEvent(false);
+        public GameFiber(ThreadStart start) : this(start, null) { }
+        public GameFiber(ThreadStart start, string name)
+        {
+            Name = name ?? "fiber";
+            thread = new Thread(() =>
+            {
+                current = this;
+                try { start(); }
+                catch (ThreadAbortException) { Thread.ResetAbort(); }
+                catch (Exception e) { Host.Out("error", $"GameFiber \"{Name}\" crashed: {e}"); }
+            }) { IsBackground = true, Name = Name };
+        }
+        public string Name { get; }
+        public bool IsAlive => thread.IsAlive;
+        public bool IsHibernating { get; private set; }
+        public bool IsSleeping => IsAlive && (thread.ThreadState & ThreadState.WaitSleepJoin) != 0;
+        public static GameFiber Current => current;
+        public static bool CanSleepNow => !Host.OnFrameThread;
+        public void Start() => thread.Start();
+        public void Abort() { try { if (thread != Thread.CurrentThread) thread.Abort(); else Thread.CurrentThread.Abort(); } catch (PlatformNotSupportedException) { } }
+        public void Wake() { IsHibernating = false; wake.Set(); }
+        public static GameFiber StartNew(ThreadStart start) => StartNew(start, null);
+        public static GameFiber StartNew(ThreadStart start, string name) { var f = new GameFiber(start, name); f.Start(); return f; }
+        public static GameFiber ExecuteNewWhile(ThreadStart body, Func<bool> condition) => StartNew(() => { while (condition()) { body(); Yield(); } });
+        public static GameFiber ExecuteNewWhile(ThreadStart body, string name, Func<bool> condition) => StartNew(() => { while (condition()) { body(); Yield(); } }, name);
+        public static void Hibernate() { var f = current; if (f == null) { Thread.Sleep(Timeout.Infinite); return; } f.IsHibernating = true; f.wake.Reset(); f.wake.WaitOne(); }
+        public static void Sleep(int ms) { if (ms > 0) Thread.Sleep(ms); else Yield(); }
+        public static void Wait(int ms) => Sleep(ms);
+        /// <summary>Waits for the next frame (returns at once on the frame thread).</summary>
+        public static void Yield() { if (Host.OnFrameThread) return; lock (Host.FrameTick) Monitor.Wait(Host.FrameTick, 100); }
+        public static void SleepUntil(Func<bool> cond, int timeout)
+        {
+            var sw = System.Diagnostics.Stopwatch.StartNew();
+            while (!cond() && (timeout < 0 || sw.ElapsedMilliseconds < timeout)) Yield();
+        }
+        public static void SleepWhile(Func<bool> cond, int timeout) => SleepUntil(() => !cond(), timeout);
+        public static void WaitUntil(Func<bool> cond) => SleepUntil(cond, -1);
+        public static void WaitUntil(Func<bool> cond, int timeout) => SleepUntil(cond, timeout);
+        public static void WaitWhile(Func<bool> cond) => SleepUntil(() => !cond(), -1);
+        public static void WaitWhile(Func<bool> cond, int timeout) => SleepUntil(() => !cond(), timeout);
+    }
+
+    /// <summary>Runner internals the stand-in types share: output lines, frame counter and tick.</summary>
+    internal static class Host
+    {
+        internal static readonly System.Diagnostics.Stopwatch Clock = System.Diagnostics.Stopwatch.StartNew();
+        internal static readonly object FrameTick = new object();
+        internal static long Frame;
+        [ThreadStatic] internal static bool OnFrameThread;
+        static uint nextNote;
+        internal static readonly List<(string kind, string text, long until)> Shown = new List<(string, string, long)>();
+        /// <summary>The host's log file (RagePluginHook.log in the game folder), opened by the runner.</summary>
+        internal static System.IO.TextWriter Log;
+        internal static void Out(string prefix, string text)
+        {
+            var line = $"[{prefix}] {(text ?? "").Replace("\r", "").Replace("\n", "\\n")}";
+            lock (Clock) { System.Console.Out.WriteLine(line); System.Console.Out.Flush(); Log?.WriteLine($"[{DateTime.Now:HH:mm:ss.fff}] {line}"); }
+        }
+        internal static uint Show(string kind, string text)
+        {
+            Out(kind, text);
+            lock (Shown) { Shown.RemoveAll(s => s.kind == kind && kind != "notify" || s.until < Clock.ElapsedMilliseconds); Shown.Add((kind, text, Clock.ElapsedMilliseconds + 5000)); }
+            return ++nextNote;
+        }
+    }
+}

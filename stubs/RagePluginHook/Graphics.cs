@@ -1,0 +1,60 @@
+// Stand-in for the game host's drawing API (Graphics, GraphicsEventArgs, Texture) plus HostFrame: the frame is a System.Drawing
+// bitmap that the runner paints each frame and `screenshot` saves.
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using SD = System.Drawing;
+namespace Rage
+{
+    /// <summary>Stand-in extra: the GDI+ surface of the frame being painted (non-null while frame handlers run).</summary>
+    public static class HostFrame
+    {
+        public static SD.Graphics Current { get; internal set; }
+        public static Size Size { get; } = new Size(1920, 1080);
+    }
+
+    public class GraphicsEventArgs : EventArgs
+    {
+        public GraphicsEventArgs(Graphics g) { Graphics = g; }
+        public Graphics Graphics { get; }
+    }
+
+    public sealed class Texture
+    {
+        internal readonly Image Image;
+        internal Texture(Image img) { Image = img; }
+        public Size Size => Image.Size;
+    }
+
+    public sealed class Graphics
+    {
+        static readonly Dictionary<(string, float), Font> fonts = new Dictionary<(string, float), Font>();
+        internal Graphics(SD.Graphics g) { G = g; }
+        internal SD.Graphics G { get; }
+        static Font F(string name, float size)
+        {
+            lock (fonts)
+            {
+                if (!fonts.TryGetValue((name, size), out var f))
+                    fonts[(name, size)] = f = new Font(string.IsNullOrEmpty(name) ? "Arial" : name, Math.Max(size, 1f), GraphicsUnit.Pixel);
+                return f;
+            }
+        }
+        public static SizeF MeasureText(string text, string fontName, float fontSize)
+        {
+            using (var bmp = new Bitmap(1, 1)) using (var g = SD.Graphics.FromImage(bmp)) return g.MeasureString(text ?? "", F(fontName, fontSize));
+        }
+        public void DrawRectangle(RectangleF r, Color c) { using (var b = new SolidBrush(c)) G.FillRectangle(b, r); }
+        public void DrawLine(Vector2 a, Vector2 b, Color c) { using (var p = new Pen(c)) G.DrawLine(p, a.X, a.Y, b.X, b.Y); }
+        public void DrawCircle(Vector2 center, float radius, Color c) { using (var p = new Pen(c)) G.DrawEllipse(p, center.X - radius, center.Y - radius, radius * 2, radius * 2); }
+        public void DrawFilledCircle(Vector2 center, float radius, Color c) { using (var b = new SolidBrush(c)) G.FillEllipse(b, center.X - radius, center.Y - radius, radius * 2, radius * 2); }
+        public void DrawText(string text, string fontName, float fontSize, PointF p, Color c) { using (var b = new SolidBrush(c)) G.DrawString(text ?? "", F(fontName, fontSize), b, p); }
+        public void DrawText(string text, string fontName, float fontSize, PointF p, Color c, RectangleF clip)
+        {
+            var old = G.Clip; G.SetClip(clip);
+            try { DrawText(text, fontName, fontSize, p, c); } finally { G.Clip = old; }
+        }
+        public void DrawTexture(Texture t, RectangleF r) { if (t != null) G.DrawImage(t.Image, r); }
+        public void DrawTexture(Texture t, float x, float y, float w, float h) => DrawTexture(t, new RectangleF(x, y, w, h));
+    }
+}
