@@ -6,7 +6,8 @@
 //   {"actions","confidence":0.9|0,"reason","note":transcript|null,"none"}.
 // - POST /v1/chat/completions: plain -> "Copy: <last user message, shortened>"; response_format json_object -> the first
 //   JSON template found in the messages ({"body": "<...>"}), placeholders filled (text -> the plain reply, "<int ...>" -> 0);
-//   json_schema -> an instance of the schema sent (enum -> first value, minimal strings/numbers/arrays).
+//   json_schema -> an instance of the schema sent (enum -> a value picked at random, arrays of one item or minItems,
+//   minimal strings/numbers).
 // Every endpoint needs an "Authorization: Bearer <anything>" header (401 without); the value is not checked.
 using System;
 using System.Collections.Generic;
@@ -17,6 +18,8 @@ using System.Text.RegularExpressions;
 
 static class AiService
 {
+    static readonly Random Pick = new Random();
+
     internal static (int, object) Handle(HttpListenerRequest req, byte[] body)
     {
         if (req.HttpMethod != "POST") return (405, Program.Error("method_not_allowed", "POST only"));
@@ -130,7 +133,7 @@ static class AiService
         if (s.Str("$ref") is string r)
             return Instance(r.TrimStart('#', '/').Split('/').Aggregate(root, (d, k) => d[k.Replace("~1", "/").Replace("~0", "~")] as Dictionary<string, object>), root, text, depth + 1);
         if (s.TryGetValue("const", out var c)) return c;
-        if (s.TryGetValue("enum", out var e) && e is object[] en && en.Length > 0) return en[0];
+        if (s.TryGetValue("enum", out var e) && e is object[] en && en.Length > 0) lock (Pick) return en[Pick.Next(en.Length)];
         foreach (var key in new[] { "anyOf", "oneOf", "allOf" })
             if (s.TryGetValue(key, out var any) && any is object[] opts && opts.Length > 0)
                 return Instance(opts.OfType<Dictionary<string, object>>().FirstOrDefault(o => o.Str("type") != "null") ?? (Dictionary<string, object>)opts[0], root, text, depth + 1);
@@ -143,7 +146,7 @@ static class AiService
                 return props?.ToDictionary(kv => kv.Key, kv => Instance(kv.Value as Dictionary<string, object> ?? new Dictionary<string, object>(), root, text, depth + 1)) ?? new Dictionary<string, object>();
             case "array":
                 var items = s.TryGetValue("items", out var i) ? i as Dictionary<string, object> : null;
-                return Enumerable.Range(0, (int)Num("minItems", 0)).Select(_ => items == null ? null : Instance(items, root, text, depth + 1)).ToList();
+                return Enumerable.Range(0, (int)Math.Min(Math.Max(Num("minItems", 0), 1), Num("maxItems", 1))).Select(_ => items == null ? null : Instance(items, root, text, depth + 1)).ToList();
             case "string":
                 string str = text;
                 int max = (int)Num("maxLength", int.MaxValue), min = (int)Num("minLength", 0);

@@ -20,7 +20,7 @@ namespace Rage
     public interface ISpatial { Vector3 Position { get; set; } }
     public interface IDeletable { void Delete(); }
 
-    public static class HandleableExtensions
+    public static class EntityExtensions
     {
         public static bool Exists(this IHandleable h) => h != null && h.IsValid();
     }
@@ -91,7 +91,7 @@ namespace Rage
         public PoolHandle Handle { get; }
         public Model Model { get; set; }
         Entity attachedTo; Vector3 attachOffset;
-        public virtual Vector3 Position { get => HandleableExtensions.Exists(attachedTo) ? attachedTo.GetOffsetPosition(attachOffset) : pos; set { pos = value; attachedTo = null; } }
+        public virtual Vector3 Position { get => EntityExtensions.Exists(attachedTo) ? attachedTo.GetOffsetPosition(attachOffset) : pos; set { pos = value; attachedTo = null; } }
         public void AttachTo(Entity e, int boneIndex, Vector3 offset, Rotator rotation) { attachedTo = e; attachOffset = offset; }
         public void Detach() { if (attachedTo != null) { pos = Position; attachedTo = null; } }
         public float Heading { get; set; }
@@ -154,10 +154,10 @@ namespace Rage
         public Vehicle CurrentVehicle { get; internal set; }
         public Vehicle LastVehicle { get; internal set; }
         public int SeatIndex { get; internal set; } = -3;
-        public override Vector3 Position { get => HandleableExtensions.Exists(CurrentVehicle) ? CurrentVehicle.Position : base.Position; set { base.Position = value; } }
-        public bool IsInAnyVehicle(bool atGetIn) => HandleableExtensions.Exists(CurrentVehicle);
+        public override Vector3 Position { get => EntityExtensions.Exists(CurrentVehicle) ? CurrentVehicle.Position : base.Position; set { base.Position = value; } }
+        public bool IsInAnyVehicle(bool atGetIn) => EntityExtensions.Exists(CurrentVehicle);
         public bool IsInVehicle(Vehicle v, bool atGetIn) => v != null && CurrentVehicle == v;
-        public bool IsOnFoot => !HandleableExtensions.Exists(CurrentVehicle);
+        public bool IsOnFoot => !EntityExtensions.Exists(CurrentVehicle);
         public bool IsPlayer => this == Game.player?.Character;
         public bool IsMale => !IsFemale;
         public bool IsFemale => Model.Name.Contains("_f_");
@@ -223,10 +223,10 @@ namespace Rage
         internal int? GetFreeSeatIndex() { for (int i = -1; i < PassengerCapacity; i++) if (IsSeatFree(i)) return i; return null; }
         public Ped Driver => GetPedOnSeat(-1);
         public bool HasDriver => Driver != null;
-        public Ped GetPedOnSeat(int seat) { lock (seats) return seats.TryGetValue(seat, out var p) && HandleableExtensions.Exists(p) ? p : null; }
+        public Ped GetPedOnSeat(int seat) { lock (seats) return seats.TryGetValue(seat, out var p) && EntityExtensions.Exists(p) ? p : null; }
         public bool IsSeatFree(int seat) => GetPedOnSeat(seat) == null;
-        public Ped[] Occupants { get { lock (seats) return seats.Values.Where(p => HandleableExtensions.Exists(p)).ToArray(); } }
-        public Ped[] Passengers { get { lock (seats) return seats.Where(kv => kv.Key >= 0 && HandleableExtensions.Exists(kv.Value)).Select(kv => kv.Value).ToArray(); } }
+        public Ped[] Occupants { get { lock (seats) return seats.Values.Where(p => EntityExtensions.Exists(p)).ToArray(); } }
+        public Ped[] Passengers { get { lock (seats) return seats.Where(kv => kv.Key >= 0 && EntityExtensions.Exists(kv.Value)).Select(kv => kv.Value).ToArray(); } }
         public int PassengerCount => Passengers.Length;
         public int PassengerCapacity => Model.IsBike ? 1 : 3;
         public int FreeSeatsCount => PassengerCapacity + 1 - Occupants.Length;
@@ -244,7 +244,7 @@ namespace Rage
         public bool IsPlane => Model.IsPlane;
         public bool IsTrailer => Model.Name.IndexOf("trailer", StringComparison.OrdinalIgnoreCase) >= 0;
         public Vehicle Trailer { get; set; }
-        public bool HasTrailer => HandleableExtensions.Exists(Trailer);
+        public bool HasTrailer => EntityExtensions.Exists(Trailer);
         public float FuelLevel { get; set; } = 65f;
         public float EngineHealth { get; set; } = 1000f;
         public float FuelTankHealth { get; set; } = 1000f;
@@ -270,7 +270,7 @@ namespace Rage
         public Blip(Entity e) : this(e.Position) { Entity = e; }
         public PoolHandle Handle { get; }
         public Entity Entity { get; }
-        public Vector3 Position { get => HandleableExtensions.Exists(Entity) ? Entity.Position : pos; set => pos = value; }
+        public Vector3 Position { get => EntityExtensions.Exists(Entity) ? Entity.Position : pos; set => pos = value; }
         public Color Color { get; set; } = Color.Yellow;
         public float Alpha { get; set; } = 1f;
         public float Scale { get; set; } = 1f;

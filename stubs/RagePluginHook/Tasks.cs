@@ -37,9 +37,9 @@ namespace Rage
         PedTask Move(Func<Vector3> target, float speed, float stopRange, bool follow = false) => Run(t =>
         {
             moveSpeed = speed;
-            while (!t.cancel && HandleableExtensions.Exists(ped))
+            while (!t.cancel && EntityExtensions.Exists(ped))
             {
-                ISpatial mover = HandleableExtensions.Exists(ped.CurrentVehicle) ? (ISpatial)ped.CurrentVehicle : ped;
+                ISpatial mover = EntityExtensions.Exists(ped.CurrentVehicle) ? (ISpatial)ped.CurrentVehicle : ped;
                 var d = target() - mover.Position; float len = d.Length();
                 if (len <= Math.Max(stopRange, 0.1f)) { if (!follow) break; Thread.Sleep(50); continue; }
                 float step = Math.Min(len, Math.Max(speed, 0.5f) * 0.05f);
@@ -60,13 +60,13 @@ namespace Rage
         public PedTask FollowNavigationMeshToPosition(Vector3 pos, float heading, float speed, float distanceToStop) => Move(() => pos, speed, distanceToStop);
         public PedTask GoToOffsetFromEntity(Entity e, float distance, float angle, float speed) => GoToOffsetFromEntity(e, -1, distance, angle, speed);
         public PedTask GoToOffsetFromEntity(Entity e, int duration, float distance, float angle, float speed)
-            => Move(() => HandleableExtensions.Exists(e) ? e.Position + MathHelper.ConvertHeadingToDirection(e.Heading + angle) * distance : ped.Position, speed, 0.5f);
-        public PedTask FollowToOffsetFromEntity(Entity e, Vector3 offset) => Move(() => HandleableExtensions.Exists(e) ? e.GetOffsetPosition(offset) : ped.Position, 5f, 1f, true);
-        public PedTask ChaseWithGroundVehicle(Ped target) => Move(() => HandleableExtensions.Exists(target) ? target.Position : ped.Position, 30f, 10f, true);
-        public PedTask ChaseWithHelicopter(Ped target, Vector3 offset) => Move(() => HandleableExtensions.Exists(target) ? target.Position + offset : ped.Position, 40f, 5f, true);
-        public PedTask FightAgainst(Ped target) { ped.IsInCombat = true; return Move(() => HandleableExtensions.Exists(target) ? target.Position : ped.Position, 5f, 1.5f, true); }
+            => Move(() => EntityExtensions.Exists(e) ? e.Position + MathHelper.ConvertHeadingToDirection(e.Heading + angle) * distance : ped.Position, speed, 0.5f);
+        public PedTask FollowToOffsetFromEntity(Entity e, Vector3 offset) => Move(() => EntityExtensions.Exists(e) ? e.GetOffsetPosition(offset) : ped.Position, 5f, 1f, true);
+        public PedTask ChaseWithGroundVehicle(Ped target) => Move(() => EntityExtensions.Exists(target) ? target.Position : ped.Position, 30f, 10f, true);
+        public PedTask ChaseWithHelicopter(Ped target, Vector3 offset) => Move(() => EntityExtensions.Exists(target) ? target.Position + offset : ped.Position, 40f, 5f, true);
+        public PedTask FightAgainst(Ped target) { ped.IsInCombat = true; return Move(() => EntityExtensions.Exists(target) ? target.Position : ped.Position, 5f, 1.5f, true); }
         public PedTask FightAgainstClosestHatedTarget(float radius) { ped.IsInCombat = true; return Wait(-1); }
-        public PedTask ReactAndFlee(Ped from) { ped.IsFleeing = true; return Move(() => HandleableExtensions.Exists(from) ? ped.Position + (ped.Position - from.Position).ToNormalized() * 50f : ped.Position, 6f, 1f, true); }
+        public PedTask ReactAndFlee(Ped from) { ped.IsFleeing = true; return Move(() => EntityExtensions.Exists(from) ? ped.Position + (ped.Position - from.Position).ToNormalized() * 50f : ped.Position, 6f, 1f, true); }
         public PedTask Flee(ISpatial from, float distance, int timeout) { ped.IsFleeing = true; return Move(() => ped.Position + (ped.Position - from.Position).ToNormalized() * distance, 6f, 1f); }
         public PedTask Wander() => Move(() => ped.Position.Around(20f), 1.5f, 1f);
         public PedTask CruiseWithVehicle(float speed) => CruiseWithVehicle(ped.CurrentVehicle, speed, VehicleDrivingFlags.None);
@@ -87,8 +87,8 @@ namespace Rage
         public PedTask EnterVehicle(Vehicle v, int timeout, int seat) => EnterVehicle(v, timeout, seat, 2f);
         public PedTask EnterVehicle(Vehicle v, int timeout, int seat, float speed) => Run(t =>
         {
-            while (!t.cancel && HandleableExtensions.Exists(v) && ped.DistanceTo(v) > 2f) { var d = v.Position - ped.Position; ped.Position += d.ToNormalized() * Math.Min(d.Length(), speed * 0.05f); Thread.Sleep(50); }
-            if (!t.cancel && HandleableExtensions.Exists(v)) ped.WarpIntoVehicle(v, seat);
+            while (!t.cancel && EntityExtensions.Exists(v) && ped.DistanceTo(v) > 2f) { var d = v.Position - ped.Position; ped.Position += d.ToNormalized() * Math.Min(d.Length(), speed * 0.05f); Thread.Sleep(50); }
+            if (!t.cancel && EntityExtensions.Exists(v)) ped.WarpIntoVehicle(v, seat);
         });
         public PedTask LeaveVehicle(LeaveVehicleFlags flags) => LeaveVehicle(ped.CurrentVehicle, flags);
         public PedTask LeaveVehicle(Vehicle v, LeaveVehicleFlags flags) => Run(t => { if ((flags & LeaveVehicleFlags.WarpOut) == 0) Thread.Sleep(800); if (!t.cancel) ped.LeaveCurrentVehicle(); });

@@ -1,0 +1,25 @@
+using IPT.Common;
+using LSPD_First_Response.Mod.API;
+using NexusDispatch.Handlers;
+using NexusDispatch.Util;
+using Rage;
+
+namespace NexusDispatch.Actions {
+    /// <summary>
+    /// Radio replies to a callout from dispatch.
+    /// </summary>
+    public static class Callout {
+        #region Methods
+        /// <summary>Acknowledges the callout on offer or running ("10-4" and callsign) and sets the status to en route.</summary>
+        public static void Accept() {
+            if (Functions.GetCurrentCallout() == null) {
+                Logging.Warning("accept heard but no callout is on offer", "Callout");
+                Game.DisplaySubtitle("There is no callout to accept.");
+                return;
+            }
+            SoundHandler.Play("accept");
+            StatusHandler.SetStatus(PlayerStatus.EnRoute, playSound: false);
+        }
+        #endregion Methods
+    }
+}

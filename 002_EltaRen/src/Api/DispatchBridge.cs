@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using EltaRen.Chat;
+using EltaRen.Core;
+using EltaRen.Integration;
+using EltaRen.UI.Html;
+using Rage;
+
+namespace EltaRen.Api
+{
+    /// <summary>
+    /// What the dispatch plug-in reaches by name (reflection, no compile-time reference): ped and
+    /// plate lookups into <see cref="DispatchQueue"/>, a supervisor request through the chat
+    /// supervisor, and a game-thread work queue. Every call only queues and returns at once.
+    /// </summary>
+    public static class DispatchBridge
+    {
+        private static readonly ConcurrentQueue<Action> _work = new ConcurrentQueue<Action>();
+        private static readonly object _gate = new object();
+        private static GameFiber _pump;
+
+        /// <summary>Queues a ped for an MDT lookup; false when the ped is gone.</summary>
+        public static bool QueuePedLookup(Ped ped)
+        {
+            return DispatchQueue.QueuePed(ped);
+        }
+
+        /// <summary>Queues a vehicle (its plate) for an MDT lookup; false when the vehicle is gone.</summary>
+        public static bool QueueVehicleLookup(Vehicle vehicle)
+        {
+            return DispatchQueue.QueueVehicle(vehicle);
+        }
+
+        /// <summary>
+        /// Asks the officer's on-shift chat supervisor (else the first on the roster) to come to the
+        /// scene, which also dispatches the supervisor unit; with no roster the unit is dispatched
+        /// directly. True when the request was taken.
+        /// </summary>
+        public static bool RequestSupervisor(string reason)
+        {
+            string officer = BridgeApi.CachedOfficerNameForExternal();
+            var roster = ChatRoster.ForOfficer(officer);
+            var sup = roster.FirstOrDefault(s => ChatRoster.StatusOf(s.Slot, DateTime.Now) == ChatSupervisorStatus.Active) ?? roster.FirstOrDefault();
+            if (sup == null)
+            {
+                var source = BackupRequestService.RequestSupervisor();
+                Log.Info("DispatchBridge.RequestSupervisor: no chat supervisor — dispatch via " + BackupRequestService.Label(source) + ".");
+                return source != BackupRequestService.BackupSource.None;
+            }
+            string why = string.IsNullOrWhiteSpace(reason) ? "requested over the radio" : reason;
+            var sent = SupervisorOnSceneService.RequestOnScene(officer, sup.PersonaId, why);
+            Log.Info("DispatchBridge.RequestSupervisor: asked " + sup.PersonaId + " on scene for " + officer + " (" + why + ").");
+            return sent != null;
+        }
+
+        /// <summary>
+        /// Runs work on the "EltaRen Game Thread" fiber, in the order posted, one batch per tick.
+        /// False only for null work.
+        /// </summary>
+        public static bool PostToGameThread(Action work)
+        {
+            if (work == null) return false;
+            _work.Enqueue(work);
+            lock (_gate)
+            {
+                if (_pump == null) _pump = GameFiber.StartNew(Pump, "EltaRen Game Thread");
+            }
+            return true;
+        }
+
+        private static void Pump()
+        {
+            while (true)
+            {
+                while (_work.TryDequeue(out var work))
+                {
+                    try { work(); }
+                    catch (Exception ex) { Log.Warn("DispatchBridge: posted work threw — " + ex.GetType().Name + ": " + ex.Message); }
+                }
+                GameFiber.Yield();
+            }
+        }
+    }
+}
