@@ -64,7 +64,7 @@ namespace CommonDataFramework.Modules.VehicleDatabase
                     Model = mm.Model ?? (name.Length > 1 ? name.Substring(0, 1).ToUpperInvariant() + name.Substring(1).ToLowerInvariant() : name),
                     PrimaryColor = Colors[r.Next(Colors.Length)],
                     SecondaryColor = Colors[r.Next(Colors.Length)],
-                    IsStolen = !gov && r.Next(20) == 0,
+                    IsStolen = (!gov && r.Next(20) == 0) || vehicle.IsStolen,
                     HasAnyBOLOs = !gov && r.Next(25) == 0,
                     Registration = Document(r, gov),
                     Insurance = Document(r, gov),

@@ -105,12 +105,12 @@ static class AiService
         {
             var js = format.TryGetValue("json_schema", out var j) ? j as Dictionary<string, object> : null;
             var schema = (js != null && js.TryGetValue("schema", out var s) ? s as Dictionary<string, object> : null) ?? throw new FormatException("json_schema.schema missing");
-            content = Program.Json.Serialize(Instance(schema, schema, reply, 0));
+            content = Plain(Program.Json.Serialize(Instance(schema, schema, reply, 0)));
         }
         else if (format?.Str("type") == "json_object")
         {
             object template = messages.OrderBy(x => x.Str("role") == "system" ? 0 : 1).Select(Content).Select(FindTemplate).FirstOrDefault(t => t != null);
-            content = Program.Json.Serialize(template != null ? Fill(template, reply) : new Dictionary<string, object> { ["reply"] = reply });
+            content = Plain(Program.Json.Serialize(template != null ? Fill(template, reply) : new Dictionary<string, object> { ["reply"] = reply }));
         }
         else content = reply;
 
@@ -158,6 +158,9 @@ static class AiService
         }
         return null;
     }
+
+    /// <summary>JSON as a model writes it: the serializer's HTML-safe escapes of ' &lt; &gt; &amp; back to the plain characters.</summary>
+    static string Plain(string json) => json.Replace("\\u0027", "'").Replace("\\u003c", "<").Replace("\\u003e", ">").Replace("\\u0026", "&");
 
     /// <summary>The first brace block in <paramref name="text"/> that reads as a JSON-like template with at least one key.</summary>
     static object FindTemplate(string text)

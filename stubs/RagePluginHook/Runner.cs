@@ -220,8 +220,9 @@ namespace Rage
 
         static void ConsoleCommand(string name, List<string> args)
         {
-            var ms = loaded.SelectMany(Types).SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
-                .Where(m => m.GetCustomAttributes(false).Any(x => x.GetType().FullName == typeof(ConsoleCommandAttribute).FullName)).ToList();
+            var ms = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && a.Location.StartsWith(root)).SelectMany(Types)
+                .SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static))
+                .Where(m => { try { return m.GetCustomAttributes(false).Any(x => x.GetType().FullName == typeof(ConsoleCommandAttribute).FullName); } catch { return false; } }).ToList();
             var m0 = ms.FirstOrDefault(m => string.Equals((m.GetCustomAttribute<ConsoleCommandAttribute>()?.Name) ?? m.Name, name, StringComparison.OrdinalIgnoreCase));
             if (m0 == null) { Host.Out("runner", $"no console command '{name}'. known: {string.Join(", ", ms.Select(m => m.Name))}"); return; }
             var ps = m0.GetParameters();
@@ -251,7 +252,7 @@ namespace Rage
             foreach (var p in plugins) Call(p, "Finally");
             Host.Out("runner", "quit");
             System.Console.Out.Flush();
-            Environment.Exit(0);
+            HardExit(0);
         }
     }
 }

@@ -52,7 +52,7 @@ namespace NexusDispatch.UI {
         // HandleX: 0 native, 1 UltimateBackup/StopThePed, 2 PolicingRedefined (the names [Backup] Handler accepts).
         private static readonly string[] Sources = { "Natives", "UltimateBackup", "PolicingRedefined" };
 
-        private static volatile bool _running;
+        private static bool _running;
         private static MenuPool _pool;
         private static UIMenu _main, _page, _next;
         private static UIMenuItem _save, _reload, _activation;
@@ -65,13 +65,14 @@ namespace NexusDispatch.UI {
         public static void Start() {
             if (_running) { return; }
             if (_pool == null) { Build(); }
+            Game.FrameRender += OnFrameRender;
             _running = true;
-            GameFiber.StartNew(Loop, "nexusdispatch-settings-menu");
             Logging.Info("started - " + ConfigHandler.SettingsKeyHint() + " opens the settings", "SettingsMenuUI");
         }
 
         public static void Stop() {
             if (!_running) { return; }
+            Game.FrameRender -= OnFrameRender;
             _running = false;
             Close();
             Logging.Info("stopped", "SettingsMenuUI");
@@ -80,9 +81,10 @@ namespace NexusDispatch.UI {
         /// <summary>Opens the main page, or closes whatever page is open.</summary>
         public static void Toggle() {
             if (!_running) { return; }
-            if (_pool.IsAnyMenuOpen()) { Close(); return; }
+            if (_pool.IsAnyMenuOpen()) { Close(); Logging.Debug("closed", "SettingsMenuUI"); return; }
             Sync();
             _main.Visible = true;
+            Logging.Debug("opened", "SettingsMenuUI");
         }
 
         private static void Close() {
@@ -90,19 +92,17 @@ namespace NexusDispatch.UI {
             foreach (UIMenu m in _menus) { m.Visible = false; }
         }
 
-        private static void Loop() {
-            while (_running) {
-                GameFiber.Yield();
-                try {
-                    Keys mod = ConfigHandler.SettingsModifierKey;
-                    if ((mod == Keys.None || Game.IsKeyDownRightNow(mod)) && Game.IsKeyDown(ConfigHandler.SettingsKey)) { Toggle(); }
-                    _pool.ProcessMenus();
-                    // A page opens only after this frame's keys are handled; Back on a page returns to the main page.
-                    if (_next != null) { _main.Visible = false; _next.Visible = true; _page = _next; _next = null; }
-                    else if (_page != null && !_page.Visible) { _page = null; _main.Visible = true; }
-                }
-                catch (Exception ex) { Logging.Error("menu loop: " + ex.Message, "SettingsMenuUI", ex); }
+        /// <summary>Once a frame: the open key, the open page's keys, then page changes.</summary>
+        private static void OnFrameRender(object sender, GraphicsEventArgs e) {
+            try {
+                Keys mod = ConfigHandler.SettingsModifierKey;
+                if ((mod == Keys.None || Game.IsKeyDownRightNow(mod)) && Game.IsKeyDown(ConfigHandler.SettingsKey)) { Toggle(); }
+                _pool.ProcessMenus();
+                // A page opens only after this frame's keys are handled; Back on a page returns to the main page.
+                if (_next != null) { _main.Visible = false; _next.Visible = true; _page = _next; _next = null; }
+                else if (_page != null && !_page.Visible) { _page = null; _main.Visible = true; }
             }
+            catch (Exception ex) { Logging.Error("menu frame: " + ex.Message, "SettingsMenuUI", ex); }
         }
 
         private static void Build() {

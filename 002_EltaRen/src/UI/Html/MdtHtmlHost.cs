@@ -154,7 +154,6 @@ namespace EltaRen.UI.Html
             var s = UserSettingsStore.Snapshot();
             var wv = new WebView2Control
             {
-                DefaultBackgroundColor = System.Drawing.Color.Transparent,
                 CreationProperties = new CoreWebView2CreationProperties
                 {
                     UserDataFolder = Path.Combine(PluginPaths.PluginRoot, "WebView2Data"),
