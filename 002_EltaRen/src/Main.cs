@@ -125,6 +125,7 @@ namespace EltaRen
                 ChatOfficerRoster.Initialize(System.IO.Path.Combine(PluginPaths.PluginRoot, "chat-officer-roster.json"));
                 ChatThreadStore.Initialize(System.IO.Path.Combine(PluginPaths.PluginRoot, "chat-threads.json"));
                 JudgeRoster.Initialize(System.IO.Path.Combine(PluginPaths.PluginRoot, "judge-roster.json"));
+                CustomDepartmentsStore.Initialize(System.IO.Path.Combine(PluginPaths.PluginRoot, "custom-departments.json"));
                 UserSettingsStore.Initialize(System.IO.Path.Combine(PluginPaths.PluginRoot, "settings.json"));
                 ProgressionStore.Initialize(System.IO.Path.Combine(PluginPaths.PluginRoot, "progression.json"));
                 CustomPedFlagsStore.Initialize(System.IO.Path.Combine(PluginPaths.PluginRoot, "pedflags-custom.json"));
@@ -145,7 +146,6 @@ namespace EltaRen
                 // User wallpapers are scanned before the wallpaper store loads.
                 UserWallpaperScanner.Initialize(System.IO.Path.Combine(PluginPaths.PluginRoot, "UserWallpapers"));
                 WallpaperStore.Initialize(System.IO.Path.Combine(PluginPaths.PluginRoot, "wallpaper.json"));
-                CustomDepartmentsStore.Initialize(System.IO.Path.Combine(PluginPaths.PluginRoot, "custom-departments.json"));
                 CustomSpecialtiesStore.Initialize(System.IO.Path.Combine(PluginPaths.PluginRoot, "custom-specialties.json"));
                 // Motorpool unit-type catalog, player fleet and mechanic threads.
                 MotorpoolUnitTypeStore.Initialize(System.IO.Path.Combine(PluginPaths.PluginRoot, "motorpool-unit-types.json"));

@@ -69,6 +69,7 @@ namespace LSPD_First_Response.StandIn
         private static readonly Random Rng = new Random();
         internal static volatile Callout Current;
         private static volatile bool accepted;
+        internal static bool Running => Current != null && accepted;
 
         internal static string NameOf(Type t) => t.GetCustomAttribute<CalloutInfoAttribute>()?.Name ?? t.Name;
         internal static void Register(Type t) { lock (Gate) Registered.Add(t); }
@@ -115,7 +116,6 @@ namespace LSPD_First_Response.StandIn
             Callout c;
             lock (Gate)
             {
-                if (Current == null && !Functions.IsPlayerAvailableForCalls()) { Host.Say("[callout] none offered: player not available for calls"); return; }
                 if (Current == null && !Offer(null)) return;
                 if (accepted) { Host.Say("[callout] already running: " + Current.CalloutMessage); return; }
                 c = Current; accepted = true;

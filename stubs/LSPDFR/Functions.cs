@@ -42,7 +42,7 @@ namespace LSPD_First_Response.Mod.API
         public static void RegisterCallout(Type calloutType) => CalloutHost.Register(calloutType);
         public static void StartCallout(string calloutName) => GameFiber.StartNew(() => CalloutHost.Offer(calloutName), "LSPDFR callout offer");
         public static void StopCurrentCallout() => CalloutHost.Stop(false);
-        public static bool IsCalloutRunning() => CalloutHost.Current != null;
+        public static bool IsCalloutRunning() => CalloutHost.Running;
         public static LHandle GetCurrentCallout() => CalloutHost.Current?.Handle;
         public static string GetCalloutName(LHandle handle) => (handle as CalloutHandle)?.Name;
         #endregion
