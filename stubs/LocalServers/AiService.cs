@@ -6,8 +6,8 @@
 //   {"actions","confidence":0.9|0,"reason","note":transcript|null,"none"}.
 // - POST /v1/chat/completions: plain -> "Copy: <last user message, shortened>"; response_format json_object -> the first
 //   JSON template found in the messages ({"body": "<...>"}), placeholders filled (text -> the plain reply, "<int ...>" -> 0);
-//   json_schema -> an instance of the schema sent (enum -> a value picked at random, arrays of one item or minItems,
-//   minimal strings/numbers).
+//   json_schema -> an instance of the schema sent (enum -> a value picked at random, among those the prompts name in
+//   single quotes if any; arrays of one item or minItems; minimal strings/numbers).
 // Every endpoint needs an "Authorization: Bearer <anything>" header (401 without); the value is not checked.
 using System;
 using System.Collections.Generic;
@@ -19,6 +19,7 @@ using System.Text.RegularExpressions;
 static class AiService
 {
     static readonly Random Pick = new Random();
+    [ThreadStatic] static string schemaPrompt;
 
     internal static (int, object) Handle(HttpListenerRequest req, byte[] body)
     {
@@ -105,6 +106,7 @@ static class AiService
         {
             var js = format.TryGetValue("json_schema", out var j) ? j as Dictionary<string, object> : null;
             var schema = (js != null && js.TryGetValue("schema", out var s) ? s as Dictionary<string, object> : null) ?? throw new FormatException("json_schema.schema missing");
+            schemaPrompt = string.Join("\n", messages.Select(Content));
             content = Plain(Program.Json.Serialize(Instance(schema, schema, reply, 0)));
         }
         else if (format?.Str("type") == "json_object")
@@ -133,7 +135,12 @@ static class AiService
         if (s.Str("$ref") is string r)
             return Instance(r.TrimStart('#', '/').Split('/').Aggregate(root, (d, k) => d[k.Replace("~1", "/").Replace("~0", "~")] as Dictionary<string, object>), root, text, depth + 1);
         if (s.TryGetValue("const", out var c)) return c;
-        if (s.TryGetValue("enum", out var e) && e is object[] en && en.Length > 0) lock (Pick) return en[Pick.Next(en.Length)];
+        if (s.TryGetValue("enum", out var e) && e is object[] en && en.Length > 0)
+        {
+            var named = en.Where(v => v is string sv && schemaPrompt.Contains("'" + sv + "'")).ToArray();
+            if (named.Length > 0) en = named;
+            lock (Pick) return en[Pick.Next(en.Length)];
+        }
         foreach (var key in new[] { "anyOf", "oneOf", "allOf" })
             if (s.TryGetValue(key, out var any) && any is object[] opts && opts.Length > 0)
                 return Instance(opts.OfType<Dictionary<string, object>>().FirstOrDefault(o => o.Str("type") != "null") ?? (Dictionary<string, object>)opts[0], root, text, depth + 1);
