@@ -210,6 +210,7 @@ namespace Rage
         public Vehicle(Model model, Vector3 position) : this(model, position, 0f) { }
         public Vehicle(Model model, Vector3 position, float heading) : base(model, position, heading)
         {
+            Health = MaxHealth = 1000;
             LicensePlate = $"{(char)('A' + MathHelper.GetRandomInteger(26))}{System.Threading.Interlocked.Increment(ref plateSeq)}{(char)('A' + MathHelper.GetRandomInteger(26))}{MathHelper.GetRandomInteger(10)}";
         }
         internal void SetSeat(Ped p, int? seat)
