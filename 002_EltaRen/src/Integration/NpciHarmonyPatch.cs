@@ -71,25 +71,11 @@ namespace EltaRen.Integration
             return null;
         }
 
+        /// <summary>The text as a JSON string body (the serializer's quoted form without its quotes).</summary>
         private static string Escape(string s)
         {
-            var sb = new StringBuilder(s.Length + 16);
-            foreach (char c in s)
-            {
-                switch (c)
-                {
-                    case '"': sb.Append("\\\""); break;
-                    case '\\': sb.Append("\\\\"); break;
-                    case '\n': sb.Append("\\n"); break;
-                    case '\r': sb.Append("\\r"); break;
-                    case '\t': sb.Append("\\t"); break;
-                    default:
-                        if (c < ' ') sb.Append("\\u").Append(((int)c).ToString("x4"));
-                        else sb.Append(c);
-                        break;
-                }
-            }
-            return sb.ToString();
+            string quoted = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(s);
+            return quoted.Substring(1, quoted.Length - 2);
         }
     }
 }
