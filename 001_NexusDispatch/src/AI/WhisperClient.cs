@@ -8,23 +8,25 @@ using System.Web.Script.Serialization;
 using NexusDispatch.Handlers;
 using NexusDispatch.Util;
 
-namespace NexusDispatch.AI {
+namespace NexusDispatch.AI
+{
     /// <summary>
     /// Speech-to-text over an OpenAI-compatible transcription endpoint ([OpenAI] WhisperBaseUrl) with the user's own key.
     /// </summary>
-    internal sealed class WhisperClient {
-        #region Fields
+    internal sealed class WhisperClient
+    {
         private readonly HttpClient _http;
-        #endregion Fields
 
         public WhisperClient(HttpClient http) { _http = http; }
 
-        #region Methods
         /// <summary>The transcript ("" for silence), or null when the request failed.</summary>
-        public async Task<string> TranscribeAsync(byte[] wav, CancellationToken ct) {
-            try {
+        public async Task<string> TranscribeAsync(byte[] wav, CancellationToken ct)
+        {
+            try
+            {
                 using (var form = new MultipartFormDataContent())
-                using (var req = new HttpRequestMessage(HttpMethod.Post, ConfigHandler.WhisperBaseUrl.TrimEnd('/') + "/audio/transcriptions")) {
+                using (var req = new HttpRequestMessage(HttpMethod.Post, ConfigHandler.WhisperBaseUrl.TrimEnd('/') + "/audio/transcriptions"))
+                {
                     var file = new ByteArrayContent(wav);
                     file.Headers.ContentType = new MediaTypeHeaderValue("audio/wav");
                     form.Add(file, "file", "ptt.wav");
@@ -34,9 +36,11 @@ namespace NexusDispatch.AI {
                     form.Add(new StringContent("json"), "response_format");
                     req.Content = form;
                     req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", ConfigHandler.WhisperApiKey ?? "");
-                    using (var resp = await _http.SendAsync(req, ct).ConfigureAwait(false)) {
+                    using (var resp = await _http.SendAsync(req, ct).ConfigureAwait(false))
+                    {
                         string body = await resp.Content.ReadAsStringAsync().ConfigureAwait(false);
-                        if (!resp.IsSuccessStatusCode) {
+                        if (!resp.IsSuccessStatusCode)
+                        {
                             ApiKeyDiagnostics.ReportWhisperHttp((int)resp.StatusCode);
                             Logging.Warning("Whisper HTTP " + (int)resp.StatusCode + ": " + body, "WhisperClient");
                             return null;
@@ -48,6 +52,5 @@ namespace NexusDispatch.AI {
             }
             catch (Exception e) { Logging.Warning("Whisper request failed: " + e.Message, "WhisperClient"); return null; }
         }
-        #endregion Methods
     }
 }

@@ -10,24 +10,24 @@ using UB = NexusDispatch.ExternalFunctions.UltimateBackupFunctions;
 using STP = NexusDispatch.ExternalFunctions.StopThePedFunctions;
 using PR = NexusDispatch.ExternalFunctions.PolicingRedefinedFunctions;
 
-namespace NexusDispatch.Actions {
+namespace NexusDispatch.Actions
+{
     /// <summary>
     /// Backup requests. Each goes to the source its [BackupHandler] HandleX setting names (0 native,
     /// 1 UltimateBackup/StopThePed, 2 PolicingRedefined); SourceHandler falls back when that plugin is absent.
     /// A source with no implementation throws NotSupported, or for native tells the player a plugin is needed.
     /// </summary>
-    public static class Backup {
-        #region Routing
+    public static class Backup
+    {
         private static readonly Action None = SourceHandler.NotSupported;
         private static readonly Action Missing = NDF.MissingHandler;
         private static readonly int PreferPlugin = (int)HandlerSource.BejoIjo;
 
-        private static void Route(int handler, Action native, Action bejo, Action pr, bool useStopThePed = false) {
+        private static void Route(int handler, Action native, Action bejo, Action pr, bool useStopThePed = false)
+        {
             SourceHandler.RouteToSource(handler, native, bejo, pr, useStopThePed);
         }
-        #endregion Routing
 
-        #region Patrol units
         /// <summary>"backup" with no code: a local code 2 unit. With PR running the voice path asks for a code first.</summary>
         public static void RequestBackupCode() => Code2();
 
@@ -48,9 +48,7 @@ namespace NexusDispatch.Actions {
         public static void Spikestrips() => Route(ConfigHandler.HandleSpikeStrips, Missing, UB.SpikeStrips, PR.SpikeStrips);
         public static void Roadblock() => Route(PreferPlugin, Missing, UB.Roadblock, None);
         public static void Pit() => Route(PreferPlugin, NativePit, STP.Pit, None, true);
-        #endregion Patrol units
 
-        #region Services
         public static void EMS() => Route(ConfigHandler.HandleEMS, NDF.EMS, UB.EMS, PR.EMSCode3);
         public static void Fire() => Route(ConfigHandler.HandleFire, Missing, UB.CallFireDepartment, PR.FireCode3);
         public static void Animal() => Route(ConfigHandler.HandleAnimal, Missing, STP.Animal, PR.Animal, true);
@@ -60,13 +58,15 @@ namespace NexusDispatch.Actions {
         public static void Insurance() => Route(PreferPlugin, Missing, STP.Insurance, None, true);
 
         /// <summary>Relief car of the player's last vehicle model (a patrol car when there is none).</summary>
-        public static void Vehicle() {
+        public static void Vehicle()
+        {
             var last = Game.LocalPlayer.Character.LastVehicle;
             BackupHandler.VehicleService(last != null && last.Exists() ? last.Model : new Model("police"));
         }
 
         /// <summary>Asks a supervisor through the MDT with the reason taken from the last transmission.</summary>
-        public static void Supervisor() {
+        public static void Supervisor()
+        {
             string reason = SupervisorReason.Extract(BackupCodeHandler.LastTranscript, ConfigHandler.Callsign);
             bool viaMdt = MdtBridge.TryRequestSupervisor(reason);
             Logging.Info($"supervisor requested (reason '{reason}', via MDT: {viaMdt})", "Backup");
@@ -75,20 +75,21 @@ namespace NexusDispatch.Actions {
         }
 
         /// <summary>Dismisses the units this plugin tracks and those of UltimateBackup and PolicingRedefined.</summary>
-        public static void CancelBackup() {
+        public static void CancelBackup()
+        {
             BackupHandler.Code4();
             if (ExternalPluginHandler.IsUltimateBackupRunning) UB.Dismiss();
             if (ExternalPluginHandler.IsPolicingRedefinedRunning) PR.Dismiss();
             DispatchHandler.Copy();
         }
-        #endregion Services
 
-        #region Native PIT
         /// <summary>Authorises a PIT when at most PitMaxPeds peds on foot and PitMaxVehicles other vehicles are near the suspect.</summary>
-        private static void NativePit() {
+        private static void NativePit()
+        {
             LHandle pursuit = Functions.GetActivePursuit();
             Ped suspect = pursuit == null ? null : Functions.GetPursuitPeds(pursuit).FirstOrDefault(p => p != null && p.Exists());
-            if (suspect == null) {
+            if (suspect == null)
+            {
                 Game.DisplaySubtitle("You must be in a pursuit to request a PIT.");
                 return;
             }
@@ -102,6 +103,5 @@ namespace NexusDispatch.Actions {
             SoundHandler.Play(authorized ? "pit_yes" : "pit_no");
             IPT.Common.API.Notifications.DispatchMessage(authorized ? "PIT authorized." : "PIT ~r~not~w~ authorized.");
         }
-        #endregion Native PIT
     }
 }

@@ -3,21 +3,23 @@ using NexusDispatch.Handlers;
 using NexusDispatch.Util;
 using Rage;
 
-namespace NexusDispatch.Audio {
+namespace NexusDispatch.Audio
+{
     /// <summary>
     /// Radio-talk animation on the player while push-to-talk is held ([PTT] ShowRadioAnimation; in a vehicle only with
     /// [PTT] ShowInCarAnimation). Called from the listener fiber, so the work is posted to the game thread.
     /// </summary>
-    internal static class RadioAnimationHandler {
-        #region Fields
+    internal static class RadioAnimationHandler
+    {
         private static bool _playing;
-        #endregion Fields
 
-        #region Methods
-        public static void Start() {
+        public static void Start()
+        {
             if (!ConfigHandler.ShowRadioAnimation) return;
-            GameThread.Post(() => {
-                try {
+            GameThread.Post(() =>
+            {
+                try
+                {
                     Ped p = Game.LocalPlayer.Character;
                     if (!p.Exists() || (p.IsInAnyVehicle(false) && !ConfigHandler.ShowInCarAnimation)) return;
                     p.Tasks.PlayAnimation("random@arrests", "generic_radio_chatter", 2f, AnimationFlags.Loop | AnimationFlags.UpperBodyOnly | AnimationFlags.SecondaryTask);
@@ -27,15 +29,17 @@ namespace NexusDispatch.Audio {
             });
         }
 
-        public static void Stop() {
-            GameThread.Post(() => {
-                try {
+        public static void Stop()
+        {
+            GameThread.Post(() =>
+            {
+                try
+                {
                     if (_playing && Game.LocalPlayer.Character.Exists()) Game.LocalPlayer.Character.Tasks.ClearSecondary();
                     _playing = false;
                 }
                 catch (Exception e) { Logging.Debug("radio animation stop failed: " + e.Message, "RadioAnimationHandler"); }
             });
         }
-        #endregion Methods
     }
 }

@@ -4,14 +4,15 @@ using IPT.Common;
 using NexusDispatch.Util;
 using Rage;
 
-namespace NexusDispatch.Handlers {
+namespace NexusDispatch.Handlers
+{
     /// <summary>
     /// Publishes the officer's state for the MDT to mdt-status.ini under ConfigHandler.PluginPath,
     /// rewritten on every change:
     ///   [MdtStatus] Online, Status (PlayerStatus value), StatusName, CurrentCall ("" = none), LastNote, UpdatedUtc
     /// </summary>
-    internal static class MdtStatusWriter {
-        #region Fields
+    internal static class MdtStatusWriter
+    {
         private static readonly object _lock = new object();
         private static bool _online;
         private static int _status = -1;
@@ -19,9 +20,7 @@ namespace NexusDispatch.Handlers {
         private static string _lastNote = "";
 
         private static string FilePath => Path.Combine(ConfigHandler.PluginPath, "mdt-status.ini");
-        #endregion Fields
 
-        #region Methods
         public static void Start() => Update(() => _online = true);
 
         public static void Stop() => Update(() => _online = false);
@@ -32,10 +31,13 @@ namespace NexusDispatch.Handlers {
 
         public static void RecordNote(string note) => Update(() => _lastNote = (note ?? "").Replace('\r', ' ').Replace('\n', ' '));
 
-        private static void Update(Action change) {
-            lock (_lock) {
+        private static void Update(Action change)
+        {
+            lock (_lock)
+            {
                 change();
-                try {
+                try
+                {
                     var ini = new InitializationFile(FilePath);
                     if (!ini.Exists()) ini.Create();
                     ini.Write("MdtStatus", "Online", _online);
@@ -44,11 +46,12 @@ namespace NexusDispatch.Handlers {
                     ini.Write("MdtStatus", "CurrentCall", _currentCall);
                     ini.Write("MdtStatus", "LastNote", _lastNote);
                     ini.Write("MdtStatus", "UpdatedUtc", DateTime.UtcNow.ToString("o"));
-                } catch (Exception ex) {
+                }
+                catch (Exception ex)
+                {
                     Logging.Warning("could not write " + FilePath + ": " + ex.Message, "MdtStatusWriter");
                 }
             }
         }
-        #endregion Methods
     }
 }

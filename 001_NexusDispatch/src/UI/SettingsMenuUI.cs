@@ -10,15 +10,17 @@ using NexusDispatch.Util;
 using Rage;
 using RAGENativeUI;
 
-namespace NexusDispatch.UI {
+namespace NexusDispatch.UI
+{
     /// <summary>
     /// The settings menu, opened by [Controls] SettingsModifier + SettingsKey or the radio's MENU button: one page per
     /// custom.ini section with one item per value SaveConfig writes, then Save, Reload and Activation.
     /// </summary>
-    internal static class SettingsMenuUI {
-        #region Fields
+    internal static class SettingsMenuUI
+    {
         // Each row: the custom.ini section, then the ConfigHandler fields SaveConfig writes under it.
-        private static readonly string[][] Pages = {
+        private static readonly string[][] Pages =
+        {
             new[] { "General", "Callsign", "Language", "AgencyCodes", "EnableSpeechRecognition" },
             new[] { "Controls", "DispatchKey", "UnitTalkKey", "InterfaceKey", "InterfaceModifierKey", "SettingsKey", "SettingsModifierKey", "RadioKey", "RadioModifierKey" },
             new[] { "Hotkeys", "HotkeysModifierKey", "BusyKey", "ClearKey", "NoKey", "PanicKey", "SceneKey", "TrafficControlClearKey", "TrafficControlSlowKey", "TrafficControlStopKey", "TrafficStopKey", "YesKey" },
@@ -35,7 +37,8 @@ namespace NexusDispatch.UI {
         };
 
         // Plain numbers: min, max, step (the clamps LoadINI applies where it has one).
-        private static readonly Dictionary<string, double[]> Steps = new Dictionary<string, double[]> {
+        private static readonly Dictionary<string, double[]> Steps = new Dictionary<string, double[]>
+        {
             ["StatusTextPosX"] = new double[] { 0, 1900, 10 }, ["StatusTextPosY"] = new double[] { 0, 1060, 10 }, ["StatusTextScale"] = new double[] { 0.2, 1.5, 0.05 },
             ["RadioPosX"] = new double[] { 0, 1900, 10 }, ["RadioPosY"] = new double[] { 0, 1060, 10 }, ["RadioScale"] = new double[] { 25, 200, 5 },
             ["HoldToTalkDelay"] = new double[] { 0, 1000, 50 }, ["PTTPushSound"] = new double[] { 0, 10, 1 }, ["PTTReleaseSound"] = new double[] { 0, 10, 1 },
@@ -59,10 +62,9 @@ namespace NexusDispatch.UI {
         private static readonly List<UIMenu> _menus = new List<UIMenu>();
         private static readonly Dictionary<UIMenuItem, UIMenu> _pageOf = new Dictionary<UIMenuItem, UIMenu>();
         private static readonly Dictionary<UIMenuItem, FieldInfo> _fields = new Dictionary<UIMenuItem, FieldInfo>();
-        #endregion Fields
 
-        #region Methods
-        public static void Start() {
+        public static void Start()
+        {
             if (_running) { return; }
             if (_pool == null) { Build(); }
             Game.FrameRender += OnFrameRender;
@@ -70,7 +72,8 @@ namespace NexusDispatch.UI {
             Logging.Info("started - " + ConfigHandler.SettingsKeyHint() + " opens the settings", "SettingsMenuUI");
         }
 
-        public static void Stop() {
+        public static void Stop()
+        {
             if (!_running) { return; }
             Game.FrameRender -= OnFrameRender;
             _running = false;
@@ -79,7 +82,8 @@ namespace NexusDispatch.UI {
         }
 
         /// <summary>Opens the main page, or closes whatever page is open.</summary>
-        public static void Toggle() {
+        public static void Toggle()
+        {
             if (!_running) { return; }
             if (_pool.IsAnyMenuOpen()) { Close(); Logging.Debug("closed", "SettingsMenuUI"); return; }
             Sync();
@@ -87,14 +91,17 @@ namespace NexusDispatch.UI {
             Logging.Debug("opened", "SettingsMenuUI");
         }
 
-        private static void Close() {
+        private static void Close()
+        {
             _page = _next = null;
             foreach (UIMenu m in _menus) { m.Visible = false; }
         }
 
         /// <summary>Once a frame: the open key, the open page's keys, then page changes.</summary>
-        private static void OnFrameRender(object sender, GraphicsEventArgs e) {
-            try {
+        private static void OnFrameRender(object sender, GraphicsEventArgs e)
+        {
+            try
+            {
                 Keys mod = ConfigHandler.SettingsModifierKey;
                 if ((mod == Keys.None || Game.IsKeyDownRightNow(mod)) && Game.IsKeyDown(ConfigHandler.SettingsKey)) { Toggle(); }
                 _pool.ProcessMenus();
@@ -105,13 +112,16 @@ namespace NexusDispatch.UI {
             catch (Exception ex) { Logging.Error("menu frame: " + ex.Message, "SettingsMenuUI", ex); }
         }
 
-        private static void Build() {
+        private static void Build()
+        {
             _pool = new MenuPool();
             _main = new UIMenu("NexusDispatch", "Settings");
             _main.OnItemSelect += OnMainSelect;
-            foreach (string[] row in Pages) {
+            foreach (string[] row in Pages)
+            {
                 var page = new UIMenu("NexusDispatch", row[0]);
-                foreach (string name in row.Skip(1)) {
+                foreach (string name in row.Skip(1))
+                {
                     FieldInfo f = typeof(ConfigHandler).GetField(name, BindingFlags.Public | BindingFlags.Static);
                     UIMenuItem item = f.FieldType == typeof(bool) ? new UIMenuCheckboxItem(name, false, "[" + row[0] + "]")
                         : f.FieldType == typeof(string) ? new UIMenuItem(name, "")
@@ -135,7 +145,8 @@ namespace NexusDispatch.UI {
             _pool.Add(_main);
         }
 
-        private static IEnumerable<Opt> Options(FieldInfo f) {
+        private static IEnumerable<Opt> Options(FieldInfo f)
+        {
             if (f.FieldType.IsEnum) { return Enum.GetValues(f.FieldType).Cast<object>().Distinct().Select(v => new Opt(v, v.ToString())); }
             if (f.Name == "LoggingLevel") { return Enum.GetValues(typeof(LoggingLevel)).Cast<LoggingLevel>().Select(v => new Opt((int)v, v.ToString())); }
             if (f.Name.StartsWith("Handle")) { return Sources.Select((s, i) => new Opt(i, s)); }
@@ -145,11 +156,14 @@ namespace NexusDispatch.UI {
         }
 
         /// <summary>Shows the current ConfigHandler values on every item.</summary>
-        private static void Sync() {
-            foreach (KeyValuePair<UIMenuItem, FieldInfo> b in _fields) {
+        private static void Sync()
+        {
+            foreach (KeyValuePair<UIMenuItem, FieldInfo> b in _fields)
+            {
                 object cur = b.Value.GetValue(null);
                 if (b.Key is UIMenuCheckboxItem box) { box.Checked = (bool)cur; }
-                else if (b.Key is UIMenuListItem list) {
+                else if (b.Key is UIMenuListItem list)
+                {
                     int i = list.Items.FindIndex(o => Equals(((Opt)o).V, cur));
                     if (i < 0) { list.Items.Add(new Opt(cur, cur.ToString())); i = list.Items.Count - 1; }
                     list.Index = i;
@@ -159,33 +173,34 @@ namespace NexusDispatch.UI {
             _activation.Description = NexusAuth.IsEntitled ? "Activated" : NexusAuth.HasToken ? "Activated, no dispatch entitlement" : "Not activated";
         }
 
-        private static void Set(UIMenuItem item, object value) {
+        private static void Set(UIMenuItem item, object value)
+        {
             FieldInfo f = _fields[item];
             f.SetValue(null, value);
             Logging.Debug(f.Name + " = " + value, "SettingsMenuUI");
             if (f.Name.StartsWith("Radio")) { RadioUI.UpdateLayout(); }
         }
 
-        private static void OnMainSelect(UIMenu sender, UIMenuItem item, int index) {
+        private static void OnMainSelect(UIMenu sender, UIMenuItem item, int index)
+        {
             if (_pageOf.TryGetValue(item, out UIMenu page)) { _next = page; }
             else if (item == _save) { ConfigHandler.SaveConfig(); }
             else if (item == _reload) { ConfigHandler.ReloadConfig(); Sync(); RadioUI.UpdateLayout(); }
-            else if (item == _activation) {
+            else if (item == _activation)
+            {
                 // NexusAuth activates with a code; there is no text entry here, so the console command takes it.
                 Game.DisplayNotification("3dtextures", "mpgroundlogo_cops", "NexusDispatch", "~y~Activation", NexusAuth.IsEntitled ? "~g~Activated." :
                     "Get a code at ~b~dispatch-codes.example~s~,~n~then run ~y~NexusActivate <code>~s~ in the RPH console.");
             }
         }
-        #endregion Methods
 
-        #region Types
         /// <summary>A list choice: the value stored in ConfigHandler and the text shown.</summary>
-        private sealed class Opt {
+        private sealed class Opt
+        {
             public readonly object V;
             private readonly string _label;
             public Opt(object v, string label) { V = v; _label = label; }
             public override string ToString() => _label;
         }
-        #endregion Types
     }
 }

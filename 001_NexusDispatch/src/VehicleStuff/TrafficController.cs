@@ -1,25 +1,26 @@
 using System.Collections.Generic;
 using Rage;
 
-namespace NexusDispatch.VehicleStuff {
+namespace NexusDispatch.VehicleStuff
+{
     /// <summary>
     /// Stop-mode traffic control: brings each vehicle inside the radius to a halt once (the player's
     /// and police vehicles excepted) and lets them all go on Release.
     /// </summary>
-    internal class TrafficController {
-        #region Fields
+    internal class TrafficController
+    {
         private readonly Vector3 _position;
         private readonly float _radius;
         private readonly Dictionary<PoolHandle, VehicleWrapper> _held = new Dictionary<PoolHandle, VehicleWrapper>();
-        #endregion Fields
 
-        #region Methods
-        public TrafficController(Vector3 position, float radius) {
+        public TrafficController(Vector3 position, float radius)
+        {
             _position = position;
             _radius = radius;
         }
 
-        public void Control(Vehicle vehicle) {
+        public void Control(Vehicle vehicle)
+        {
             if (vehicle == null || !vehicle.Exists() || _held.ContainsKey(vehicle.Handle)) return;
             if (vehicle.IsPoliceVehicle || vehicle == Game.LocalPlayer.Character.CurrentVehicle) return;
             if (vehicle.DistanceTo(_position) > _radius) return;
@@ -28,10 +29,10 @@ namespace NexusDispatch.VehicleStuff {
             wrapper.Stop();
         }
 
-        public void Release() {
+        public void Release()
+        {
             foreach (var wrapper in _held.Values) wrapper.Release();
             _held.Clear();
         }
-        #endregion Methods
     }
 }

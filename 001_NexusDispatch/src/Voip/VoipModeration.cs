@@ -10,14 +10,11 @@ namespace NexusDispatch.Voip {
     /// seconds of outgoing voice, and transcripts of the unit's own transmissions are numbered and sent to the relay.
     /// </summary>
     internal static class VoipModeration {
-        #region Types
         public struct FrameSnapshot {
             public byte[] Opus;
             public byte Quality;
         }
-        #endregion Types
 
-        #region Fields
         private const long WindowTicks = 15 * TimeSpan.TicksPerSecond;
         private static readonly object _lock = new object();
         private static readonly Queue<KeyValuePair<long, FrameSnapshot>> _recent = new Queue<KeyValuePair<long, FrameSnapshot>>();
@@ -25,11 +22,9 @@ namespace NexusDispatch.Voip {
         private static Func<string, FrameSnapshot[], Task> _sendClip;
         private static long _seq;
         private static volatile bool _banned;
-        #endregion Fields
 
         public static bool Banned => _banned;
 
-        #region Methods
         public static void Attach(Func<string, long, long, Task> sendTranscript, Func<string, FrameSnapshot[], Task> sendClip) {
             lock (_lock) { _sendTranscript = sendTranscript; _sendClip = sendClip; }
         }
@@ -75,6 +70,5 @@ namespace NexusDispatch.Voip {
         private static void Notify(string title, string text) {
             Rage.GameFiber.StartNew(() => { try { Rage.Game.DisplayNotification("3dtextures", "mpgroundlogo_cops", "NexusDispatch", title, text); } catch { } }, "nexusdispatch-voip-mod-notify");
         }
-        #endregion Methods
     }
 }

@@ -9,20 +9,15 @@ using NexusDispatch.Util;
 namespace NexusDispatch.Voip {
     /// <summary>Saved per-callsign mute and volume for VoIP peers, one "callsign|muted|volume" line each in voip-peers.txt.</summary>
     internal static class VoipPeersStore {
-        #region Types
         public sealed class Pref {
             public bool Muted;
             public float Volume = 1f;
         }
-        #endregion Types
 
-        #region Fields
         private static readonly object _lock = new object();
         private static Dictionary<string, Pref> _prefs;
         private static string FilePath => Path.Combine(ConfigHandler.PluginPath, "voip-peers.txt");
-        #endregion Fields
 
-        #region Methods
         public static Pref Get(string callsign) {
             lock (_lock) {
                 Load();
@@ -49,6 +44,5 @@ namespace NexusDispatch.Voip {
             }
             catch (Exception e) { Logging.Warning("could not read VoIP peer prefs: " + e.Message, "VoipPeersStore"); }
         }
-        #endregion Methods
     }
 }

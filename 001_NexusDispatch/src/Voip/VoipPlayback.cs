@@ -10,7 +10,6 @@ namespace NexusDispatch.Voip {
     /// optional radio FX driven by each packet's quality byte, per-slot mute/volume, mixed to one 16 kHz mono output.
     /// </summary>
     internal sealed class VoipPlayback : IWaveProvider {
-        #region Types
         private sealed class Peer {
             public readonly OpusDecoderWrap Dec = new OpusDecoderWrap();
             public readonly RadioProcessor Fx = new RadioProcessor(16_000);
@@ -20,9 +19,7 @@ namespace NexusDispatch.Voip {
             public bool Muted;
             public float Volume = 1f;
         }
-        #endregion Types
 
-        #region Fields
         private const int Slots = 15, FrameSamples = 320, StartFrames = 2, MaxFrames = 10, MaxConcealed = 3;
         private readonly object _lock = new object();
         private readonly Peer[] _peers = new Peer[Slots];
@@ -31,13 +28,11 @@ namespace NexusDispatch.Voip {
         private IWavePlayer _out;
         private float _volume = 1f;
         private volatile bool _rxMuted;
-        #endregion Fields
 
         public VoipPlayback() { for (int i = 0; i < Slots; i++) _peers[i] = new Peer(); }
 
         public WaveFormat WaveFormat { get; } = new WaveFormat(16_000, 16, 1);
 
-        #region Methods
         public void Start() {
             try {
                 var o = new WaveOutEvent { DesiredLatency = 120 };
@@ -126,6 +121,5 @@ namespace NexusDispatch.Voip {
         }
 
         private static float Clamp01(float v) => v < 0f ? 0f : (v > 1f ? 1f : v);
-        #endregion Methods
     }
 }
