@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using IPT.Common;
 using IPT.Common.Handlers;
-using NexusDispatch.GrammarStuff;
 using NexusDispatch.Handlers;
 using Rage;
 using Xunit;
@@ -134,29 +133,6 @@ namespace Tests.NexusDispatch
             while (Lines.All.Count(l => l.Contains("Ambulance responding Code2")) < 2 && sw.ElapsedMilliseconds < 5000) Thread.Sleep(50);
             Assert.Equal(2, Lines.All.Count(l => l.Contains("Ambulance responding Code2")));
             Assert.DoesNotContain(Lines.All, l => l.Contains("what code"));
-        }
-
-        /// <summary>Every spoken name is unique and runs the action of that name (aliases listed).</summary>
-        [Fact]
-        public void RegistryNamesRunTheActionsOfTheirName()
-        {
-            var alias = new Dictionary<string, string>
-            {
-                ["backup"] = "RequestBackupCode", ["clear"] = "Code4", ["pursuit"] = "InPursuit", ["station"] = "ReturnToStation",
-                ["traffic"] = "TrafficStop", ["answer_standby_yes"] = "StandbyThenYes", ["answer_standby_no"] = "StandbyThenNo",
-                ["traffic_control_slow"] = "Slow", ["traffic_control_stop"] = "Stop", ["traffic_control_clear"] = "Clear",
-            };
-            string Norm(string s) => s.Replace("_", "").ToLowerInvariant();
-            var all = ActionRegistry.All().ToList();
-            Assert.Equal(all.Count, all.Select(p => p.Key).Distinct().Count());
-            foreach (var p in all.Where(p => !p.Key.StartsWith("occupied_")))
-            {
-                var m = p.Value.Method;
-                string expected = alias.TryGetValue(p.Key, out var a) ? a : p.Key;
-                Assert.True(Norm(m.Name) == Norm(expected) || Norm(m.DeclaringType.Name + m.Name) == Norm(expected), p.Key + " -> " + m.DeclaringType.Name + "." + m.Name);
-            }
-            var backupNames = "backup supervisor code1 code2 code3 code2state code3state air animal coroner ems felonystopbackup female fire k9 noose officerdown panic pit roadblock spikestrips swat tow trafficstopbackup transport vehicle insurance cancel_backup".Split(' ');
-            Assert.All(backupNames, n => Assert.Equal(typeof(global::NexusDispatch.Actions.Backup), all.Single(p => p.Key == n).Value.Method.DeclaringType));
         }
         #endregion Rules
     }

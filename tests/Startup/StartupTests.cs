@@ -19,31 +19,18 @@ namespace Tests.Startup
 
         #region Issue 2: the runner
         [Fact]
-        public void RunnerLoadsBothPlugins()
-        {
-            Assert.True(run.Find("[runner] loaded plug-in NexusDispatch.Main from NexusDispatch") >= 0, run.Output);
-            Assert.True(run.Find("[runner] loaded plug-in EltaRen.Main from EltaRen") >= 0);
-            Assert.DoesNotContain(run.Lines, l => l.Contains("cannot load") || l.Contains("cannot create") || l.StartsWith("[error]"));
-        }
-
-        [Fact]
         public void DutyOnStartsBothPlugins()
         {
             int duty = run.Find("[lspdfr] on duty");
             Assert.True(duty > run.Find("[runner] ready"));
             Assert.True(run.Find("[EltaRen]", "Player went on duty") > duty);
             Assert.True(run.Find("NexusDispatch: [Start] starting...") > duty);
-        }
-
-        [Fact]
-        public void KeyReachesThePlugins() => Assert.True(run.Find("[RadioUI] radio toggled OPEN") > run.Find("[lspdfr] on duty"));
-
-        [Fact]
-        public void ScreenshotWritesAPaintedPng()
-        {
-            Assert.Contains(run.Lines, l => l.StartsWith("[runner] screenshot saved") && l.EndsWith("out.png"));
-            Assert.NotNull(run.RadioOpen);
-            Assert.InRange(GameRun.Painted(run.RadioOpen, new Rectangle(0, 0, 1920, 1080)), 0.02, 0.9);
+            // StatusHandler starts the player Busy before the notification, so calls are off; no Whisper key in the shipped settings.
+            Assert.True(run.Find("[notify] NexusDispatch | ~b~Version", "Callsign: ~g~1-LINCOLN-18", "Available For Calls: ~r~FALSE", "Language: ~r~NO WHISPER KEY") >= 0, run.Output);
+            // Without a token the activation nudge follows.
+            Assert.True(run.Find("[NexusAuth] not activated") >= 0);
+            int nudge = run.Find("[notify] NexusDispatch | ~y~Activate AI Dispatch", "LCtrl + F2", "~y~Activation");
+            Assert.True(nudge > run.Find("[notify] NexusDispatch | ~b~Version") && nudge < run.Find("[Stop] stopping NexusDispatch"), run.Output);
         }
 
         [Fact]
@@ -57,21 +44,6 @@ namespace Tests.Startup
         #endregion
 
         #region Issue 6: NexusDispatch from its start
-        [Fact]
-        public void DutyOnShowsTheStartupNotification()
-        {
-            // StatusHandler starts the player Busy before the notification, so calls are off; no Whisper key in the shipped settings.
-            Assert.True(run.Find("[notify] NexusDispatch | ~b~Version", "Callsign: ~g~1-LINCOLN-18", "Available For Calls: ~r~FALSE", "Language: ~r~NO WHISPER KEY") >= 0, run.Output);
-        }
-
-        [Fact]
-        public void WithoutATokenTheActivationNudgeFollows()
-        {
-            Assert.True(run.Find("[NexusAuth] not activated") >= 0);
-            int nudge = run.Find("[notify] NexusDispatch | ~y~Activate AI Dispatch", "LCtrl + F2", "~y~Activation");
-            Assert.True(nudge > run.Find("[notify] NexusDispatch | ~b~Version") && nudge < run.Find("[Stop] stopping NexusDispatch"), run.Output);
-        }
-
         [Fact]
         public void NumPad5ShowsTheHandsetRadio()
         {

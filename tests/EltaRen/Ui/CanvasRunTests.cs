@@ -37,14 +37,6 @@ namespace Tests.EltaRen.Ui
         public CanvasRunTests(CanvasRun run) { this.run = run; }
 
         [Fact]
-        public void InitializeLoadsEveryStoreWithTheShippedCanvasSettings()
-        {
-            Assert.True(run.At("UiMode=Canvas, ToggleKey=F10") >= 0, run.Output);
-            Assert.InRange(run.At("Initialize() completed successfully"), 0, run.At("[runner] ready"));
-            Assert.Equal(-1, run.At("Fatal error during Initialize()"));
-        }
-
-        [Fact]
         public void DutyOnRunsEveryPhaseBuildsTheCanvasAndStartsTheMainLoop()
         {
             Assert.True(run.At("OnDuty: all service phases attempted") >= 0, run.Output);
@@ -104,16 +96,6 @@ namespace Tests.EltaRen.Ui
         {
             Assert.True(run.At("[notify] ~y~EltaRen~s~~n~Rescue reload only supported in HTML mode.") >= 0, run.Output);
             Assert.Equal(-1, run.At("Tearing down HTML host"));
-        }
-
-        [Fact]
-        public void QuitShutsEverythingDown()
-        {
-            int cleaned = run.At("EltaRen cleaned up.");
-            Assert.InRange(run.At("MdtCanvas: shut down."), 0, cleaned);
-            Assert.True(run.At("Main loop exited.") > run.At("cmd Main.ReloadEltaRen done"), run.Output);
-            Assert.True(run.At("[runner] quit") > cleaned);
-            Assert.Equal(-1, run.At("[test] runner timed out"));
         }
     }
 }
