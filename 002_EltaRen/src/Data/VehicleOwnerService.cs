@@ -203,7 +203,7 @@ namespace EltaRen.Data {
             };
 
             try {
-                // jsonResponse asks for a JSON object; ParseReply still tolerates fences and plain
+                // jsonMode asks for a JSON object; ParseReply still tolerates fences and plain
                 // text in case the model answers otherwise.
                 var raw = Reports.OpenAiClient.SendChat(Secrets.OpenAiModel, Secrets.OpenAiKey, messages, jsonMode: true, temperature: 0.7);
                 return ParseReply(raw);

@@ -129,6 +129,12 @@ namespace EltaRen.UI
                 ((BaseWidget)_frame).IsVisible = false;
         }
 
+        /// <summary>Show the frame again after <see cref="RemoveFromCanvas"/>.</summary>
+        public void Show()
+        {
+            ((BaseWidget)_frame).IsVisible = true;
+        }
+
         /// <summary>IObserver callback. Closes the owning <see cref="MdtCanvas"/>'s active window.</summary>
         public void OnUpdated(IObservable observable)
         {

@@ -24,6 +24,7 @@ namespace EltaRen.UI
         private readonly Canvas _canvas = new Canvas();
         private readonly IApp[] _apps = { new PedLookupApp() };
         private readonly Dictionary<IObservable, IApp> _launchButtons = new Dictionary<IObservable, IApp>();
+        private readonly Dictionary<IApp, AppWindow> _windows = new Dictionary<IApp, AppWindow>();
         private readonly object _sync = new object();
         private RectangleWidget _desktop;
         private Label _clock;
@@ -127,7 +128,7 @@ namespace EltaRen.UI
             }
         }
 
-        /// <summary>Launcher button clicked: opens its app in a new window beside the launcher.</summary>
+        /// <summary>Launcher button clicked: opens its app in its window beside the launcher.</summary>
         public void OnUpdated(IObservable observable)
         {
             if (!_launchButtons.TryGetValue(observable, out var app)) return;
@@ -135,9 +136,14 @@ namespace EltaRen.UI
             {
                 if (!IsOpen) return;
                 CloseActiveWindow();
-                // A new window per launch: AppWindow only hides on close and cannot be added twice.
-                var w = new AppWindow(app.DisplayName, DesktopW - LauncherW - 40, DesktopH - TaskbarH - 40, this);
-                w.AddToCanvas(_canvas, At(LauncherW + 20, 20));
+                // One window per app, made at its first launch: AppWindow only hides on close and cannot be added twice.
+                if (_windows.TryGetValue(app, out var w)) w.Show();
+                else
+                {
+                    w = new AppWindow(app.DisplayName, DesktopW - LauncherW - 40, DesktopH - TaskbarH - 40, this);
+                    w.AddToCanvas(_canvas, At(LauncherW + 20, 20));
+                    _windows[app] = w;
+                }
                 app.Open(w.Body, _canvas);
                 _activeWindow = w;
                 _activeApp = app;

@@ -351,7 +351,7 @@ namespace EltaRen.UI.Html
                 {
                     ["personaId"]    = p.Id,
                     ["slot"]         = idx++,
-                    // DayDocket reads "Day Docket"; any other shift
+                    // JudgeShift.Day reads "Day Docket"; any other shift
                     // reads "Night Docket".
                     ["specialty"]    = p.Shift == JudgeShift.Day
                         ? "Day Docket" : "Night Docket",
