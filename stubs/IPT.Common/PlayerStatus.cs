@@ -3,14 +3,16 @@ using System;
 
 namespace IPT.Common
 {
-    // Every name the plug-ins write (their files use different sets); each has its own value.
+    // Every name the plug-ins write (their files use different sets); the names one status goes by, as the files pair
+    // them (StatusHandler's sound table: OnDuty is "available"; API/Functions.cs and Actions/Status.cs by method), share its value.
     public enum PlayerStatus
     {
-        Available, Busy, EnRoute, OnScene, Investigating, MealBreak, OnPatrol, OutOfService, Panic, InPursuit, Returning,
-        TrafficStop, ReturnToStation, AtScene, Arriving, Code4, Dispatched, FortyTwo, OffDuty, Pursuit, Responding, Transport,
-        BackupDelayed, Code6, OnDuty, PursuitBackup, PursuitInitiated, Scene, Stop, WithColleague, ApproachingScene, Arrived,
-        Backup, CallForBackup, EnrouteToBackup, NotEnrolled, Training, Transporting,
-        AVAILABLE, BUSY, INVESTIGATION, ON_PATROL, PANIC, PURSUIT, RETURN_TO_STATION, SCENE, TRAFFIC_STOP,
+        Available, OnDuty = Available, AVAILABLE = Available, Busy, BUSY = Busy, EnRoute, OnScene, AtScene = OnScene, Scene = OnScene,
+        SCENE = OnScene, Investigating, INVESTIGATION = Investigating, MealBreak, OnPatrol, ON_PATROL = OnPatrol, OutOfService,
+        Panic, PANIC = Panic, Pursuit, InPursuit = Pursuit, PURSUIT = Pursuit, ReturnToStation, Returning = ReturnToStation,
+        RETURN_TO_STATION = ReturnToStation, TrafficStop, Stop = TrafficStop, TRAFFIC_STOP = TrafficStop, Arriving, Code4, Dispatched,
+        FortyTwo, OffDuty, Responding, Transport, BackupDelayed, Code6, PursuitBackup, PursuitInitiated, WithColleague,
+        ApproachingScene, Arrived, Backup, CallForBackup, EnrouteToBackup, NotEnrolled, Training, Transporting,
     }
 }
 
@@ -37,8 +39,7 @@ namespace IPT.Common.Handlers
             Status = status;
             if (sendNotification) Rage.Game.DisplayNotification("~b~Status~w~: " + status);
             if (handleAvailability)
-                LSPD_First_Response.Mod.API.Functions.SetPlayerAvailableForCalls(status is PlayerStatus.Available or PlayerStatus.AVAILABLE
-                    or PlayerStatus.OnPatrol or PlayerStatus.ON_PATROL or PlayerStatus.OnDuty or PlayerStatus.WithColleague);
+                LSPD_First_Response.Mod.API.Functions.SetPlayerAvailableForCalls(status is PlayerStatus.Available or PlayerStatus.WithColleague);
         }
 
         internal void SetCallsign(string callsign, int priority) => Callsign = callsign;

@@ -42,6 +42,7 @@ namespace LSPD_First_Response.Mod.API
         public static void RegisterCallout(Type calloutType) => CalloutHost.Register(calloutType);
         public static void StartCallout(string calloutName) => GameFiber.StartNew(() => CalloutHost.Offer(calloutName), "LSPDFR callout offer");
         public static void StopCurrentCallout() => CalloutHost.Stop(false);
+        public static void AcceptPendingCallout(LHandle handle) { if (handle is CalloutHandle h && h.Callout == CalloutHost.Current) CalloutHost.Accept(); }
         public static bool IsCalloutRunning() => CalloutHost.Running;
         public static LHandle GetCurrentCallout() => CalloutHost.Current?.Handle;
         public static string GetCalloutName(LHandle handle) => (handle as CalloutHandle)?.Name;

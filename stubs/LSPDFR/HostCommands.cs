@@ -33,14 +33,16 @@ namespace LSPD_First_Response.StandIn
             Functions.StartPullover(v);
         }
 
-        /// <summary>"accept": accepts the callout on offer, offering one first if none is; "end": ends the callout.</summary>
-        public static void Callout(string action)
+        /// <summary>"offer [NAME]": offers the named callout, or one chosen by probability; "accept": accepts the callout on offer,
+        /// offering one first if none is; "end": ends the callout.</summary>
+        public static void Callout(string action, string name = null)
         {
             switch ((action ?? "").Trim().ToLowerInvariant())
             {
+                case "offer": CalloutHost.Offer(name); break;
                 case "accept": CalloutHost.Accept(); break;
                 case "end": CalloutHost.Stop(true); break;
-                default: Host.Say("[callout] unknown action: " + action + " (accept|end)"); break;
+                default: Host.Say("[callout] unknown action: " + action + " (offer [NAME]|accept|end)"); break;
             }
         }
     }

@@ -14,7 +14,7 @@ namespace Rage
 {
     internal static class Runner
     {
-        const string Help = "commands: duty on|off, key NAME, hold NAME, release NAME, button NAME, cmd NAME ARGS, spawn ped|vehicle MODEL [x y z], pullover, callout accept|end, wait MS, screenshot FILE.png, quit";
+        const string Help = "commands: duty on|off, key NAME, hold NAME, release NAME, button NAME, cmd NAME ARGS, spawn ped|vehicle MODEL [x y z], pullover, callout offer [NAME]|accept|end, wait MS, screenshot FILE.png, quit";
         static readonly List<object> plugins = new List<object>();
         static readonly List<Assembly> loaded = new List<Assembly>();
         static readonly object frameLock = new object();
@@ -150,7 +150,7 @@ namespace Rage
                 case "quit": case "exit": return false;
                 case "duty": HostCommand("Duty", a1.Equals("on", StringComparison.OrdinalIgnoreCase)); break;
                 case "pullover": HostCommand("Pullover"); break;
-                case "callout": HostCommand("Callout", a1.ToLowerInvariant()); break;
+                case "callout": HostCommand("Callout", a1.ToLowerInvariant(), w.Count > 2 ? string.Join(" ", w.Skip(2)) : null); break;
                 case "key": Press(KeyCode(a1)); break;
                 case "button": Press(1000 + (int)Enum.Parse(typeof(ControllerButtons), a1, true)); break;
                 case "hold": case "release":

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using EltaRen.Activity;
+using EltaRen.Callouts;
 using EltaRen.Chat;
 using EltaRen.Core;
 using EltaRen.Data;
@@ -42,6 +43,12 @@ namespace Tests.Bridges
 
         [Fact]
         public void StpPatDownLandsItsItemsAsEvidenceAndFirearmsAsWeapons() => InHost(nameof(BridgeSteps.StpPatDown));
+
+        [Fact]
+        public void ActionWaitingOnTheStandbyAnswerHoldsUpNoOtherAction() => InHost(nameof(BridgeSteps.StandbyThenFightThenYes));
+
+        [Fact]
+        public void AcceptActionAcceptsTheCalloutOnOffer() => InHost(nameof(BridgeSteps.AcceptCallout));
 
         [Fact]
         public void BackendSetToStopThePedStopsListeningToPolicingRedefined() => InHost(nameof(BridgeSteps.BackendSwitch));
@@ -173,6 +180,28 @@ namespace Tests.Bridges
             ChatMessage[] Thread(ChatSupervisor s) => ChatThreadStore.GetThread(officer, s.PersonaId).ToArray();
             var sup = ChatRoster.ForOfficer(officer).Single(s => Thread(s).Any(m => m.From == "officer" && m.Body == "Requesting you on scene: requested over the radio"));
             Assert.True(HostAgent.Until(() => Thread(sup).Last().From == sup.PersonaId, 8000));   // the supervisor answers on the chat
+            return null;
+        }
+
+        public static object StandbyThenFightThenYes()
+        {
+            HostAgent.ClearLines();
+            Events.FireActionEvent("answer_standby_no");   // the standby answer waits 5-10 s
+            Events.FireActionEvent("fight");
+            Assert.NotNull(HostAgent.WaitFor(4000, "Is backup required?"));
+            Events.FireActionEvent("yes");
+            Assert.NotNull(HostAgent.WaitFor(4000, "responding Code2"));
+            return null;
+        }
+
+        public static object AcceptCallout()
+        {
+            HostAgent.ClearLines();
+            LSPD_First_Response.StandIn.HostCommands.Callout("offer", "Suspicious Persons Report (Phase 0)");
+            Events.FireActionEvent("accept");
+            Assert.NotNull(HostAgent.WaitFor(5000, "PhaseZeroSuspiciousPersonCallout: accepted"));
+            Assert.True(HostAgent.Until(() => CalloutTracker.Current?.Status == "Accepted", 3000), HostAgent.Tail());
+            LSPD_First_Response.StandIn.HostCommands.Callout("end");
             return null;
         }
 

@@ -82,6 +82,20 @@ namespace Tests.NexusDispatch
             }
             finally { ConfigHandler.HandleCode2 = old; }
         }
+
+        /// <summary>The names the files give one status share its rules: the pursuit action (InPursuit) starts the pursuit check-in,
+        /// the "available" action is available for calls with the "available" sound, Functions.Busy (BUSY) starts the officer check-in.</summary>
+        [Fact]
+        public void EachNameOfAStatusTakesThatStatusRules()
+        {
+            Lines.Clear();
+            Assert.NotNull(Fire("pursuit", 5000, "starting pursuit check"));
+            Assert.NotNull(Fire("available", 5000, "[scanner]", "GP_AVAILABLE"));
+            Assert.True(LSPD_First_Response.Mod.API.Functions.IsPlayerAvailableForCalls());
+            Lines.Clear();
+            global::NexusDispatch.API.Functions.Busy(false, false);
+            Assert.NotNull(Lines.WaitFor(5000, "starting officer check"));
+        }
         #endregion Jobs
 
         #region Rules

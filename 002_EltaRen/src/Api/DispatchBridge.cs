@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Linq;
 using EltaRen.Chat;
 using EltaRen.Core;
@@ -12,14 +11,10 @@ namespace EltaRen.Api
     /// <summary>
     /// What the dispatch plug-in reaches by name (reflection, no compile-time reference): ped and
     /// plate lookups into <see cref="DispatchQueue"/>, a supervisor request through the chat
-    /// supervisor, and a game-thread work queue. Every call only queues and returns at once.
+    /// supervisor, and game-thread work, each piece in a fiber of its own. Every call returns at once.
     /// </summary>
     public static class DispatchBridge
     {
-        private static readonly ConcurrentQueue<Action> _work = new ConcurrentQueue<Action>();
-        private static readonly object _gate = new object();
-        private static GameFiber _pump;
-
         /// <summary>Queues a ped for an MDT lookup; false when the ped is gone.</summary>
         public static bool QueuePedLookup(Ped ped)
         {
@@ -55,31 +50,18 @@ namespace EltaRen.Api
         }
 
         /// <summary>
-        /// Runs work on the "EltaRen Game Thread" fiber, in the order posted, one batch per tick.
+        /// Runs the work in a fiber of its own ("EltaRen Game Thread"), so work that waits holds up no other.
         /// False only for null work.
         /// </summary>
         public static bool PostToGameThread(Action work)
         {
             if (work == null) return false;
-            _work.Enqueue(work);
-            lock (_gate)
+            GameFiber.StartNew(() =>
             {
-                if (_pump == null) _pump = GameFiber.StartNew(Pump, "EltaRen Game Thread");
-            }
+                try { work(); }
+                catch (Exception ex) { Log.Warn("DispatchBridge: posted work threw — " + ex.GetType().Name + ": " + ex.Message); }
+            }, "EltaRen Game Thread");
             return true;
-        }
-
-        private static void Pump()
-        {
-            while (true)
-            {
-                while (_work.TryDequeue(out var work))
-                {
-                    try { work(); }
-                    catch (Exception ex) { Log.Warn("DispatchBridge: posted work threw — " + ex.GetType().Name + ": " + ex.Message); }
-                }
-                GameFiber.Yield();
-            }
         }
     }
 }
