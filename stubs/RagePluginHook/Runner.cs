@@ -14,7 +14,7 @@ namespace Rage
 {
     internal static class Runner
     {
-        const string Help = "commands: duty on|off, key NAME, hold NAME, release NAME, button NAME, cmd NAME ARGS, spawn ped|vehicle MODEL [x y z], pullover, callout accept|end, wait MS, screenshot FILE.png, quit";
+        const string Help = "commands: duty on|off, key NAME, hold NAME, release NAME, button NAME, cmd NAME ARGS, spawn ped|vehicle MODEL [x y z], enter, leave, goto X Y Z, pullover, callout accept|end, wait MS, screenshot FILE.png, quit";
         static readonly List<object> plugins = new List<object>();
         static readonly List<Assembly> loaded = new List<Assembly>();
         static readonly object frameLock = new object();
@@ -163,6 +163,7 @@ namespace Rage
                 case "wait": Thread.Sleep(int.Parse(a1)); break;
                 case "screenshot": Screenshot(a1); break;
                 case "spawn": Spawn(w); break;
+                case "enter": case "leave": case "goto": Move(w); break;
                 case "cmd": ConsoleCommand(a1, w.Skip(2).ToList()); break;
                 default: Host.Out("runner", "unknown command: " + line + ". " + Help); break;
             }
@@ -203,6 +204,16 @@ namespace Rage
             Entity e = w[1].ToLowerInvariant() == "vehicle" ? new Vehicle(w[2], pos, heading) : (Entity)new Ped(w[2], pos, heading);
             if (e is Vehicle v) Host.Out("runner", $"spawned vehicle {w[2]} handle {v.Handle.Value} plate {v.LicensePlate} at {pos}");
             else Host.Out("runner", $"spawned ped {w[2]} handle {e.Handle.Value} at {pos}");
+        }
+        /// <summary>The player into the driver's seat of the nearest vehicle within 10 m, out of the vehicle, or to a place (with the vehicle driven).</summary>
+        static void Move(List<string> w)
+        {
+            var me = Game.LocalPlayer.Character;
+            if (w[0].ToLowerInvariant() == "leave") me.LeaveCurrentVehicle();
+            else if (w[0].ToLowerInvariant() == "goto") (me.CurrentVehicle ?? (Entity)me).Position = new Vector3(F(w[1]), F(w[2]), F(w[3]));
+            else if (World.GetClosestVehicle(me.Position, 10f) is Vehicle v) me.WarpIntoVehicle(v, -1);
+            else { Host.Out("runner", "no vehicle within 10 m"); return; }
+            Host.Out("runner", $"player at {me.Position}" + (me.CurrentVehicle != null ? $" driving {me.CurrentVehicle} plate {me.CurrentVehicle.LicensePlate}" : " on foot"));
         }
         static float F(string s) => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
 
