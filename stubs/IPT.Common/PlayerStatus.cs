@@ -5,14 +5,16 @@ namespace IPT.Common
 {
     // Every name the plug-ins write (their files use different sets); the names one status goes by, as the files pair
     // them (StatusHandler's sound table: OnDuty is "available"; API/Functions.cs and Actions/Status.cs by method), share its value.
+    // Within a status the names stand so that Mono's ToString (a binary search over the declared values) gives the name
+    // RadioUI's labels and colours match (Available, OnScene, Pursuit, ...).
     public enum PlayerStatus
     {
-        Available, OnDuty = Available, AVAILABLE = Available, Busy, BUSY = Busy, EnRoute, OnScene, AtScene = OnScene, Scene = OnScene,
-        SCENE = OnScene, Investigating, INVESTIGATION = Investigating, MealBreak, OnPatrol, ON_PATROL = OnPatrol, OutOfService,
-        Panic, PANIC = Panic, Pursuit, InPursuit = Pursuit, PURSUIT = Pursuit, ReturnToStation, Returning = ReturnToStation,
-        RETURN_TO_STATION = ReturnToStation, TrafficStop, Stop = TrafficStop, TRAFFIC_STOP = TrafficStop, Arriving, Code4, Dispatched,
-        FortyTwo, OffDuty, Responding, Transport, BackupDelayed, Code6, PursuitBackup, PursuitInitiated, WithColleague,
-        ApproachingScene, Arrived, Backup, CallForBackup, EnrouteToBackup, NotEnrolled, Training, Transporting,
+        OnDuty, AVAILABLE = OnDuty, Available = OnDuty, Busy, BUSY = Busy, EnRoute, AtScene, Scene = AtScene, OnScene = AtScene,
+        SCENE = AtScene, INVESTIGATION, Investigating = INVESTIGATION, MealBreak, ON_PATROL, OnPatrol = ON_PATROL, OutOfService,
+        PANIC, Panic = PANIC, InPursuit, PURSUIT = InPursuit, Pursuit = InPursuit, Returning, RETURN_TO_STATION = Returning,
+        ReturnToStation = Returning, Stop, TRAFFIC_STOP = Stop, TrafficStop = Stop, Arriving, Code4, Dispatched, FortyTwo, OffDuty,
+        Responding, Transport, BackupDelayed, Code6, PursuitBackup, PursuitInitiated, WithColleague, ApproachingScene, Arrived,
+        Backup, CallForBackup, EnrouteToBackup, NotEnrolled, Training, Transporting,
     }
 }
 
