@@ -68,7 +68,7 @@ namespace CalloutInterface
 
     public class Incident
     {
-        public enum IncidentStatus { Pending, Accepted, Active, Closed }
+        public enum IncidentStatus { Accepted, Active, Closed }
 
         internal readonly List<string> Messages = new List<string>();
 

@@ -11,11 +11,10 @@ namespace CalloutInterfaceAPI
     {
         public CalloutInterfaceAttribute(string name, CalloutProbability probability, string description, string priority, string agency)
         {
-            Name = name; Probability = probability; Description = description; Priority = priority; Agency = agency;
+            Name = name; Description = description; Priority = priority; Agency = agency;
         }
 
         public string Name { get; }
-        public CalloutProbability Probability { get; }
         public string Description { get; }
         public string Priority { get; }
         public string Agency { get; }

@@ -24,7 +24,7 @@ namespace PolicingRedefined.Interaction.Assets
 
 namespace PolicingRedefined.Interaction.Assets.PedAttributes
 {
-    public enum EPedMood { Cooperative, Neutral, Nervous, Agitated, Hostile }
+    public enum EPedMood { Cooperative, Neutral }
 }
 
 namespace PolicingRedefined.Interaction.Modules.Resistance

@@ -30,12 +30,9 @@ namespace Rage
     {
         readonly Dictionary<string, object> d = new Dictionary<string, object>();
         public bool Contains(string name) { lock (d) return d.ContainsKey(name); }
-        public bool Remove(string name) { lock (d) return d.Remove(name); }
         public override bool TryGetMember(GetMemberBinder b, out object r) { lock (d) d.TryGetValue(b.Name, out r); return true; }
         public override bool TrySetMember(SetMemberBinder b, object v) { lock (d) d[b.Name] = v; return true; }
         public override bool TryGetIndex(GetIndexBinder b, object[] i, out object r) { lock (d) d.TryGetValue(i[0].ToString(), out r); return true; }
-        public override bool TrySetIndex(SetIndexBinder b, object[] i, object v) { lock (d) d[i[0].ToString()] = v; return true; }
-        public override bool TryDeleteMember(DeleteMemberBinder b) => Remove(b.Name);
     }
 
     public struct Model
@@ -46,11 +43,8 @@ namespace Rage
         public Model(uint hash) { Hash = hash; }
         public string Name { get { lock (names) return names.TryGetValue(Hash, out var n) ? n : "0x" + Hash.ToString("X8"); } }
         public bool IsValid => Hash != 0;
-        public bool IsInCdImage => Hash != 0;
         public bool IsLoaded => true;
-        public void Load() { }
         public void LoadAndWait() { }
-        public void Dismiss() { }
         bool Has(params string[] s) { var n = Name; return s.Any(x => n.IndexOf(x, StringComparison.OrdinalIgnoreCase) >= 0); }
         public bool IsPed => Has("_m_", "_f_", "_y_", "mp_", "player", "cop", "s_m", "a_m", "a_f", "s_f", "g_m", "u_m", "csb_", "ig_");
         public bool IsVehicle => !IsPed;
@@ -69,9 +63,6 @@ namespace Rage
             h += h << 3; h ^= h >> 11; h += h << 15; return h;
         }
         public static implicit operator Model(string name) => new Model(name);
-        public static implicit operator Model(uint hash) => new Model(hash);
-        public static bool operator ==(Model a, Model b) => a.Hash == b.Hash;
-        public static bool operator !=(Model a, Model b) => a.Hash != b.Hash;
         public override bool Equals(object o) => o is Model m && m.Hash == Hash;
         public override int GetHashCode() => (int)Hash;
         public override string ToString() => Name;
@@ -98,20 +89,15 @@ namespace Rage
         public Rotator Rotation { get => new Rotator(0, 0, Heading); set => Heading = value.Yaw; }
         public Vector3 ForwardVector => MathHelper.ConvertHeadingToDirection(Heading);
         public Vector3 RightVector => MathHelper.ConvertHeadingToDirection(Heading - 90);
-        public Vector3 UpVector => Vector3.WorldUp;
         public Vector3 Velocity { get; set; }
         public float Speed { get => Velocity.Length(); set => Velocity = ForwardVector * value; }
         public bool IsPersistent { get; set; }
         public int Health { get; set; } = 200;
-        public int MaxHealth { get; set; } = 200;
         public bool IsDead => Health <= 0;
         public bool IsAlive => !IsDead;
         public bool IsVisible { get; set; } = true;
-        public int Alpha { get; set; } = 255;
-        public float Opacity { get => Alpha / 255f; set => Alpha = (int)(value * 255); }
         public bool IsPositionFrozen { get; set; }
         public bool IsInvincible { get; set; }
-        public bool IsOnScreen => alive && DistanceTo(Game.LocalPlayer.Character) < 150f;
         public dynamic Metadata { get; } = new Metadata();
         public virtual bool IsValid() => alive;
         public bool Exists() => IsValid();
@@ -123,18 +109,12 @@ namespace Rage
         public float DistanceTo(Vector3 p) => Vector3.Distance(Position, p);
         public float DistanceTo(ISpatial e) => e == null ? float.MaxValue : Vector3.Distance(Position, e.Position);
         public float DistanceTo2D(Vector3 p) => Vector3.Distance2D(Position, p);
-        public float DistanceTo2D(ISpatial e) => e == null ? float.MaxValue : Vector3.Distance2D(Position, e.Position);
         public Vector3 GetOffsetPosition(Vector3 o) => Position + RightVector * o.X + ForwardVector * o.Y + Vector3.WorldUp * o.Z;
         public Vector3 GetOffsetPositionFront(float d) => GetOffsetPosition(new Vector3(0, d, 0));
         public Vector3 GetOffsetPositionRight(float d) => GetOffsetPosition(new Vector3(d, 0, 0));
-        public Vector3 GetOffsetPositionUp(float d) => GetOffsetPosition(new Vector3(0, 0, d));
         public Vector3 FrontPosition => GetOffsetPositionFront(2f);
-        public Vector3 RearPosition => GetOffsetPositionFront(-2f);
-        public Vector3 LeftPosition => GetOffsetPositionRight(-1f);
-        public Vector3 RightPosition => GetOffsetPositionRight(1f);
         public Blip AttachBlip() => new Blip(this);
         public Blip[] GetAttachedBlips() => World.AllOf<Blip>().Where(b => b.Entity == this).ToArray();
-        public Blip GetAttachedBlip() => GetAttachedBlips().FirstOrDefault();
         public override string ToString() => $"{GetType().Name}#{Handle.Value}({Model.Name})";
     }
 
@@ -148,7 +128,6 @@ namespace Rage
     {
         static readonly string[] models = { "a_m_y_business_01", "a_f_y_hipster_01", "a_m_m_skater_01", "a_f_m_bevhills_01", "a_m_y_genstreet_01" };
         public Ped(Vector3 position) : this(models[MathHelper.GetRandomInteger(models.Length)], position, 0f) { }
-        public Ped(Vector3 position, float heading) : this(models[MathHelper.GetRandomInteger(models.Length)], position, heading) { }
         public Ped(Model model, Vector3 position, float heading) : base(model, position, heading) { Tasks = new TaskInvoker(this); Inventory = new Inventory(); }
         public TaskInvoker Tasks { get; }
         public Vehicle CurrentVehicle { get; internal set; }
@@ -157,22 +136,11 @@ namespace Rage
         public override Vector3 Position { get => EntityExtensions.Exists(CurrentVehicle) ? CurrentVehicle.Position : base.Position; set { base.Position = value; } }
         public bool IsInAnyVehicle(bool atGetIn) => EntityExtensions.Exists(CurrentVehicle);
         public bool IsInVehicle(Vehicle v, bool atGetIn) => v != null && CurrentVehicle == v;
-        public bool IsOnFoot => !EntityExtensions.Exists(CurrentVehicle);
-        public bool IsPlayer => this == Game.player?.Character;
         public bool IsMale => !IsFemale;
         public bool IsFemale => Model.Name.Contains("_f_");
         public bool IsHuman => true;
         public bool BlockPermanentEvents { get; set; }
-        public bool KeepTasks { get; set; }
-        public bool CanBeDamaged { get; set; } = true;
         public bool IsRagdoll { get; set; }
-        public bool CanRagdoll { get; set; } = true;
-        public bool IsFleeing { get; internal set; }
-        public bool IsInCombat { get; internal set; }
-        public bool IsShooting => false;
-        public bool IsRunning => Tasks.moveSpeed > 3f;
-        public bool IsWalking => Tasks.moveSpeed > 0f && Tasks.moveSpeed <= 3f;
-        public bool IsStill => Tasks.moveSpeed == 0f;
         public bool IsCuffed { get; set; }
         public bool IsInjured => Health < 100;
         public bool IsSprinting => Tasks.moveSpeed > 5f;
@@ -181,10 +149,6 @@ namespace Rage
         public RelationshipGroup RelationshipGroup { get; set; } = "CIVMALE";
         public Ped[] GetNearbyPeds(int max) => World.GetNearbyPeds(Position, 50f, max + 1).Where(p => p != this).Take(max).ToArray();
         public Vehicle[] GetNearbyVehicles(int max) => World.GetNearbyVehicles(Position, 50f, max + 1).Where(v => v != CurrentVehicle).Take(max).ToArray();
-        public int Armor { get; set; }
-        public int Money { get; set; }
-        public void Kill() => Health = 0;
-        public void Resurrect() => Health = MaxHealth;
         public void WarpIntoVehicle(Vehicle v, int seat)
         {
             if (v == null) return;
@@ -206,11 +170,10 @@ namespace Rage
     {
         readonly Dictionary<int, Ped> seats = new Dictionary<int, Ped>();
         static int plateSeq = MathHelper.GetRandomInteger(10000, 90000);
-        public Vehicle(Vector3 position) : this("tailgater", position, 0f) { }
         public Vehicle(Model model, Vector3 position) : this(model, position, 0f) { }
         public Vehicle(Model model, Vector3 position, float heading) : base(model, position, heading)
         {
-            Health = MaxHealth = 1000;
+            Health = 1000;
             LicensePlate = $"{(char)('A' + MathHelper.GetRandomInteger(26))}{System.Threading.Interlocked.Increment(ref plateSeq)}{(char)('A' + MathHelper.GetRandomInteger(26))}{MathHelper.GetRandomInteger(10)}";
         }
         internal void SetSeat(Ped p, int? seat)
@@ -228,15 +191,11 @@ namespace Rage
         public bool IsSeatFree(int seat) => GetPedOnSeat(seat) == null;
         public Ped[] Occupants { get { lock (seats) return seats.Values.Where(p => EntityExtensions.Exists(p)).ToArray(); } }
         public Ped[] Passengers { get { lock (seats) return seats.Where(kv => kv.Key >= 0 && EntityExtensions.Exists(kv.Value)).Select(kv => kv.Value).ToArray(); } }
-        public int PassengerCount => Passengers.Length;
         public int PassengerCapacity => Model.IsBike ? 1 : 3;
-        public int FreeSeatsCount => PassengerCapacity + 1 - Occupants.Length;
-        public int FreePassengerSeatsCount => PassengerCapacity - PassengerCount;
         public Ped CreateRandomDriver() { var p = new Ped(Position); p.WarpIntoVehicle(this, -1); return p; }
         public string LicensePlate { get; set; }
         public bool IsSirenOn { get; set; }
         public bool IsSirenSilent { get; set; }
-        public bool HasSiren => Model.IsEmergencyVehicle;
         public bool IsPoliceVehicle => Model.IsLawEnforcementVehicle;
         public bool IsCar => Model.IsCar;
         public bool IsBoat => Model.IsBoat;
@@ -253,9 +212,6 @@ namespace Rage
         public bool IsStolen { get; set; }
         public float DirtLevel { get; set; }
         public VehicleLockStatus LockStatus { get; set; } = VehicleLockStatus.Unlocked;
-        public Color PrimaryColor { get; set; } = Color.Black;
-        public Color SecondaryColor { get; set; } = Color.Black;
-        public float TopSpeed => 50f;
         public VehicleClass Class => IsBoat ? VehicleClass.Boats : IsHelicopter ? VehicleClass.Helicopters : IsPlane ? VehicleClass.Planes : IsBike ? VehicleClass.Motorcycles
             : IsPoliceVehicle || Model.IsEmergencyVehicle ? VehicleClass.Emergency : IsTrailer ? VehicleClass.Utility
             : Model.Name.IndexOf("van", StringComparison.OrdinalIgnoreCase) >= 0 ? VehicleClass.Vans : Model.Dimensions.Y > 6f ? VehicleClass.Commercial : VehicleClass.Sedans;
@@ -276,13 +232,7 @@ namespace Rage
         public float Alpha { get; set; } = 1f;
         public float Scale { get; set; } = 1f;
         public string Name { get; set; } = "";
-        public BlipSprite Sprite { get; set; }
         public bool IsRouteEnabled { get; set; }
-        public Color RouteColor { get; set; } = Color.Yellow;
-        public bool IsFriendly { get; set; }
-        public int Order { get; set; }
-        public void Flash(int interval, int duration) { }
-        public void StopFlashing() { }
         public bool IsValid() => alive && (Entity == null || Entity.IsValid());
         public bool Exists() => IsValid();
         public void Delete() { alive = false; World.Remove(this); }
@@ -306,21 +256,18 @@ namespace Rage
     {
         internal readonly List<WeaponDescriptor> list = new List<WeaponDescriptor>();
         public WeaponDescriptor[] Weapons { get { lock (list) return list.ToArray(); } }
-        public void GiveNewWeapon(WeaponAsset asset, short ammo, bool equip) { lock (list) if (!list.Any(w => w.Asset.Hash == asset.Hash)) list.Add(new WeaponDescriptor(asset, ammo)); }
+        public void GiveNewWeapon(WeaponAsset asset, short ammo, bool equip) { lock (list) if (!list.Any(w => w.Asset.Hash == asset.Hash)) list.Add(new WeaponDescriptor(asset)); }
         public bool HasWeapon(uint hash) { lock (list) return list.Any(w => w.Asset.Hash == hash); }
     }
     public sealed class WeaponDescriptor
     {
-        internal WeaponDescriptor(WeaponAsset a, short ammo) { Asset = a; Ammo = ammo; }
+        internal WeaponDescriptor(WeaponAsset a) { Asset = a; }
         public WeaponAsset Asset { get; }
-        public short Ammo { get; set; }
     }
     public struct WeaponAsset
     {
-        public WeaponAsset(string name) { Hash = new Model(name).Hash; }
         public WeaponAsset(uint hash) { Hash = hash; }
         public uint Hash { get; }
-        public static implicit operator WeaponAsset(string name) => new WeaponAsset(name);
         public static implicit operator WeaponAsset(uint hash) => new WeaponAsset(hash);
         public override string ToString() => new Model(Hash).Name;
     }
@@ -330,12 +277,6 @@ namespace Rage
         internal Player(Ped c) { Character = c; }
         public Ped Character { get; internal set; }
         public string Name { get; set; } = "Player";
-        public int WantedLevel { get; set; }
-        public bool IsDead => Character.IsDead;
-        public Vehicle LastVehicle => Character.LastVehicle;
-        public bool IsFreeAiming => false;
-        public bool IsInvincible { get; set; }
-        public bool IsPoliceIgnoring { get; set; }
         public float DistanceTo(Vector3 p) => Character.DistanceTo(p);
     }
 }

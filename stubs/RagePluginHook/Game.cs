@@ -21,35 +21,20 @@ namespace Rage
             foreach (EventHandler<GraphicsEventArgs> d in h.GetInvocationList())
                 try { d(null, e); } catch (Exception ex) { Host.Out("error", "frame handler " + d.Method.DeclaringType + "." + d.Method.Name + ": " + ex.Message); }
         }
-        public static uint FrameCount => (uint)Host.Frame;
-        public static uint GameTime => (uint)Host.Clock.ElapsedMilliseconds;
-        public static float FrameTime => 1f / 30f;
-        public static float TimeScale { get; set; } = 1f;
         public static bool IsPaused { get; set; }
-        public static bool IsLoading => false;
         public static Size Resolution => HostFrame.Size;
-        public static class Console { public static bool IsOpen { get; set; } public static void Print(string s) => Host.Out("console", s); }
+        public static class Console { public static bool IsOpen { get; set; } }
 
         public static uint DisplayNotification(string text) => Host.Show("notify", text);
         public static uint DisplayNotification(string textureDictionary, string textureName, string title, string subtitle, string text)
             => Host.Show("notify", $"{title} | {subtitle} | {text}");
-        public static void RemoveNotification(uint handle) { }
         public static void DisplaySubtitle(string text) => DisplaySubtitle(text, 2500);
         public static void DisplaySubtitle(string text, int duration) => Host.Show("subtitle", text);
-        public static void DisplayHelp(string text) => Host.Show("help", text);
-        public static void DisplayHelp(string text, int duration) => Host.Show("help", text);
-        public static void DisplayHelp(string text, bool keep) => Host.Show("help", text);
-        public static void HideHelp() { }
         public static void LogTrivial(string text) => Host.Out("log", text);
-        public static void LogTrivialDebug(string text) => Host.Out("log", text);
-        public static void LogVerbose(string text) => Host.Out("log", text);
-        public static void LogExtremelyVerbose(string text) => Host.Out("log", text);
 
         public static bool IsKeyDown(Keys k) => KeyStates.Pressed(Code(k));
         public static bool IsKeyDownRightNow(Keys k) => KeyStates.IsDown(Code(k));
-        public static bool IsControllerButtonDown(ControllerButtons b) => KeyStates.Pressed(1000 + (int)b);
         public static bool IsControllerButtonDownRightNow(ControllerButtons b) => KeyStates.IsDown(1000 + (int)b);
-        public static bool IsControllerConnected => true;
         static int Code(System.Windows.Forms.Keys k) => (int)(k & System.Windows.Forms.Keys.KeyCode);
         internal static readonly KeyState KeyStates = new KeyState();
 
@@ -92,8 +77,7 @@ namespace Rage
     public sealed class GameFiber
     {
         [ThreadStatic] static GameFiber current;
-        readonly Thread thread; readonly ManualResetEvent wake = new ManualResetEvent(false);
-        public GameFiber(ThreadStart start) : this(start, null) { }
+        readonly Thread thread;
         public GameFiber(ThreadStart start, string name)
         {
             Name = name ?? "fiber";
@@ -107,32 +91,13 @@ namespace Rage
         }
         public string Name { get; }
         public bool IsAlive => thread.IsAlive;
-        public bool IsHibernating { get; private set; }
-        public bool IsSleeping => IsAlive && (thread.ThreadState & ThreadState.WaitSleepJoin) != 0;
         public static GameFiber Current => current;
-        public static bool CanSleepNow => !Host.OnFrameThread;
         public void Start() => thread.Start();
-        public void Abort() { try { if (thread != Thread.CurrentThread) thread.Abort(); else Thread.CurrentThread.Abort(); } catch (PlatformNotSupportedException) { } }
-        public void Wake() { IsHibernating = false; wake.Set(); }
         public static GameFiber StartNew(ThreadStart start) => StartNew(start, null);
         public static GameFiber StartNew(ThreadStart start, string name) { var f = new GameFiber(start, name); f.Start(); return f; }
-        public static GameFiber ExecuteNewWhile(ThreadStart body, Func<bool> condition) => StartNew(() => { while (condition()) { body(); Yield(); } });
-        public static GameFiber ExecuteNewWhile(ThreadStart body, string name, Func<bool> condition) => StartNew(() => { while (condition()) { body(); Yield(); } }, name);
-        public static void Hibernate() { var f = current; if (f == null) { Thread.Sleep(Timeout.Infinite); return; } f.IsHibernating = true; f.wake.Reset(); f.wake.WaitOne(); }
         public static void Sleep(int ms) { if (ms > 0) Thread.Sleep(ms); else Yield(); }
-        public static void Wait(int ms) => Sleep(ms);
         /// <summary>Waits for the next frame (returns at once on the frame thread).</summary>
         public static void Yield() { if (Host.OnFrameThread) return; lock (Host.FrameTick) Monitor.Wait(Host.FrameTick, 100); }
-        public static void SleepUntil(Func<bool> cond, int timeout)
-        {
-            var sw = System.Diagnostics.Stopwatch.StartNew();
-            while (!cond() && (timeout < 0 || sw.ElapsedMilliseconds < timeout)) Yield();
-        }
-        public static void SleepWhile(Func<bool> cond, int timeout) => SleepUntil(() => !cond(), timeout);
-        public static void WaitUntil(Func<bool> cond) => SleepUntil(cond, -1);
-        public static void WaitUntil(Func<bool> cond, int timeout) => SleepUntil(cond, timeout);
-        public static void WaitWhile(Func<bool> cond) => SleepUntil(() => !cond(), -1);
-        public static void WaitWhile(Func<bool> cond, int timeout) => SleepUntil(() => !cond(), timeout);
     }
 
     /// <summary>Runner internals the stand-in types share: output lines, frame counter and tick.</summary>

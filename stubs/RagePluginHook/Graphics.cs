@@ -40,21 +40,9 @@ namespace Rage
                 return f;
             }
         }
-        public static SizeF MeasureText(string text, string fontName, float fontSize)
-        {
-            using (var bmp = new Bitmap(1, 1)) using (var g = SD.Graphics.FromImage(bmp)) return g.MeasureString(text ?? "", F(fontName, fontSize));
-        }
         public void DrawRectangle(RectangleF r, Color c) { using (var b = new SolidBrush(c)) G.FillRectangle(b, r); }
-        public void DrawLine(Vector2 a, Vector2 b, Color c) { using (var p = new Pen(c)) G.DrawLine(p, a.X, a.Y, b.X, b.Y); }
-        public void DrawCircle(Vector2 center, float radius, Color c) { using (var p = new Pen(c)) G.DrawEllipse(p, center.X - radius, center.Y - radius, radius * 2, radius * 2); }
         public void DrawFilledCircle(Vector2 center, float radius, Color c) { using (var b = new SolidBrush(c)) G.FillEllipse(b, center.X - radius, center.Y - radius, radius * 2, radius * 2); }
         public void DrawText(string text, string fontName, float fontSize, PointF p, Color c) { using (var b = new SolidBrush(c)) G.DrawString(text ?? "", F(fontName, fontSize), b, p); }
-        public void DrawText(string text, string fontName, float fontSize, PointF p, Color c, RectangleF clip)
-        {
-            var old = G.Clip; G.SetClip(clip);
-            try { DrawText(text, fontName, fontSize, p, c); } finally { G.Clip = old; }
-        }
         public void DrawTexture(Texture t, RectangleF r) { if (t != null) G.DrawImage(t.Image, r); }
-        public void DrawTexture(Texture t, float x, float y, float w, float h) => DrawTexture(t, new RectangleF(x, y, w, h));
     }
 }

@@ -32,9 +32,6 @@ namespace Rage
             }
             return (keyAt, end);
         }
-        public bool DoesSectionExist(string section) => Lines().Any(l => string.Equals(Sec(l), section, StringComparison.OrdinalIgnoreCase));
-        public bool DoesKeyExist(string section, string key) => Find(Lines(), section, key).key >= 0;
-        public string[] GetSectionNames() => Lines().Select(Sec).Where(s => s != null).ToArray();
         public string ReadString(string section, string key, string defaultValue = "")
         {
             var lines = Lines(); int i = Find(lines, section, key).key;
@@ -48,7 +45,6 @@ namespace Rage
         }
         public int ReadInt32(string section, string key, int defaultValue = 0) => int.TryParse(Raw(section, key), NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? v : defaultValue;
         public double ReadDouble(string section, string key, double defaultValue = 0) => double.TryParse(Raw(section, key), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : defaultValue;
-        public float ReadSingle(string section, string key, float defaultValue = 0) => (float)ReadDouble(section, key, defaultValue);
         public T ReadEnum<T>(string section, string key, T defaultValue) where T : struct
         {
             var s = Raw(section, key);

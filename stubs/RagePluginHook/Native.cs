@@ -1,4 +1,4 @@
-// Stand-in for the game host's native-call API (Rage.Native): NativeFunction.Natives (dynamic), CallByName/CallByHash, NativeArgument.
+// Stand-in for the game host's native-call API (Rage.Native): NativeFunction.Natives (dynamic), CallByName, NativeArgument.
 // Natives the stand-in knows answer from the runner's world; any other returns default(T) and leaves out arguments as they are.
 using System;
 using System.Collections.Generic;
@@ -13,19 +13,11 @@ namespace Rage.Native
         public NativeArgument(object v) { Value = v; }
         public static implicit operator NativeArgument(int v) => new NativeArgument(v);
         public static implicit operator NativeArgument(uint v) => new NativeArgument(v);
-        public static implicit operator NativeArgument(long v) => new NativeArgument(v);
-        public static implicit operator NativeArgument(ulong v) => new NativeArgument(v);
         public static implicit operator NativeArgument(float v) => new NativeArgument(v);
-        public static implicit operator NativeArgument(double v) => new NativeArgument((float)v);
         public static implicit operator NativeArgument(bool v) => new NativeArgument(v);
         public static implicit operator NativeArgument(string v) => new NativeArgument(v);
         public static implicit operator NativeArgument(IntPtr v) => new NativeArgument(v);
-        public static implicit operator NativeArgument(Vector3 v) => new NativeArgument(v);
-        public static implicit operator NativeArgument(PoolHandle v) => new NativeArgument(v);
-        public static implicit operator NativeArgument(Model v) => new NativeArgument(v.Hash);
-        public static implicit operator NativeArgument(Entity v) => new NativeArgument(v);
         public static implicit operator NativeArgument(Ped v) => new NativeArgument(v);
-        public static implicit operator NativeArgument(Vehicle v) => new NativeArgument(v);
         public static implicit operator NativeArgument(Blip v) => new NativeArgument(v);
     }
 
@@ -33,8 +25,6 @@ namespace Rage.Native
     {
         public static dynamic Natives { get; } = new NativeCaller();
         public static T CallByName<T>(string name, params NativeArgument[] args) => (T)Conv(Call(name, args.Select(a => a?.Value).ToArray(), typeof(T)), typeof(T));
-        public static T CallByHash<T>(ulong hash, params NativeArgument[] args) => CallByName<T>("0x" + hash.ToString("X"), args);
-        public static void CallByName(string name, params NativeArgument[] args) => Call(name, args.Select(a => a?.Value).ToArray(), typeof(void));
 
         sealed class NativeCaller : DynamicObject
         {
@@ -109,15 +99,10 @@ namespace Rage.Native
                 case "SET_VEHICLE_DOORS_LOCKED": if (V(a[0]) is Vehicle vl) vl.LockStatus = (VehicleLockStatus)I(a[1]); return null;
                 case "SET_VEHICLE_UNDRIVEABLE": if (V(a[0]) is Vehicle vu && Bo(a[1])) vu.EngineHealth = 0; return null;
                 case "SET_VEHICLE_INDICATOR_LIGHTS": return null;
-                case "SET_ENTITY_ALPHA": if (E(a[0]) is Entity ea) ea.Alpha = I(a[1]); return null;
-                case "SET_BLIP_SPRITE": if (B(a[0]) is Blip bs) bs.Sprite = (BlipSprite)I(a[1]); return null;
-                case "SET_BLIP_AS_FRIENDLY": if (B(a[0]) is Blip bf) bf.IsFriendly = Bo(a[1]); return null;
                 case "ADD_TEXT_COMPONENT_SUBSTRING_PLAYER_NAME": lastText = a[0] as string; return null;
                 case "END_TEXT_COMMAND_SET_BLIP_NAME": if (B(a[0]) is Blip bn) bn.Name = lastText ?? ""; return null;
-                case "SET_NEW_WAYPOINT": Waypoint = new Vector3(F(a[0]), F(a[1]), 0); Host.Out("waypoint", $"{F(a[0]):F0} {F(a[1]):F0}"); return null;
+                case "SET_NEW_WAYPOINT": Host.Out("waypoint", $"{F(a[0]):F0} {F(a[1]):F0}"); return null;
                 case "SET_BLOCKING_OF_NON_TEMPORARY_EVENTS": if (P(a[0]) is Ped pb) pb.BlockPermanentEvents = Bo(a[1]); return null;
-                case "SET_PED_KEEP_TASK": if (P(a[0]) is Ped pk) pk.KeepTasks = Bo(a[1]); return null;
-                case "SET_PED_CAN_RAGDOLL": if (P(a[0]) is Ped pr) pr.CanRagdoll = Bo(a[1]); return null;
                 case "GIVE_WEAPON_TO_PED": P(a[0])?.Inventory.GiveNewWeapon(Convert.ToUInt32(a[1]), Convert.ToInt16(a[2]), Bo(a[4])); return null;
                 case "HAS_PED_GOT_WEAPON": return P(a[0])?.Inventory.HasWeapon(Convert.ToUInt32(a[1])) ?? false;
                 case "TASK_SMART_FLEE_PED": if (P(a[0]) is Ped pf) pf.Tasks.ReactAndFlee(P(a[1])); return null;
@@ -144,7 +129,6 @@ namespace Rage.Native
             return ret == typeof(string) ? "" : null;
         }
         static string lastText;
-        internal static Vector3 Waypoint;
         static readonly Dictionary<int, Vector3> firePos = new Dictionary<int, Vector3>();
     }
 }

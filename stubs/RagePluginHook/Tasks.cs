@@ -4,7 +4,7 @@ using System;
 using System.Threading;
 namespace Rage
 {
-    public enum TaskStatus { None, Preparing, InProgress, Interrupted, Unknown, NoTask = 7 }
+    public enum TaskStatus { None, InProgress, Interrupted, NoTask = 7 }
 
     public sealed class PedTask
     {
@@ -22,8 +22,6 @@ namespace Rage
     {
         readonly Ped ped; PedTask current; internal volatile float moveSpeed;
         internal TaskInvoker(Ped p) { ped = p; }
-        public PedTask CurrentTask => current != null && current.IsActive ? current : null;
-        public TaskStatus CurrentTaskStatus => current?.Status ?? TaskStatus.NoTask;
 
         PedTask Run(Action<PedTask> body)
         {
@@ -48,43 +46,26 @@ namespace Rage
                 Thread.Sleep(50);
             }
         });
-        public void Clear() { if (current != null) current.cancel = true; moveSpeed = 0; ped.IsFleeing = false; ped.IsInCombat = false; }
-        public void ClearImmediately() => Clear();
+        public void Clear() { if (current != null) current.cancel = true; moveSpeed = 0; }
         public void ClearSecondary() { }
-        public PedTask DriveToPosition(Vector3 pos, float speed, VehicleDrivingFlags flags) => DriveToPosition(pos, speed, flags, 4f);
-        public PedTask DriveToPosition(Vector3 pos, float speed, VehicleDrivingFlags flags, float acceptedDistance) => Move(() => pos, speed, acceptedDistance);
         public PedTask DriveToPosition(Vehicle v, Vector3 pos, float speed, VehicleDrivingFlags flags, float acceptedDistance)
         { if (v != null && ped.CurrentVehicle != v) ped.WarpIntoVehicle(v, -1); return Move(() => pos, speed, acceptedDistance); }
         public PedTask GoStraightToPosition(Vector3 pos, float speed, float heading, float distanceToSlide, int timeout) => Move(() => pos, speed, distanceToSlide);
-        public PedTask FollowNavigationMeshToPosition(Vector3 pos, float heading, float speed) => Move(() => pos, speed, 0.5f);
-        public PedTask FollowNavigationMeshToPosition(Vector3 pos, float heading, float speed, float distanceToStop) => Move(() => pos, speed, distanceToStop);
-        public PedTask GoToOffsetFromEntity(Entity e, float distance, float angle, float speed) => GoToOffsetFromEntity(e, -1, distance, angle, speed);
         public PedTask GoToOffsetFromEntity(Entity e, int duration, float distance, float angle, float speed)
             => Move(() => EntityExtensions.Exists(e) ? e.Position + MathHelper.ConvertHeadingToDirection(e.Heading + angle) * distance : ped.Position, speed, 0.5f);
-        public PedTask FollowToOffsetFromEntity(Entity e, Vector3 offset) => Move(() => EntityExtensions.Exists(e) ? e.GetOffsetPosition(offset) : ped.Position, 5f, 1f, true);
         public PedTask ChaseWithGroundVehicle(Ped target) => Move(() => EntityExtensions.Exists(target) ? target.Position : ped.Position, 30f, 10f, true);
         public PedTask ChaseWithHelicopter(Ped target, Vector3 offset) => Move(() => EntityExtensions.Exists(target) ? target.Position + offset : ped.Position, 40f, 5f, true);
-        public PedTask FightAgainst(Ped target) { ped.IsInCombat = true; return Move(() => EntityExtensions.Exists(target) ? target.Position : ped.Position, 5f, 1.5f, true); }
-        public PedTask FightAgainstClosestHatedTarget(float radius) { ped.IsInCombat = true; return Wait(-1); }
-        public PedTask ReactAndFlee(Ped from) { ped.IsFleeing = true; return Move(() => EntityExtensions.Exists(from) ? ped.Position + (ped.Position - from.Position).ToNormalized() * 50f : ped.Position, 6f, 1f, true); }
-        public PedTask Flee(ISpatial from, float distance, int timeout) { ped.IsFleeing = true; return Move(() => ped.Position + (ped.Position - from.Position).ToNormalized() * distance, 6f, 1f); }
+        public PedTask FightAgainst(Ped target) => Move(() => EntityExtensions.Exists(target) ? target.Position : ped.Position, 5f, 1.5f, true);
+        public PedTask ReactAndFlee(Ped from) => Move(() => EntityExtensions.Exists(from) ? ped.Position + (ped.Position - from.Position).ToNormalized() * 50f : ped.Position, 6f, 1f, true);
         public PedTask Wander() => Move(() => ped.Position.Around(20f), 1.5f, 1f);
-        public PedTask CruiseWithVehicle(float speed) => CruiseWithVehicle(ped.CurrentVehicle, speed, VehicleDrivingFlags.None);
-        public PedTask CruiseWithVehicle(float speed, VehicleDrivingFlags flags) => CruiseWithVehicle(ped.CurrentVehicle, speed, flags);
         public PedTask CruiseWithVehicle(Vehicle v, float speed, VehicleDrivingFlags flags) { var to = (v ?? (ISpatial)ped).Position + MathHelper.ConvertHeadingToDirection(v?.Heading ?? ped.Heading) * 500f; return Move(() => to, speed, 5f); }
         public PedTask AimWeaponAt(Entity e, int duration) => Wait(duration);
-        public PedTask AimWeaponAt(Vector3 p, int duration) => Wait(duration);
-        public PedTask FireWeaponAt(Entity e, int duration, FiringPattern pattern) => Wait(duration);
         public PedTask StandStill(int duration) => Wait(duration);
-        public PedTask PutHandsUp(int duration, Ped facing) => Wait(duration);
-        public PedTask Cower(int duration) => Wait(duration);
         public PedTask AchieveHeading(float heading) => AchieveHeading(heading, 1000);
         public PedTask AchieveHeading(float heading, int timeout) { ped.Heading = heading; return Wait(Math.Min(timeout, 500)); }
-        public PedTask TurnTo(Entity e, int duration) { if (e != null) ped.Heading = (e.Position - ped.Position).ToHeading(); return Wait(Math.Min(duration, 500)); }
         public PedTask PlayAnimation(AnimationDictionary dict, string name, float blendIn, AnimationFlags flags) => Wait((flags & AnimationFlags.Loop) != 0 ? -1 : 2000);
         public PedTask PlayAnimation(AnimationDictionary dict, string name, int timeout, float blendIn, float blendOut, float startPhase, AnimationFlags flags) => Wait(timeout);
         public PedTask EnterVehicle(Vehicle v, int seat) => EnterVehicle(v, -1, seat, 2f);
-        public PedTask EnterVehicle(Vehicle v, int timeout, int seat) => EnterVehicle(v, timeout, seat, 2f);
         public PedTask EnterVehicle(Vehicle v, int timeout, int seat, float speed) => Run(t =>
         {
             while (!t.cancel && EntityExtensions.Exists(v) && ped.DistanceTo(v) > 2f) { var d = v.Position - ped.Position; ped.Position += d.ToNormalized() * Math.Min(d.Length(), speed * 0.05f); Thread.Sleep(50); }
@@ -93,8 +74,6 @@ namespace Rage
         public PedTask LeaveVehicle(LeaveVehicleFlags flags) => LeaveVehicle(ped.CurrentVehicle, flags);
         public PedTask LeaveVehicle(Vehicle v, LeaveVehicleFlags flags) => Run(t => { if ((flags & LeaveVehicleFlags.WarpOut) == 0) Thread.Sleep(800); if (!t.cancel) ped.LeaveCurrentVehicle(); });
         public PedTask ParkVehicle(Vector3 pos, float heading) => Move(() => pos, 5f, 1f);
-        public PedTask PerformDrivingManeuver(VehicleManeuver m) => Wait(1000);
-        public PedTask PerformDrivingManeuver(Vehicle v, VehicleManeuver m, int duration) => Wait(duration);
     }
 
     public sealed class AnimationDictionary
@@ -102,7 +81,6 @@ namespace Rage
         public AnimationDictionary(string name) { Name = name; }
         public string Name { get; }
         public bool IsLoaded => true;
-        public void Load() { }
         public void LoadAndWait() { }
         public static implicit operator AnimationDictionary(string name) => new AnimationDictionary(name);
     }

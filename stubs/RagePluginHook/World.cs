@@ -14,22 +14,14 @@ namespace Rage
         public static DateTime DateTime { get; set; } = System.DateTime.Today.AddHours(13);
         public static TimeSpan TimeOfDay { get => DateTime.TimeOfDay; set => DateTime = DateTime.Date + value; }
         public static WeatherType Weather { get; set; } = WeatherType.Clear;
-        public static bool IsTimeOfDayFrozen { get; set; }
-        public static float CarDensityMultiplierThisFrame { get; set; } = 1f;
-        public static float PedDensityMultiplierThisFrame { get; set; } = 1f;
 
         public static Ped[] GetAllPeds() => AllOf<Ped>();
         public static Vehicle[] GetAllVehicles() => AllOf<Vehicle>();
-        public static Object[] GetAllObjects() => AllOf<Object>();
         public static Blip[] GetAllBlips() => AllOf<Blip>();
-        public static Entity[] GetAllEntities() => AllOf<Entity>();
         public static IEnumerable<Ped> EnumeratePeds() => AllOf<Ped>();
         public static IEnumerable<Vehicle> EnumerateVehicles() => AllOf<Vehicle>();
-        public static IEnumerable<Object> EnumerateObjects() => AllOf<Object>();
-        public static IEnumerable<Blip> EnumerateBlips() => AllOf<Blip>();
         public static Entity GetEntityByHandle(PoolHandle h) => AllOf<Entity>().FirstOrDefault(e => e.Handle.Value == h.Value);
         public static T GetEntityByHandle<T>(PoolHandle h) where T : Entity => GetEntityByHandle(h) as T;
-        public static Entity[] GetEntities(GetEntitiesFlags flags) => GetEntities(Vector3.Zero, float.MaxValue, flags);
         public static Entity[] GetEntities(Vector3 p, float radius, GetEntitiesFlags flags)
         {
             var me = Game.LocalPlayer.Character;
@@ -50,8 +42,6 @@ namespace Rage
         }
         public static Ped[] GetNearbyPeds(Vector3 p, float radius, int max) => GetEntities(p, radius, GetEntitiesFlags.ConsiderAllPeds).Cast<Ped>().Take(max).ToArray();
         public static Vehicle[] GetNearbyVehicles(Vector3 p, float radius, int max) => GetEntities(p, radius, GetEntitiesFlags.ConsiderAllVehicles).Cast<Vehicle>().Take(max).ToArray();
-        public static Ped GetClosestPed(Vector3 p, float radius) => GetNearbyPeds(p, radius, 1).FirstOrDefault();
-        public static Vehicle GetClosestVehicle(Vector3 p, float radius) => GetNearbyVehicles(p, radius, 1).FirstOrDefault();
 
         /// <summary>The street grid of the stand-in: streets run every 50 m along X and Y.</summary>
         public static Vector3 GetNextPositionOnStreet(Vector3 p) =>
@@ -71,7 +61,7 @@ namespace Rage
                     if (e is Ped && (flags & TraceFlags.IntersectPeds) == 0 || e is Vehicle && (flags & TraceFlags.IntersectVehicles) == 0 || e is Object && (flags & TraceFlags.IntersectObjects) == 0) continue;
                     float t = Vector3.Dot(e.Position - start, dir);
                     if (t >= 0 && t <= len && Vector3.Distance(start + dir * t, e.Position) < (e is Vehicle ? 2.5f : 1f))
-                        return new HitResult { Hit = true, HitEntity = e, HitPosition = start + dir * t, HitNormal = -dir };
+                        return new HitResult { Hit = true, HitPosition = start + dir * t };
                 }
             }
             return new HitResult();
@@ -81,8 +71,6 @@ namespace Rage
     public struct HitResult
     {
         public bool Hit { get; internal set; }
-        public Entity HitEntity { get; internal set; }
         public Vector3 HitPosition { get; internal set; }
-        public Vector3 HitNormal { get; internal set; }
     }
 }

@@ -19,13 +19,11 @@ namespace RawCanvasUI
         private static Canvas _interacting;
         private readonly List<IWidget> _widgets = new List<IWidget>();
 
-        public string TexturePath { get; private set; }
         public bool IsInteracting => _interacting == this;
 
-        /// <summary>Starts painting this canvas on every frame (texturePath: folder of the canvas's textures).</summary>
+        /// <summary>Starts painting this canvas on every frame.</summary>
         public void Load(string texturePath)
         {
-            TexturePath = texturePath;
             Game.RawFrameRender -= OnFrame;
             Game.RawFrameRender += OnFrame;
         }
@@ -157,8 +155,7 @@ namespace RawCanvasUI.Elements
     public class RectangleButton : BaseElement, IObservable
     {
         private readonly List<IObserver> _observers = new List<IObserver>();
-        public RectangleButton(string id, int width, int height, string text) { Id = id; Width = width; Height = height; Text = text; }
-        public string Id { get; }
+        public RectangleButton(string id, int width, int height, string text) { Width = width; Height = height; Text = text; }
         public string Text { get; set; }
         public int Width { get; set; }
         public int Height { get; set; }

@@ -37,7 +37,5 @@ unsigned int MapVirtualKey(unsigned int code, unsigned int type)
   if (type == 2) return (code >= 0x30 && code <= 0x5A) ? code : code == 0x20 ? ' ' : 0;  /* VK -> char */
   return 0;
 }
-unsigned int MapVirtualKeyA(unsigned int c, unsigned int t) { return MapVirtualKey(c, t); }
-unsigned int MapVirtualKeyW(unsigned int c, unsigned int t) { return MapVirtualKey(c, t); }
 void *GetKeyboardLayout(unsigned int thread) { return (void *)(uintptr_t)0x04090409; }
 void keybd_event(unsigned char vk, unsigned char sc, unsigned int flags, uintptr_t extra) { StandInSetKey(vk, !(flags & 2)); }
