@@ -211,7 +211,7 @@ namespace Rage
             var me = Game.LocalPlayer.Character;
             if (w[0].ToLowerInvariant() == "leave") me.LeaveCurrentVehicle();
             else if (w[0].ToLowerInvariant() == "goto") (me.CurrentVehicle ?? (Entity)me).Position = new Vector3(F(w[1]), F(w[2]), F(w[3]));
-            else if (World.GetClosestVehicle(me.Position, 10f) is Vehicle v) me.WarpIntoVehicle(v, -1);
+            else if (World.GetNearbyVehicles(me.Position, 10f, 1).FirstOrDefault() is Vehicle v) me.WarpIntoVehicle(v, -1);
             else { Host.Out("runner", "no vehicle within 10 m"); return; }
             Host.Out("runner", $"player at {me.Position}" + (me.CurrentVehicle != null ? $" driving {me.CurrentVehicle} plate {me.CurrentVehicle.LicensePlate}" : " on foot"));
         }
