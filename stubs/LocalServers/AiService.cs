@@ -4,10 +4,15 @@
 // - POST /v1/dispatch/intent {transcript, actions[], callsign, peers_active}: the actions whose names (without '_') equal
 //   1-3 adjacent words of the transcript run together ("code 4" -> code4, "stage ems" -> stage_ems), longest first;
 //   {"actions","confidence":0.9|0,"reason","note":transcript|null,"none"}.
-// - POST /v1/chat/completions: plain -> "Copy: <last user message, shortened>"; response_format json_object -> the first
-//   JSON template found in the messages ({"body": "<...>"}), placeholders filled (text -> the plain reply, "<int ...>" -> 0);
-//   json_schema -> an instance of the schema sent (enum -> a value picked at random, among those the prompts name in
-//   single quotes if any; arrays of one item or minItems; minimal strings/numbers).
+// - POST /v1/chat/completions: plain -> "Copy: <words>", the words being the officer's latest (the last "Officer: ..." line of
+//   the last user message), else the request's title (a "... title: ..." line), else the last user message's first line,
+//   shortened; response_format json_object -> the first JSON template found in the messages ({"body": "<...>"}), filled:
+//   a placeholder takes one of the values it names ("<A or B>") or a list in the prompt gives (the quoted or one-word items
+//   under a line ending in ':' that names the field, or shares a long word with the placeholder), else, asking for a name,
+//   the capitalised name in the officer's words, else the plain reply; "<int ...>" -> 0; a value marked "or null" is filled
+//   only when the words name its key; json_schema -> an instance of the schema sent (enum -> a value picked at random, among
+//   those the prompts name in single quotes if any; a string a list in the prompt gives values for -> one of them; arrays of
+//   one item or minItems; minimal strings/numbers). Among allowed values, one the words name is taken, else one at random.
 // Every endpoint needs an "Authorization: Bearer <anything>" header (401 without); the value is not checked.
 using System;
 using System.Collections.Generic;
@@ -19,7 +24,7 @@ using System.Text.RegularExpressions;
 static class AiService
 {
     static readonly Random Pick = new Random();
-    [ThreadStatic] static string schemaPrompt;
+    [ThreadStatic] static string request, words, officerWords;
 
     internal static (int, object) Handle(HttpListenerRequest req, byte[] body)
     {
@@ -97,8 +102,11 @@ static class AiService
         string Content(Dictionary<string, object> msg) => msg.TryGetValue("content", out var c) ? c as string
             ?? string.Join("\n", (c as object[] ?? new object[0]).OfType<Dictionary<string, object>>().Select(p => p.Str("text"))) : "";
         string lastUser = messages.LastOrDefault(x => x.Str("role") == "user") is Dictionary<string, object> u ? Content(u) : "";
-        string firstLine = lastUser.Trim().Split('\n')[0].Trim();
-        string reply = "Copy: " + (firstLine.Length > 120 ? firstLine.Substring(0, 120) + "..." : firstLine);
+        request = string.Join("\n", messages.Select(Content));
+        officerWords = Regex.Matches(lastUser, @"^[ \t]*officer[ \t]*:[ \t]*(\S.*?)\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase).Cast<Match>().LastOrDefault()?.Groups[1].Value;
+        var title = Regex.Match(request, @"^[ \t]*(?:\w+[ \t]+)?title:[ \t]*(\S.*?)\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+        words = officerWords ?? (title.Success ? title.Groups[1].Value : lastUser.Trim().Split('\n')[0].Trim());
+        string reply = "Copy: " + (words.Length > 120 ? words.Substring(0, 120) + "..." : words);
 
         var format = req.TryGetValue("response_format", out var f) ? f as Dictionary<string, object> : null;
         string content;
@@ -106,7 +114,6 @@ static class AiService
         {
             var js = format.TryGetValue("json_schema", out var j) ? j as Dictionary<string, object> : null;
             var schema = (js != null && js.TryGetValue("schema", out var s) ? s as Dictionary<string, object> : null) ?? throw new FormatException("json_schema.schema missing");
-            schemaPrompt = string.Join("\n", messages.Select(Content));
             content = Plain(Program.Json.Serialize(Instance(schema, schema, reply, 0)));
         }
         else if (format?.Str("type") == "json_object")
@@ -129,7 +136,7 @@ static class AiService
     }
 
     /// <summary>An instance of a JSON schema: $ref/const/enum/anyOf followed, all properties filled, minimal values.</summary>
-    static object Instance(Dictionary<string, object> s, Dictionary<string, object> root, string text, int depth)
+    static object Instance(Dictionary<string, object> s, Dictionary<string, object> root, string text, int depth, string field = null)
     {
         if (depth > 32) return null;
         if (s.Str("$ref") is string r)
@@ -137,7 +144,7 @@ static class AiService
         if (s.TryGetValue("const", out var c)) return c;
         if (s.TryGetValue("enum", out var e) && e is object[] en && en.Length > 0)
         {
-            var named = en.Where(v => v is string sv && schemaPrompt.Contains("'" + sv + "'")).ToArray();
+            var named = en.Where(v => v is string sv && request.Contains("'" + sv + "'")).ToArray();
             if (named.Length > 0) en = named;
             lock (Pick) return en[Pick.Next(en.Length)];
         }
@@ -150,11 +157,13 @@ static class AiService
         {
             case "object":
                 var props = s.TryGetValue("properties", out var p) ? p as Dictionary<string, object> : null;
-                return props?.ToDictionary(kv => kv.Key, kv => Instance(kv.Value as Dictionary<string, object> ?? new Dictionary<string, object>(), root, text, depth + 1)) ?? new Dictionary<string, object>();
+                return props?.ToDictionary(kv => kv.Key, kv => Instance(kv.Value as Dictionary<string, object> ?? new Dictionary<string, object>(), root, text, depth + 1, kv.Key)) ?? new Dictionary<string, object>();
             case "array":
                 var items = s.TryGetValue("items", out var i) ? i as Dictionary<string, object> : null;
                 return Enumerable.Range(0, (int)Math.Min(Math.Max(Num("minItems", 0), 1), Num("maxItems", 1))).Select(_ => items == null ? null : Instance(items, root, text, depth + 1)).ToList();
             case "string":
+                var listed = field == null ? new string[0] : Listed(field, null);
+                if (listed.Length > 0) return Choose(listed);
                 string str = text;
                 int max = (int)Num("maxLength", int.MaxValue), min = (int)Num("minLength", 0);
                 if (str.Length > max) str = str.Substring(0, max);
@@ -180,17 +189,59 @@ static class AiService
         return null;
     }
 
-    /// <summary>Placeholder strings ("<...>", "...", "…") become the reply text; literal strings and other values stay.</summary>
-    static object Fill(object v, string text)
+    /// <summary>
+    /// Placeholder strings ("<...>", "...", "…", blank) take an allowed value, a name the officer gives where they ask for a name,
+    /// else the reply text; a value marked "or null" is filled only when the words name its key; literal strings and other values stay.
+    /// </summary>
+    static object Fill(object v, string text, string key = null)
     {
         switch (v)
         {
-            case Dictionary<string, object> d: return d.ToDictionary(kv => kv.Key, kv => Fill(kv.Value, text));
-            case List<object> l: return l.Select(x => Fill(x, text)).ToList();
-            case string s: return s.Contains("<") || s.Contains("...") || s.Contains("…") || s.Trim().Length == 0 ? text : s;
+            case Dictionary<string, object> d:
+                return d.ToDictionary(kv => kv.Key, kv => kv.Value is OrNull o ? Named(words, kv.Key) ? Fill(o.Value, text, kv.Key) : null : Fill(kv.Value, text, kv.Key));
+            case List<object> l: return l.Select(x => Fill(x, text, key)).ToList();
+            case string s when s.Contains("<") || s.Contains("...") || s.Contains("…") || s.Trim().Length == 0:
+                var m = Regex.Match(s, @"^<\s*(\w+)((?:\s+or\s+\w+)+)\s*>$");
+                var allowed = m.Success ? Regex.Split(m.Groups[1].Value + m.Groups[2].Value, @"\s+or\s+") : Listed(key, s);
+                if (allowed.Length > 0) return Choose(allowed);
+                if (officerWords == null || !Regex.IsMatch(s, @"\bname\b")) return text;
+                var name = Regex.Match(officerWords, @"(?<!^\s*|[.!?]\s+)(?<![\w'-])[A-Z][\w'-]+(?:[ \t]+[A-Z][\w'-]+)+");
+                return name.Success ? name.Value : null;
             default: return v;
         }
     }
+
+    /// <summary>
+    /// The values a list in the prompt allows for a field: the items (a quoted value, or one bare word, a line, indented) under the
+    /// first line ending in ':' that names the field, else under one that shares a word of six or more letters with its placeholder.
+    /// </summary>
+    static string[] Listed(string key, string placeholder)
+    {
+        var lines = request.Split('\n').Select(l => l.TrimEnd()).ToArray();
+        foreach (string word in new[] { key }.Concat(Regex.Matches(placeholder ?? "", "[A-Za-z]{6,}").Cast<Match>().Select(x => x.Value)).Where(w => !string.IsNullOrEmpty(w)))
+            for (int i = 0; i < lines.Length; i++)
+            {
+                if (!lines[i].EndsWith(":") || !Named(lines[i], word)) continue;
+                var items = lines.Skip(i + 1).Select(l => Regex.Match(l, @"^\s+(?:[•*-]\s*)?(?:""([^""]+)""|'([^']+)'|(\w+)$)")).TakeWhile(x => x.Success)
+                    .Select(x => x.Groups[1].Value + x.Groups[2].Value + x.Groups[3].Value).ToArray();
+                if (items.Length > 0) return items;
+            }
+        return new string[0];
+    }
+
+    /// <summary>Whether <paramref name="text"/> names <paramref name="word"/> as a word of its own (a plural too).</summary>
+    static bool Named(string text, string word) => Regex.IsMatch(text, @"(?<![\w-])" + Regex.Escape(word) + @"s?(?![\w-])", RegexOptions.IgnoreCase);
+
+    /// <summary>One of the allowed values: one the words name, else one at random.</summary>
+    static string Choose(string[] values)
+    {
+        var named = values.Where(v => Named(words, v)).ToArray();
+        if (named.Length > 0) values = named;
+        lock (Pick) return values[Pick.Next(values.Length)];
+    }
+
+    /// <summary>A template value followed by "or null" in the prompt.</summary>
+    sealed class OrNull { public object Value; }
 
     /// <summary>Lenient reader for JSON shapes written in prompts: bare placeholders (&lt;int or null&gt;, ...) allowed.</summary>
     sealed class TemplateReader
@@ -216,7 +267,7 @@ static class AiService
                     if (s[i] != ':') return null;
                     i++;
                     d[key] = Value(ref i);
-                    Junk(ref i);
+                    if (Regex.IsMatch(Junk(ref i), @"\bor\s+null\b", RegexOptions.IgnoreCase)) d[key] = new OrNull { Value = d[key] };
                 }
             }
             if (c == '[')
@@ -254,7 +305,12 @@ static class AiService
         }
 
         void Ws(ref int i) { while (char.IsWhiteSpace(s[i])) i++; }
-        void Junk(ref int i) { while (i < s.Length && ",}]".IndexOf(s[i]) < 0 && s[i] != '"') i++; }
+        string Junk(ref int i)
+        {
+            int at = i;
+            while (i < s.Length && ",}]".IndexOf(s[i]) < 0 && s[i] != '"') i++;
+            return s.Substring(at, i - at);
+        }
     }
     #endregion
 }

@@ -1,7 +1,13 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using EltaRen.Callouts.Llm;
 using EltaRen.Core;
+using EltaRen.Data;
 using LSPD_First_Response.Mod.API;
+using LSPD_First_Response.Mod.Callouts;
 using Rage;
 
 namespace EltaRen.Callouts
@@ -43,8 +49,9 @@ namespace EltaRen.Callouts
 
     /// <summary>
     /// Follows LSPDFR's current callout on a fiber (every 500 ms): a new callout becomes
-    /// <see cref="Current"/>, a running one is marked accepted, and one that goes away is finished
-    /// and written to <see cref="CalloutHistoryStore"/>. <see cref="MostRecent"/> keeps the last one.
+    /// <see cref="Current"/>, described from the callout and CalloutInterface on each poll, a running one
+    /// is marked accepted, and one that goes away is finished and written to <see cref="CalloutHistoryStore"/>.
+    /// <see cref="MostRecent"/> keeps the last one.
     /// </summary>
     internal static class CalloutTracker
     {
@@ -93,17 +100,57 @@ namespace EltaRen.Callouts
                 {
                     string name = Functions.GetCalloutName(h) ?? "Callout";
                     _current = _mostRecent = new CalloutSnapshot { Name = name, InternalName = name, Status = "Displayed", DisplayedAt = DateTime.UtcNow };
-                    Log.Info("CalloutTracker: callout '" + name + "' displayed.");
+                    Describe(_current, h);
+                    Log.Info("CalloutTracker: callout '" + _current.Name + "' displayed.");
                     JsonFile.Raise(SnapshotChanged, "CalloutTracker.SnapshotChanged");
                 }
             }
             var cur = _current;
+            if (cur != null) Describe(cur, h);
             if (cur != null && cur.AcceptedAt == null && Functions.IsCalloutRunning())
             {
                 cur.AcceptedAt = DateTime.UtcNow;
                 cur.Status = "Accepted";
                 JsonFile.Raise(SnapshotChanged, "CalloutTracker.SnapshotChanged");
             }
+        }
+
+        /// <summary>
+        /// Fills the snapshot from the callout behind the handle (its message, advisory, position, street and zone; an LLM call
+        /// is named by its message) and, when CalloutInterface runs, from the callout's CalloutInterface attribute (priority,
+        /// agency, description) and CalloutInterface's incident for it (status, notes).
+        /// </summary>
+        private static void Describe(CalloutSnapshot s, LHandle h)
+        {
+            var c = h?.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Select(f => f.GetValue(h)).OfType<Callout>().FirstOrDefault();
+            if (c == null) return;
+            if (c is LlmDynamicCallout && !string.IsNullOrWhiteSpace(c.CalloutMessage)) s.Name = c.CalloutMessage;
+            Vector3 p = c.CalloutPosition;
+            (s.LocationX, s.LocationY, s.LocationZ, s.Description) = (p.X, p.Y, p.Z, c.CalloutAdvisory ?? "");
+            s.StreetName = World.GetStreetName(p) ?? "";
+            s.Area = ZoneDefinitions.FriendlyNameFor(Functions.GetZoneAtPosition(p)?.GameName);
+            s.Messages = new[] { c.CalloutMessage }.Where(m => !string.IsNullOrWhiteSpace(m)).ToArray();
+
+            var ci = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "CalloutInterface");
+            var attr = c.GetType().GetCustomAttributes(false).FirstOrDefault(a => a.GetType().Name == "CalloutInterfaceAttribute");
+            var items = Member(Member(Member(Member(ci?.GetType("CalloutInterface.CalloutInterface")?.GetProperty("Instance")?.GetValue(null),
+                "terminal"), "IncidentViewController"), "Model"), "Items") as IList;
+            object inc = null;
+            if (items != null) lock (items) inc = items.Cast<object>().LastOrDefault(i => Member(i, "FriendlyName") as string == c.CalloutMessage);
+            if (ci == null || attr == null && inc == null) return;
+            s.HasCalloutInterfaceData = true;
+            s.Priority = Member(attr, "Priority") as string ?? "";
+            s.Agency = Member(attr, "Agency") as string ?? "";
+            if (s.Description.Length == 0) s.Description = Member(attr, "Description") as string ?? "";
+            s.IncidentStatus = Member(inc, "Status")?.ToString() ?? "";
+            if (inc != null) lock (items) s.Messages = s.Messages.Concat(((IEnumerable)Member(inc, "Messages")).Cast<string>()).ToArray();
+        }
+
+        /// <summary>An instance property's or field's value (public or not), or null.</summary>
+        private static object Member(object o, string name)
+        {
+            const BindingFlags any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+            return o == null ? null : o.GetType().GetProperty(name, any)?.GetValue(o) ?? o.GetType().GetField(name, any)?.GetValue(o);
         }
 
         private static void Finish()

@@ -106,11 +106,11 @@ namespace EltaRen.Chat
             return reply;
         }
 
-        /// <summary>Appends the shared reply rules and tone guidance to a persona prompt.</summary>
-        internal static string Finish(StringBuilder sb)
+        /// <summary>Appends the shared reply rules and tone guidance to a persona prompt; <paramref name="fields"/> extends the JSON template.</summary>
+        internal static string Finish(StringBuilder sb, string fields = "")
         {
             sb.AppendLine("Reply as a text message: 1-3 sentences, plain text, no emoji, never break character.");
-            sb.AppendLine("Output ONLY this JSON object: { \"body\": \"<your reply>\" }");
+            sb.AppendLine("Output ONLY this JSON object: { \"body\": \"<your reply>\"" + fields + " }");
             sb.AppendLine(AiToneGuidance.BuildPromptBlock());
             return sb.ToString();
         }

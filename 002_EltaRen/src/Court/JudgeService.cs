@@ -38,8 +38,9 @@ namespace EltaRen.Court
             sb.AppendLine("Your temperament: " + j.Style);
             sb.AppendLine("A police officer, " + ChatService.PlainName(officer) + ", is messaging you, often to ask for an arrest or search warrant.");
             sb.AppendLine("Grant a warrant only when the officer states specific probable cause (who, what, where). Night service (22:00-07:00) needs a specific reason.");
-            sb.AppendLine("When you grant one, also set \"warrant\" in the JSON to an object with: type (\"Arrest\" or \"Search\"), subject (the person's full name), probableCause, searchScope (places to search, or empty) and nightServiceEndorsed (true or false).");
-            string system = ChatService.Finish(sb);
+            sb.AppendLine("When you grant one, fill \"warrant\" in the JSON; otherwise set it to null.");
+            string system = ChatService.Finish(sb, ", \"warrant\": { \"type\": \"<Arrest or Search>\", \"subject\": \"<the person's full name>\", \"probableCause\": \"<who, what, where>\", "
+                + "\"searchScope\": \"<places to search, or empty>\", \"nightServiceEndorsed\": <true or false> } or null");
             var sent = ChatService.PostOfficerMessage(officer, j.Id, body);
             _queue.Enqueue(ChatService.Delay(), () =>
             {

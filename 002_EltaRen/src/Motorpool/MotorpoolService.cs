@@ -426,7 +426,13 @@ namespace EltaRen.Motorpool
                     Rage.Vehicle v = ResolveCheckInTarget(active.Config.PlateText);
                     if (v != null && v.Exists())
                     {
-                        try { finalSnap = CaptureSnapshot(v); }
+                        try
+                        {
+                            finalSnap = CaptureSnapshot(v);
+                            // The live vehicle holds no mileage, oil or counters: carry them forward from the stored snapshot.
+                            var prev = active.LastSnapshot ?? new MotorpoolVehicleStateSnapshot();
+                            (finalSnap.OdometerMiles, finalSnap.OilLifePct, finalSnap.CollisionCount, finalSnap.TicketsIssued) = (prev.OdometerMiles, prev.OilLifePct, prev.CollisionCount, prev.TicketsIssued);
+                        }
                         catch (Exception ex) { Log.Warn("Motorpool: capture threw: " + ex.Message); }
                         try
                         {

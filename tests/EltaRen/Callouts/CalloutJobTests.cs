@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 using EltaRen.Callouts;
 using EltaRen.Callouts.Llm;
+using EltaRen.Data;
 using LSPD_First_Response.Mod.API;
 using LSPD_First_Response.StandIn;
 using Rage;
@@ -103,11 +104,14 @@ namespace Tests.EltaRen.Callouts
             Assert.InRange(spawned.Length, Math.Max(1, plan.peds.Count), 99);
             Assert.InRange(cars.Length, plan.vehicles.Count, 99);
 
-            Assert.True(HostAgent.Until(() => CalloutTracker.Current?.Name == Llm && CalloutTracker.Current.AcceptedAt != null, 3000), HostAgent.Tail());
+            Assert.True(HostAgent.Until(() => CalloutTracker.Current?.InternalName == Llm && CalloutTracker.Current.AcceptedAt != null, 3000), HostAgent.Tail());
             HostCommands.Callout("end");
-            Assert.True(HostAgent.Until(() => CalloutHistoryStore.Snapshot().FirstOrDefault()?.Name == Llm, 3000), HostAgent.Tail());
+            Assert.True(HostAgent.Until(() => CalloutHistoryStore.Snapshot().FirstOrDefault()?.InternalName == Llm, 3000), HostAgent.Tail());
             var entry = CalloutHistoryStore.Snapshot()[0];
-            Assert.Equal("Finished", entry.Status);
+            var at = new Vector3(entry.LocationX, entry.LocationY, entry.LocationZ);
+            Assert.Equal(("Finished", plan.scenario_display_name, plan.scenario_display_name, plan.dispatch_text), (entry.Status, entry.Name, entry.Messages.Single(), entry.Description));
+            Assert.Equal((World.GetStreetName(at), ZoneDefinitions.FriendlyNameFor(Functions.GetZoneAtPosition(at).GameName)), (entry.StreetName, entry.Area));
+            Assert.InRange(spawned.Min(p => p.DistanceTo(at)), 0f, 60f);
             Assert.True(entry.AcceptedAtUtc > DateTime.MinValue && entry.FinishedAtUtc >= entry.AcceptedAtUtc);
 
             // The scene stays until the player is far away, then it is released.

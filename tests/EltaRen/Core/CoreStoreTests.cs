@@ -218,7 +218,7 @@ namespace Tests.EltaRen.Core
         {
             var m = Exchange("test-key", null, "Engine is smoking");
             Assert.Equal(new[] { "officer", "mechanic" }, m.Select(x => x.From));
-            Assert.Equal("Copy: Recent message log (oldest first):", m[1].Body);
+            Assert.Equal("Copy: Engine is smoking", m[1].Body);
             Assert.Null(m[1].Action);
         }
 

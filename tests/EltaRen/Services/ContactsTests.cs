@@ -44,8 +44,7 @@ namespace Tests.EltaRen.Services
             Assert.True(Er.Until(() => PhoneThreadStore.GetThread(officer, number).Messages.Count == 2, 15000), "no reply");
             var reply = PhoneThreadStore.GetThread(officer, number).Messages[1];
             Assert.Equal(("ped", false), (reply.From, reply.IsRead));
-            // The stand-in echoes the prompt's first line; its JSON escapes the apostrophes (\u0027).
-            if (ai) Assert.Equal("Copy: Conversation so far (oldest first). 'OFFICER' is the cop texting you, 'YOU' is what you've already said:", reply.Body);
+            if (ai) Assert.Equal("Copy: Where were you last night?", reply.Body);   // the stand-in answers the officer's latest words
             else Assert.Equal("Yeah? Who is this?", reply.Body);
         }
 

@@ -72,17 +72,34 @@ namespace Tests.EltaRen.Services
         }
 
         [Fact]
-        public void StandInVerdictOutsideTheCourtVocabularyFallsBackToTheTables()
+        public void WithAKeyTheCourtAppliesTheAiVerdictFromThePhaseVocabulary()
         {
-            // The stand-in fills "overallOutcome" with its echo text, which the court must refuse.
             Er.Key(true);
             var c = FileArrest("CourtAi");
             Assert.True(CourtResolver.ResolveNow(c.Id));
-            Assert.NotNull(Lines.WaitFor(1000, "CourtVerdictService failed for case " + c.Id, "not in phase ArrestInitial vocabulary"));
-            Assert.Equal((true, false), (c.LlmFailed, c.LlmGenerated));
+            Assert.Equal((false, true), (c.LlmFailed, c.LlmGenerated));
             Assert.Contains(c.Outcome, FinalOutcomes.Concat(new[] { "Pending Trial" }));
-            Assert.Null(c.InitialTranscript);
-            Assert.Empty(c.PerChargeVerdicts);
+            Assert.NotNull(c.InitialTranscript);
+            Assert.Contains(c.PerChargeVerdicts.Single().Verdict, new[] { "Survived to Trial", "Dismissed at Arraignment", "Pled Down", "Diverted" });
+        }
+
+        [Fact]
+        public void JudgeOnTheBenchSignsAWarrantOnlyWhenTheOfficerAsksForOne()
+        {
+            Er.Key(true);
+            JudgeService.Start();
+            const string officer = "Ofc. Warrant";
+            var judge = JudgeRoster.ForOfficer(officer).First(JudgeRoster.IsActive);
+            var ped = Er.Person("Bench", r => true);
+            bool Replied(int n) => Er.Until(() => ChatThreadStore.GetThread(officer, judge.Id).Count == n, 15000);
+            JudgeService.OnOfficerMessage(officer, judge.Id, "Good evening, Your Honor. Quiet night on Grove Street so far.");
+            Assert.True(Replied(2), "no reply");
+            JudgeService.OnOfficerMessage(officer, judge.Id, "Requesting a search warrant for " + ped.FullName + ": stolen tools seen in his car on Grove Street.");
+            Assert.True(Replied(4), "no reply");
+            var w = Mail(i => i.WarrantPayload?.IssuingJudge == judge.HonorificTitle, 2000).WarrantPayload;
+            Assert.Equal(("Search", ped.FullName, ped.IdentityKey), (w.WarrantType, w.Subject, w.PedId));
+            Assert.Contains("stolen tools seen in his car", w.ProbableCause);
+            Assert.Single(InboxStore.All(), i => i.WarrantPayload?.IssuingJudge == judge.HonorificTitle);
         }
 
         [Theory]
@@ -197,13 +214,17 @@ namespace Tests.EltaRen.Services
             Assert.Equal((car.Config.ModelName, veh), (veh.Model.Name, Er.Player.CurrentVehicle));
             var held = MotorpoolFleetStore.ActiveForProfile(profile);
             Assert.Equal((car.Config.Id, MotorpoolStatus.Assigned, officer), (held.Config.Id, held.Status, held.CurrentOperator));
+            // A drive, stored as the runtime tracker stores it.
+            MotorpoolFleetStore.MutateRecord(car.Config.Id, r => { r.LastSnapshot.OdometerMiles += 12.5; r.LastSnapshot.OilLifePct -= 2; });
 
             Assert.True(MotorpoolService.CheckIn(profile, out err), err);
+            var back = MotorpoolFleetStore.Find(car.Config.Id).LastSnapshot;
+            Assert.Equal((held.LastSnapshot.OdometerMiles + 12.5, held.LastSnapshot.OilLifePct - 2), (back.OdometerMiles, back.OilLifePct));
             Assert.False(veh.Exists());
             Assert.Null(MotorpoolFleetStore.ActiveForProfile(profile));
             Assert.Equal(MotorpoolStatus.Available, MotorpoolFleetStore.Find(car.Config.Id).Status);
             var mail = InboxStore.All().First(i => i.Subject == "Vehicle Return Report — " + car.Config.DisplayName + " (" + car.Config.PlateText + ")");
-            Assert.StartsWith(car.Config.DisplayName + " returned by " + officer, mail.Greeting);
+            Assert.StartsWith(car.Config.DisplayName + " returned by " + officer + " — 12.5 mi on this shift.", mail.Greeting);
         }
 
         [Fact]
