@@ -53,7 +53,7 @@ namespace LSPD_First_Response.Mod.API
         public static LHandle CreatePursuit() { var p = new Pursuit(); lock (Pursuits) Pursuits.Add(p); return p; }
         public static LHandle GetActivePursuit() { lock (Pursuits) return Pursuits.LastOrDefault(p => p.ActiveForPlayer && IsPursuitStillRunning(p)); }
         public static void AddPedToPursuit(LHandle pursuit, Ped ped) { lock (Pursuits) P(pursuit).Suspects.Add(ped); }
-        public static void AddCopToPursuit(LHandle pursuit, Ped ped) { lock (Pursuits) P(pursuit).Cops.Add(ped); Host.Say("[pursuit] unit joined: " + ped); }
+        public static void AddCopToPursuit(LHandle pursuit, Ped ped) => Host.Say("[pursuit] unit joined: " + ped);
         public static Ped[] GetPursuitPeds(LHandle pursuit) { lock (Pursuits) return P(pursuit).Suspects.Where(s => s != null && s.Exists()).ToArray(); }
         public static void SetPursuitCopsCanJoin(LHandle pursuit, bool canJoin) => P(pursuit).CopsCanJoin = canJoin;
         public static void SetPursuitTacticsEnabled(LHandle pursuit, bool enabled) => P(pursuit).Tactics = enabled;
@@ -203,7 +203,7 @@ namespace LSPD_First_Response.StandIn
 
     internal sealed class Pursuit : LHandle
     {
-        internal readonly List<Ped> Suspects = new List<Ped>(), Cops = new List<Ped>();
+        internal readonly List<Ped> Suspects = new List<Ped>();
         internal volatile bool Running = true, ActiveForPlayer, CopsCanJoin, CalledIn, Tactics;
     }
 

@@ -11,8 +11,9 @@
 //   under a line ending in ':' that names the field, or shares a long word with the placeholder), else, asking for a name,
 //   the capitalised name in the officer's words, else the plain reply; "<int ...>" -> 0; a value marked "or null" is filled
 //   only when the words name its key; json_schema -> an instance of the schema sent (enum -> a value picked at random, among
-//   those the prompts name in single quotes if any; a string a list in the prompt gives values for -> one of them; arrays of
-//   one item or minItems; minimal strings/numbers). Among allowed values, one the words name is taken, else one at random.
+//   those the prompts name in single quotes if any; a string a list in the prompt gives values for -> one of them, another
+//   string the plain reply; arrays of one item; integers their minimum or 0, numbers 0, booleans false). Among allowed
+//   values, one the words name is taken, else one at random.
 // Every endpoint needs an "Authorization: Bearer <anything>" header (401 without); the value is not checked.
 using System;
 using System.Collections.Generic;
@@ -28,7 +29,6 @@ static class AiService
 
     internal static (int, object) Handle(HttpListenerRequest req, byte[] body)
     {
-        if (req.HttpMethod != "POST") return (405, Program.Error("method_not_allowed", "POST only"));
         if ((req.Headers["Authorization"] ?? "").Trim().Length <= "Bearer".Length) return (401, Program.Error("invalid_api_key", "No API key provided."));
         switch (req.Url.AbsolutePath.TrimEnd('/'))
         {
@@ -43,7 +43,6 @@ static class AiService
     static byte[] MultipartFile(string contentType, byte[] body)
     {
         var m = Regex.Match(contentType ?? "", "boundary=\"?([^\";]+)\"?");
-        if (!m.Success) throw new FormatException("not multipart/form-data");
         string text = Encoding.GetEncoding(28591).GetString(body);   // byte-for-byte
         foreach (string part in text.Split(new[] { "--" + m.Groups[1].Value }, StringSplitOptions.None))
         {
@@ -57,7 +56,6 @@ static class AiService
     /// <summary>The ICMT text of a RIFF/WAVE file's LIST/INFO chunk, "" when there is none.</summary>
     static string WavComment(byte[] wav)
     {
-        if (wav.Length < 12 || Encoding.ASCII.GetString(wav, 0, 4) != "RIFF" || Encoding.ASCII.GetString(wav, 8, 4) != "WAVE") throw new FormatException("not a WAV file");
         for (int p = 12, size; p + 8 <= wav.Length && (size = BitConverter.ToInt32(wav, p + 4)) >= 0 && p + 8 + size <= wav.Length; p += 8 + size + (size & 1))
         {
             if (Encoding.ASCII.GetString(wav, p, 4) != "LIST" || size < 4 || Encoding.ASCII.GetString(wav, p + 8, 4) != "INFO") continue;
@@ -99,8 +97,7 @@ static class AiService
     static object Chat(Dictionary<string, object> req)
     {
         var messages = ((req.TryGetValue("messages", out var m) ? m as object[] : null) ?? new object[0]).OfType<Dictionary<string, object>>().ToList();
-        string Content(Dictionary<string, object> msg) => msg.TryGetValue("content", out var c) ? c as string
-            ?? string.Join("\n", (c as object[] ?? new object[0]).OfType<Dictionary<string, object>>().Select(p => p.Str("text"))) : "";
+        string Content(Dictionary<string, object> msg) => msg.Str("content") ?? "";
         string lastUser = messages.LastOrDefault(x => x.Str("role") == "user") is Dictionary<string, object> u ? Content(u) : "";
         request = string.Join("\n", messages.Select(Content));
         officerWords = Regex.Matches(lastUser, @"^[ \t]*officer[ \t]*:[ \t]*(\S.*?)\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase).Cast<Match>().LastOrDefault()?.Groups[1].Value;
@@ -114,7 +111,7 @@ static class AiService
         {
             var js = format.TryGetValue("json_schema", out var j) ? j as Dictionary<string, object> : null;
             var schema = (js != null && js.TryGetValue("schema", out var s) ? s as Dictionary<string, object> : null) ?? throw new FormatException("json_schema.schema missing");
-            content = Plain(Program.Json.Serialize(Instance(schema, schema, reply, 0)));
+            content = Plain(Program.Json.Serialize(Instance(schema, reply)));
         }
         else if (format?.Str("type") == "json_object")
         {
@@ -126,50 +123,29 @@ static class AiService
         int prompt = messages.Sum(x => Content(x).Length) / 4, completion = content.Length / 4;
         return new Dictionary<string, object>
         {
-            ["id"] = "chatcmpl-local-" + Environment.TickCount,
-            ["object"] = "chat.completion",
-            ["created"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
-            ["model"] = req.Str("model") ?? "",
-            ["choices"] = new[] { new Dictionary<string, object> { ["index"] = 0, ["message"] = new Dictionary<string, object> { ["role"] = "assistant", ["content"] = content }, ["finish_reason"] = "stop" } },
+            ["choices"] = new[] { new Dictionary<string, object> { ["message"] = new Dictionary<string, object> { ["content"] = content } } },
             ["usage"] = new Dictionary<string, object> { ["prompt_tokens"] = prompt, ["completion_tokens"] = completion, ["total_tokens"] = prompt + completion },
         };
     }
 
-    /// <summary>An instance of a JSON schema: $ref/const/enum/anyOf followed, all properties filled, minimal values.</summary>
-    static object Instance(Dictionary<string, object> s, Dictionary<string, object> root, string text, int depth, string field = null)
+    /// <summary>An instance of a JSON schema: enum followed, all properties filled, minimal values.</summary>
+    static object Instance(Dictionary<string, object> s, string text, string field = null)
     {
-        if (depth > 32) return null;
-        if (s.Str("$ref") is string r)
-            return Instance(r.TrimStart('#', '/').Split('/').Aggregate(root, (d, k) => d[k.Replace("~1", "/").Replace("~0", "~")] as Dictionary<string, object>), root, text, depth + 1);
-        if (s.TryGetValue("const", out var c)) return c;
-        if (s.TryGetValue("enum", out var e) && e is object[] en && en.Length > 0)
+        if (s.TryGetValue("enum", out var e) && e is object[] en)
         {
             var named = en.Where(v => v is string sv && request.Contains("'" + sv + "'")).ToArray();
             if (named.Length > 0) en = named;
             lock (Pick) return en[Pick.Next(en.Length)];
         }
-        foreach (var key in new[] { "anyOf", "oneOf", "allOf" })
-            if (s.TryGetValue(key, out var any) && any is object[] opts && opts.Length > 0)
-                return Instance(opts.OfType<Dictionary<string, object>>().FirstOrDefault(o => o.Str("type") != "null") ?? (Dictionary<string, object>)opts[0], root, text, depth + 1);
-        string type = s.TryGetValue("type", out var t) ? t as string ?? (t as object[])?.OfType<string>().FirstOrDefault(x => x != "null") : s.ContainsKey("properties") ? "object" : null;
-        double Num(string k, double def) => s.TryGetValue(k, out var v) && v != null ? Convert.ToDouble(v) : def;
-        switch (type)
+        switch (s.Str("type"))
         {
-            case "object":
-                var props = s.TryGetValue("properties", out var p) ? p as Dictionary<string, object> : null;
-                return props?.ToDictionary(kv => kv.Key, kv => Instance(kv.Value as Dictionary<string, object> ?? new Dictionary<string, object>(), root, text, depth + 1, kv.Key)) ?? new Dictionary<string, object>();
-            case "array":
-                var items = s.TryGetValue("items", out var i) ? i as Dictionary<string, object> : null;
-                return Enumerable.Range(0, (int)Math.Min(Math.Max(Num("minItems", 0), 1), Num("maxItems", 1))).Select(_ => items == null ? null : Instance(items, root, text, depth + 1)).ToList();
+            case "object": return ((Dictionary<string, object>)s["properties"]).ToDictionary(kv => kv.Key, kv => Instance((Dictionary<string, object>)kv.Value, text, kv.Key));
+            case "array": return new List<object> { Instance((Dictionary<string, object>)s["items"], text) };
             case "string":
-                var listed = field == null ? new string[0] : Listed(field, null);
-                if (listed.Length > 0) return Choose(listed);
-                string str = text;
-                int max = (int)Num("maxLength", int.MaxValue), min = (int)Num("minLength", 0);
-                if (str.Length > max) str = str.Substring(0, max);
-                return str.PadRight(min, '.');
-            case "integer": return (long)Math.Ceiling(Math.Min(Num("minimum", 0), Num("maximum", double.MaxValue)));
-            case "number": return Math.Min(Num("minimum", 0), Num("maximum", double.MaxValue));
+                var listed = Listed(field, null);
+                return listed.Length > 0 ? Choose(listed) : text;
+            case "integer": return s.TryGetValue("minimum", out var min) ? min : 0;
+            case "number": return 0;
             case "boolean": return false;
         }
         return null;
@@ -291,8 +267,7 @@ static class AiService
             string bare = s.Substring(start, i - start).Trim();
             if (double.TryParse(bare, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var n)) return n;
             if (bare == "true" || bare == "false") return bare == "true";
-            if (Regex.IsMatch(bare, "int|number|float|count", RegexOptions.IgnoreCase)) return 0;
-            if (Regex.IsMatch(bare, "bool", RegexOptions.IgnoreCase)) return false;
+            if (Regex.IsMatch(bare, "int", RegexOptions.IgnoreCase)) return 0;
             return null;
         }
 

@@ -236,8 +236,6 @@ namespace Rage
         public bool IsValid() => alive && (Entity == null || Entity.IsValid());
         public bool Exists() => IsValid();
         public void Delete() { alive = false; World.Remove(this); }
-        public float DistanceTo(Vector3 p) => Vector3.Distance(Position, p);
-        public float DistanceTo(ISpatial e) => Vector3.Distance(Position, e.Position);
     }
 
     public struct RelationshipGroup
@@ -276,7 +274,5 @@ namespace Rage
     {
         internal Player(Ped c) { Character = c; }
         public Ped Character { get; internal set; }
-        public string Name { get; set; } = "Player";
-        public float DistanceTo(Vector3 p) => Character.DistanceTo(p);
     }
 }

@@ -13,14 +13,14 @@ namespace Rage
         StopAtDestination = 64, Emergency = 786988, RespectIntersections = 8388608, Normal = 786603
     }
     [Flags] public enum LeaveVehicleFlags { None = 0, WarpOut = 16 }
-    [Flags] public enum AnimationFlags { None = 0, Loop = 1, UpperBodyOnly = 16, SecondaryTask = 32 }
+    [Flags] public enum AnimationFlags { Loop = 1, UpperBodyOnly = 16, SecondaryTask = 32 }
     [Flags] public enum GetEntitiesFlags
     {
         ConsiderHumanPeds = 1, ConsiderAllPeds = 3, ConsiderCars = 4, ConsiderBoats = 16,
         ConsiderAirVehicles = 32, ConsiderGroundVehicles = 4 | 8, ConsiderAllVehicles = 4 | 8 | 16 | 32 | 64, ConsiderAllObjects = 128, ConsiderAllEntities = 3 | 4 | 8 | 16 | 32 | 64 | 128,
         ExcludePlayerPed = 256, ExcludePlayerVehicle = 512, ExcludeEmptyVehicles = 1024, ExcludeOccupiedVehicles = 2048
     }
-    [Flags] public enum TraceFlags { None = 0, IntersectWorld = 1, IntersectVehicles = 2, IntersectPeds = 4, IntersectObjects = 16 }
+    [Flags] public enum TraceFlags { IntersectWorld = 1, IntersectVehicles = 2, IntersectPeds = 4, IntersectObjects = 16 }
     public enum VehicleLockStatus { None = 0, Unlocked = 1, Locked = 2 }
     public enum VehicleClass { Sedans, Motorcycles, Industrial, Utility, Vans, Boats, Helicopters, Planes, Service, Emergency, Commercial }
     public enum WeatherType { Clear }

@@ -76,14 +76,12 @@ namespace Rage
 
     public sealed class GameFiber
     {
-        [ThreadStatic] static GameFiber current;
         readonly Thread thread;
         public GameFiber(ThreadStart start, string name)
         {
             Name = name ?? "fiber";
             thread = new Thread(() =>
             {
-                current = this;
                 try { start(); }
                 catch (ThreadAbortException) { Thread.ResetAbort(); }
                 catch (Exception e) { Host.Out("error", $"GameFiber \"{Name}\" crashed: {e}"); }
@@ -91,7 +89,6 @@ namespace Rage
         }
         public string Name { get; }
         public bool IsAlive => thread.IsAlive;
-        public static GameFiber Current => current;
         public void Start() => thread.Start();
         public static GameFiber StartNew(ThreadStart start) => StartNew(start, null);
         public static GameFiber StartNew(ThreadStart start, string name) { var f = new GameFiber(start, name); f.Start(); return f; }

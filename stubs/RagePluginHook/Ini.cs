@@ -65,7 +65,5 @@ namespace Rage
         public void Write(string section, string key, bool value) => Write(section, key, value ? "true" : "false");
         public void Write(string section, string key, int value) => Write(section, key, value.ToString(CultureInfo.InvariantCulture));
         public void Write(string section, string key, float value) => Write(section, key, value.ToString(CultureInfo.InvariantCulture));
-        public void Write(string section, string key, double value) => Write(section, key, value.ToString(CultureInfo.InvariantCulture));
-        public void Write(string section, string key, object value) => Write(section, key, Convert.ToString(value, CultureInfo.InvariantCulture));
     }
 }

@@ -6,9 +6,6 @@ namespace Rage
     {
         public float X, Y;
         public Vector2(float x, float y) { X = x; Y = y; }
-        public float Length() => (float)Math.Sqrt(X * X + Y * Y);
-        public float DistanceTo(Vector2 o) => (this - o).Length();
-        public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.X - b.X, a.Y - b.Y);
         public static bool operator ==(Vector2 a, Vector2 b) => a.X == b.X && a.Y == b.Y;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
         public override bool Equals(object o) => o is Vector2 v && v == this;
@@ -20,13 +17,12 @@ namespace Rage
     {
         public float X, Y, Z;
         public Vector3(float x, float y, float z) { X = x; Y = y; Z = z; }
-        public static readonly Vector3 Zero = new Vector3(0, 0, 0), One = new Vector3(1, 1, 1);
+        public static readonly Vector3 Zero = new Vector3(0, 0, 0);
         public static readonly Vector3 WorldUp = new Vector3(0, 0, 1), RelativeBack = new Vector3(0, -1, 0), RelativeRight = new Vector3(1, 0, 0);
         public float Length() => (float)Math.Sqrt(LengthSquared());
         public float LengthSquared() => X * X + Y * Y + Z * Z;
         public float DistanceTo(Vector3 o) => Distance(this, o);
         public float DistanceTo2D(Vector3 o) => Distance2D(this, o);
-        public float DistanceTo(ISpatial o) => Distance(this, o.Position);
         public static float Distance(Vector3 a, Vector3 b) => (a - b).Length();
         public static float Distance2D(Vector3 a, Vector3 b) => (float)Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y));
         public static float Dot(Vector3 a, Vector3 b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;

@@ -34,7 +34,7 @@ namespace Rage
             while ((line = System.Console.ReadLine()) != null)
             {
                 line = line.Trim();
-                if (line.Length == 0 || line.StartsWith("#")) continue;
+                if (line.Length == 0) continue;
                 try { if (!Command(line)) break; }
                 catch (Exception e) { Host.Out("runner", "error: " + (e is TargetInvocationException t ? t.InnerException : e)); }
             }
@@ -147,7 +147,7 @@ namespace Rage
             string a1 = w.Count > 1 ? w[1] : "";
             switch (w[0].ToLowerInvariant())
             {
-                case "quit": case "exit": return false;
+                case "quit": return false;
                 case "duty": HostCommand("Duty", a1.Equals("on", StringComparison.OrdinalIgnoreCase)); break;
                 case "pullover": HostCommand("Pullover"); break;
                 case "callout": HostCommand("Callout", a1.ToLowerInvariant(), w.Count > 2 ? string.Join(" ", w.Skip(2)) : null); break;
@@ -174,7 +174,7 @@ namespace Rage
             System.Text.RegularExpressions.Regex.Matches(line, "\"([^\"]*)\"|(\\S+)").Cast<System.Text.RegularExpressions.Match>()
                 .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToList();
 
-        static int KeyCode(string name) => int.TryParse(name, out var n) ? n : (int)((System.Windows.Forms.Keys)Enum.Parse(typeof(System.Windows.Forms.Keys), name, true) & System.Windows.Forms.Keys.KeyCode);
+        static int KeyCode(string name) => (int)((System.Windows.Forms.Keys)Enum.Parse(typeof(System.Windows.Forms.Keys), name, true) & System.Windows.Forms.Keys.KeyCode);
 
         /// <summary>Press and release: down for 4 frames.</summary>
         static void Press(int code)

@@ -4,16 +4,10 @@ using System;
 using System.Threading;
 namespace Rage
 {
-    public enum TaskStatus { None, InProgress, Interrupted, NoTask = 7 }
-
     public sealed class PedTask
     {
         internal readonly ManualResetEvent done = new ManualResetEvent(false);
         internal volatile bool cancel;
-        internal PedTask(Ped p) { Ped = p; }
-        public Ped Ped { get; }
-        public bool IsActive => !done.WaitOne(0);
-        public TaskStatus Status => IsActive ? TaskStatus.InProgress : cancel ? TaskStatus.Interrupted : TaskStatus.NoTask;
         public void WaitForCompletion() => done.WaitOne();
         public void WaitForCompletion(int timeout) => done.WaitOne(timeout);
     }
@@ -26,7 +20,7 @@ namespace Rage
         PedTask Run(Action<PedTask> body)
         {
             Clear();
-            var t = current = new PedTask(ped);
+            var t = current = new PedTask();
             new Thread(() => { try { body(t); } catch { } finally { moveSpeed = 0; t.done.Set(); } }) { IsBackground = true, Name = "task " + ped }.Start();
             return t;
         }
@@ -78,8 +72,7 @@ namespace Rage
 
     public sealed class AnimationDictionary
     {
-        public AnimationDictionary(string name) { Name = name; }
-        public string Name { get; }
+        public AnimationDictionary(string name) { }
         public bool IsLoaded => true;
         public void LoadAndWait() { }
         public static implicit operator AnimationDictionary(string name) => new AnimationDictionary(name);
