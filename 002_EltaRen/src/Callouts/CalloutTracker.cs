@@ -105,8 +105,8 @@ namespace EltaRen.Callouts
                     JsonFile.Raise(SnapshotChanged, "CalloutTracker.SnapshotChanged");
                 }
             }
+            else if (_current != null) Describe(_current, h);
             var cur = _current;
-            if (cur != null) Describe(cur, h);
             if (cur != null && cur.AcceptedAt == null && Functions.IsCalloutRunning())
             {
                 cur.AcceptedAt = DateTime.UtcNow;
