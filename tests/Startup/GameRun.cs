@@ -26,6 +26,8 @@ namespace Tests.Startup
             var before = new HashSet<string>(Directory.GetFiles(Repo.Game, "*", SearchOption.AllDirectories));
             try
             {
+                // A key the player set that the menu does not show; Save must keep it.
+                File.WriteAllText(custom, "[Voip]\r\nDefaultLobbyName=Night shift\r\n");
                 var keys = new List<string> { "duty on", "wait 300", "screenshot radio-closed.png", "key NumPad5", "wait 300", "screenshot out.png",
                     "hold LControlKey", "key F2", "release LControlKey" };
                 // Main page: 12 section pages, then Save (12), Reload (13), Activation (14). Advanced is page 11; BabbleTimeout its 2nd item.

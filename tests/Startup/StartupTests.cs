@@ -64,6 +64,9 @@ namespace Tests.Startup
         }
 
         [Fact]
+        public void SettingsMenuSaveKeepsTheOtherCustomIniKeys() => Assert.Contains("DefaultLobbyName=Night shift", run.CustomIni);
+
+        [Fact]
         public void SettingsMenuReloadTakesCustomIniBack()
         {
             int start = run.Logged("BabbleTimeout")[0];

@@ -27,14 +27,14 @@ namespace NexusDispatch.Handlers
 		public static bool EnableSpeechRecognition = true;
 
 		//Controls
-        public static Keys DispatchKey = Keys.None;
+        public static Keys DispatchKey = Keys.RMenu;
         public static Keys UnitTalkKey = Keys.None;
         public static Keys RadioToggleKey = Keys.NumPad5;
-        public static Keys InterfaceKey = Keys.None;
-        public static Keys InterfaceModifierKey = Keys.None;
+        public static Keys InterfaceKey = Keys.F3;
+        public static Keys InterfaceModifierKey = Keys.LControlKey;
 		public static Keys SettingsKey = Keys.F2;
 		public static Keys SettingsModifierKey = Keys.LControlKey;
-		public static Keys RadioKey = Keys.None;
+		public static Keys RadioKey = Keys.C;
 		public static Keys RadioModifierKey = Keys.None;
 
 		// Shortcuts
@@ -472,21 +472,20 @@ namespace NexusDispatch.Handlers
 			Language = SafeRead(() => ini.ReadString("General", "Language", Language), Language, "General:Language");
 			AgencyCodes = SafeRead(() => ini.ReadString("General", "AgencyCodes", AgencyCodes), AgencyCodes, "General:AgencyCodes");
 			EnableSpeechRecognition = SafeRead(() => ini.ReadBoolean("General", "EnableSpeechRecognition", EnableSpeechRecognition), EnableSpeechRecognition, "General:EnableSpeechRecognition");
-			// Unlike most reads, DispatchKey, UnitTalkKey, InterfaceKey, InterfaceModifier and
-			// RadioKey pass a fixed key name as the INI default rather than the current value.
-			// When custom.ini lacks one of them, the binding becomes that fixed name (for example
-			// F3 for InterfaceKey), not what default.ini set. The current value is used only when
-			// the text does not convert.
-			DispatchKey = SafeRead(() => GetKeysFromString(ini.ReadString("Controls", "DispatchKey", "RMenu"), DispatchKey), DispatchKey, "Controls:DispatchKey");
-			UnitTalkKey = SafeRead(() => GetKeysFromString(ini.ReadString("Controls", "UnitTalkKey", "None"), UnitTalkKey), UnitTalkKey, "Controls:UnitTalkKey");
+			// DispatchKey, UnitTalkKey, InterfaceKey, InterfaceModifier and RadioKey pass the
+			// current key's name as the INI default, so when custom.ini lacks one of them the
+			// binding keeps what default.ini (or the field initializer) set. The current value is
+			// also used when the text does not convert.
+			DispatchKey = SafeRead(() => GetKeysFromString(ini.ReadString("Controls", "DispatchKey", DispatchKey.ToString()), DispatchKey), DispatchKey, "Controls:DispatchKey");
+			UnitTalkKey = SafeRead(() => GetKeysFromString(ini.ReadString("Controls", "UnitTalkKey", UnitTalkKey.ToString()), UnitTalkKey), UnitTalkKey, "Controls:UnitTalkKey");
 			// The current key's name, for example "NumPad5", is the INI default. KeysConverter
 			// parses that name back, so an absent key keeps the existing binding.
 			RadioToggleKey = SafeRead(() => GetKeysFromString(ini.ReadString("Controls", "RadioToggleKey", RadioToggleKey.ToString()), RadioToggleKey), RadioToggleKey, "Controls:RadioToggleKey");
-			InterfaceKey = SafeRead(() => GetKeysFromString(ini.ReadString("Controls", "InterfaceKey", "F3"), InterfaceKey), InterfaceKey, "Controls:InterfaceKey");
-			InterfaceModifierKey = SafeRead(() => GetKeysFromString(ini.ReadString("Controls", "InterfaceModifier", "LControlKey"), InterfaceModifierKey), InterfaceModifierKey, "Controls:InterfaceModifierKey");
+			InterfaceKey = SafeRead(() => GetKeysFromString(ini.ReadString("Controls", "InterfaceKey", InterfaceKey.ToString()), InterfaceKey), InterfaceKey, "Controls:InterfaceKey");
+			InterfaceModifierKey = SafeRead(() => GetKeysFromString(ini.ReadString("Controls", "InterfaceModifier", InterfaceModifierKey.ToString()), InterfaceModifierKey), InterfaceModifierKey, "Controls:InterfaceModifierKey");
 			SettingsKey = SafeRead(() => GetKeysFromString(ini.ReadString("Controls", "SettingsKey", SettingsKey.ToString()), SettingsKey), SettingsKey, "Controls:SettingsKey");
 			SettingsModifierKey = SafeRead(() => GetKeysFromString(ini.ReadString("Controls", "SettingsModifier", SettingsModifierKey.ToString()), SettingsModifierKey), SettingsModifierKey, "Controls:SettingsModifierKey");
-			RadioKey = SafeRead(() => GetKeysFromString(ini.ReadString("Controls", "RadioKey", "C"), RadioKey), RadioKey, "Controls:RadioKey");
+			RadioKey = SafeRead(() => GetKeysFromString(ini.ReadString("Controls", "RadioKey", RadioKey.ToString()), RadioKey), RadioKey, "Controls:RadioKey");
 			RadioModifierKey = SafeRead(() => GetKeysFromString(ini.ReadString("Controls", "RadioModifier", ""), RadioModifierKey), RadioModifierKey, "Controls:RadioModifierKey");
 
 			HotkeysModifierKey = SafeRead(() => GetKeysFromString(ini.ReadString("Hotkeys", "HotkeysModifierKey", ""), HotkeysModifierKey), HotkeysModifierKey, "Hotkeys:HotkeysModifierKey");
@@ -767,13 +766,11 @@ namespace NexusDispatch.Handlers
 		{
 			InitializationFile ini = new InitializationFile("plugins/LSPDFR/NexusDispatch/custom.ini");
 			
-			// Deleting and recreating the file means custom.ini afterwards holds only the keys
-			// written below. Any other key a player had put there is gone. That includes
-			// RadioToggleKey, ShowRadio, EnableRadio, RadioStartPower, the [OpenAI], [Voip],
-			// [Audio], [Staging] and [MDT] settings, and [Backup] Handler. On the next load each
-			// of those comes from default.ini or the field initializer.
-			if (ini.Exists()) ini.Delete();
-			ini.Create();
+			// The file is created only when missing. The keys written below overwrite their
+			// values in custom.ini, and any other key a player had put there is kept. That
+			// includes RadioToggleKey, ShowRadio, EnableRadio, RadioStartPower, the [OpenAI],
+			// [Voip], [Audio], [Staging] and [MDT] settings, and [Backup] Handler.
+			if (!ini.Exists()) ini.Create();
 			//General
 			ini.Write("General", "Callsign", Callsign);
 			ini.Write("General", "Language", Language);
