@@ -77,11 +77,13 @@ namespace Rage
     public sealed class GameFiber
     {
         readonly Thread thread;
+        [ThreadStatic] static GameFiber current;
         public GameFiber(ThreadStart start, string name)
         {
             Name = name ?? "fiber";
             thread = new Thread(() =>
             {
+                current = this;
                 try { start(); }
                 catch (ThreadAbortException) { Thread.ResetAbort(); }
                 catch (Exception e) { Host.Out("error", $"GameFiber \"{Name}\" crashed: {e}"); }
@@ -89,6 +91,7 @@ namespace Rage
         }
         public string Name { get; }
         public bool IsAlive => thread.IsAlive;
+        public static GameFiber CurrentFiber => current;
         public void Start() => thread.Start();
         public static GameFiber StartNew(ThreadStart start) => StartNew(start, null);
         public static GameFiber StartNew(ThreadStart start, string name) { var f = new GameFiber(start, name); f.Start(); return f; }

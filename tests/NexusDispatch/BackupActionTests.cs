@@ -95,6 +95,22 @@ namespace Tests.NexusDispatch
             global::NexusDispatch.API.Functions.Busy(false, false);
             Assert.NotNull(Lines.WaitFor(5000, "starting officer check"));
         }
+
+        /// <summary>Busy ends the pursuit: its check-in stops, so the next pursuit starts a fresh one.</summary>
+        [Fact]
+        public void BusyEndsThePursuitCheckIn()
+        {
+            Assert.NotNull(Fire("available", 5000, "detected player status: Available"));
+            try
+            {
+                Lines.Clear();
+                Assert.NotNull(Fire("pursuit", 5000, "starting pursuit check"));
+                Assert.NotNull(Fire("busy", 5000, "detected player status: Busy"));
+                Lines.Clear();
+                Assert.NotNull(Fire("pursuit", 5000, "starting pursuit check"));
+            }
+            finally { Fire("available", 5000, "detected player status: Available"); }
+        }
         #endregion Jobs
 
         #region Rules

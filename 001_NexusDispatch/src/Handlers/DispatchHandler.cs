@@ -73,6 +73,8 @@ namespace NexusDispatch.Handlers
 
         private System.Delegate _playerStatusHandler;
 
+        private GameFiber _dispatcherFiber;
+
         public DispatchHandler(ActionHandler actionHandler)
         {
             this._actionHandler = actionHandler;
@@ -120,7 +122,7 @@ namespace NexusDispatch.Handlers
 
                 // A fresh Guid in the fiber name keeps a restarted dispatcher from sharing a name
                 // with one that is still winding down.
-                GameFiber.StartNew(Dispatcher, string.Format("nexusdispatch-dispatch-{0}", System.Guid.NewGuid()));
+                _dispatcherFiber = GameFiber.StartNew(Dispatcher, string.Format("nexusdispatch-dispatch-{0}", System.Guid.NewGuid()));
             }
         }
 
@@ -264,6 +266,11 @@ namespace NexusDispatch.Handlers
                 // seconds.
                 GameFiber.Sleep(1000);
 
+                if (!IsRunning || GameFiber.CurrentFiber != _dispatcherFiber)
+                {
+                    break;
+                }
+
                 // The post runs on the game thread, so this pass reads the values the earlier post
                 // left behind, which lag by up to one tick.
                 GameThread.Post(delegate()
@@ -402,6 +409,7 @@ namespace NexusDispatch.Handlers
                         {
                             case PlayerStatus.Code4:
                             case PlayerStatus.Busy:
+                                IsPursuitCheckInRunning = false;
                                 // An interval of zero turns the feature off. A check that is
                                 // already running is not restarted by a repeat status.
                                 if (ConfigHandler.OfficerCheckInterval > 0 && !IsOfficerChecksRunning)
