@@ -133,6 +133,7 @@ namespace Tests.NexusDispatch
         [InlineData("1 Adam 12 dispatch requesting a sergeant for a complaint", "1-ADAM-12", "complaint")]
         [InlineData("Nexus 9 need a supervisor to my location because of a use of force", "NEXUS-9", "a use of force")]
         [InlineData("Nexus 9 send me a supervisor", "NEXUS-9", "")]
+        [InlineData("Nexus 9 need a sergeant to meet the victim", "NEXUS-9", "to meet the victim")]
         [InlineData("   ", "NEXUS-9", "")]
         public void SupervisorReasonIsWhatFollowsTheRequest(string transcript, string callsign, string reason)
         {

@@ -35,7 +35,7 @@ namespace NexusDispatch.Handlers
         /// the supervisor noun is optional, so a bare "sarge" also matches.
         /// </summary>
         private static readonly Regex RequestPhrase = new Regex(
-            @"\b(?:request(?:ing)?|send(?:ing)?|get(?:ting)?|need(?:ing)?|want(?:ing)?|roll(?:ing)?|give|have|put\s+in(?:\s+for)?|call(?:ing)?(?:\s+(?:for|out))?|for|i\s+need|i'?d\s+like|i\s+would\s+like|can\s+i\s+(?:get|have)|may\s+i|let\s+me\s+get)?\s*(?:me|us)?\s*(?:a|an|the)?\s*(?:supervisors?|sergeants?|sgt\.?|sarge|supe|white\s*shirt|watch\s*commander|w\.?\s*c\.?|boss|brass)\b(?:\s*,?\s*(?:on\s+scene|to\s+my\s+(?:location|scene|twenty|20|position|spot|status)|out\s+here|over\s+here|to\s+me|here|code\s*(?:2|two|3|three)|asap|right\s+now|please|when\s+you\s+can|if\s+(?:you\s+can|available)))*",
+            @"\b(?:request(?:ing)?|send(?:ing)?|get(?:ting)?|need(?:ing)?|want(?:ing)?|roll(?:ing)?|give|have|put\s+in(?:\s+for)?|call(?:ing)?(?:\s+(?:for|out))?|for|i\s+need|i'?d\s+like|i\s+would\s+like|can\s+i\s+(?:get|have)|may\s+i|let\s+me\s+get)?\s*(?:me|us)?\s*(?:a|an|the)?\s*(?:supervisors?|sergeants?|sgt\.?|sarge|supe|white\s*shirt|watch\s*commander|w\.?\s*c\.?|boss|brass)\b(?:\s*,?\s*(?:on\s+scene|to\s+my\s+(?:location|scene|twenty|20|position|spot|status)|out\s+here|over\s+here|to\s+me|here|code\s*(?:2|two|3|three)|asap|right\s+now|please|when\s+you\s+can|if\s+(?:you\s+can|available))\b)*",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
         /// <summary>
