@@ -528,7 +528,7 @@ namespace NexusDispatch.UI.Radio
             // When any of them changes, rebuild all elements at the new geometry in one shot.
             if (_activePosX != ConfigHandler.RadioPosX
                 || _activePosY != ConfigHandler.RadioPosY
-                || _activeScaleSrc != ConfigHandler.RadioScale)
+                || _activeScaleSrc != Math.Max(25, Math.Min(200, ConfigHandler.RadioScale)))
             {
                 Rebuild();
                 return;
