@@ -27,6 +27,7 @@ namespace NexusDispatch.VehicleStuff
                 return;
             }
             
+            _isStopping = true;
             GameFiber.StartNew(() =>
             {
                 var validChecked = false;
@@ -39,6 +40,7 @@ namespace NexusDispatch.VehicleStuff
                 if (!valid)
                 {
                     Logging.Warning("cannot stop invalid vehicle", nameof(VehicleWrapper));
+                    _isStopping = false;
                     return;
                 }
 
