@@ -322,6 +322,10 @@ namespace NexusDispatch.Voip
                         try { cl.Dispose(); } catch { }
                         return;
                     }
+                    try { _capture?.Stop(); } catch { }
+                    try { _capture?.Dispose(); } catch { }
+                    try { _client?.Dispose(); } catch { }
+                    try { _playback?.Stop(); } catch { }
                     _playback = pb;
                     _client   = cl;
                     _capture  = cap;
