@@ -43,7 +43,7 @@ namespace EltaRen.Callouts.Llm
             }
 
             // Two attempts total: first try, then one retry on any failure.
-            ScenarioPlan plan = TryOnce(context, attemptNumber: 1);
+            ScenarioPlan plan = TryOnce(template, context, attemptNumber: 1);
             // Any null from TryOnce, whether from a network error, a parse failure or a sanity
             // rejection, triggers exactly one more attempt, so at most two requests and two cost
             // rows are made per call.
@@ -51,10 +51,10 @@ namespace EltaRen.Callouts.Llm
                 return plan;
 
             Log.Info("ScenarioGenerator: first attempt failed, retrying once.");
-            return TryOnce(context, attemptNumber: 2);
+            return TryOnce(template, context, attemptNumber: 2);
         }
 
-        private static ScenarioPlan TryOnce(ScenarioContext context, int attemptNumber)
+        private static ScenarioPlan TryOnce(CalloutTemplate template, ScenarioContext context, int attemptNumber)
         {
             var sw = Stopwatch.StartNew();
             // The model is read before the try so the cost row in finally can always name it, even
@@ -68,8 +68,8 @@ namespace EltaRen.Callouts.Llm
 
             try
             {
-                // The prompt builder is called without a template.
-                var messages = ScenarioPromptBuilder.Build(null, context);
+                // The prompt builder is called with the caller's template.
+                var messages = ScenarioPromptBuilder.Build(template, context);
 
                 // Route through the structured-output schema so the shape
                 // of the response follows ScenarioJsonSchema.
