@@ -119,7 +119,7 @@ namespace EltaRen.Callouts.Llm.Spawning
                 // to the driving lane so it never lands in the middle of the
                 // street.
                 float heading = 0f;
-                // If the native throws, heading stays 0, so the push goes toward +Y rather than
+                // If the native throws, heading stays 0, so the push goes toward +X rather than
                 // across the lane.
                 try
                 {
@@ -129,9 +129,9 @@ namespace EltaRen.Callouts.Llm.Spawning
                 }
                 catch { /* heading available is best-effort */ }
 
-                // Heading + 90 turns the lane direction sideways; e.g. heading 0 gives 90°, so the
-                // point moves 7 m along +Y.
-                double rad = (heading + 90.0) * Math.PI / 180.0;
+                // Game heading (0 = +Y) read as a math angle (0 = +X) points sideways to the lane;
+                // e.g. heading 0 moves the point 7 m along +X.
+                double rad = heading * Math.PI / 180.0;
                 return new Vector3(
                     road.X + (float)(Math.Cos(rad) * 7.0),
                     road.Y + (float)(Math.Sin(rad) * 7.0),
