@@ -334,9 +334,9 @@ namespace EltaRen.Callouts.Llm.Spawning
                 Ped ped = SpawnPedAt(spec, p, i, plan, calloutId, result);
                 if (ped != null)
                 {
-                    // The angle is turned to degrees and 180 is added, so the heading points back
+                    // The angle is turned to degrees and 90 is added, so the heading points back
                     // at the anchor. Values can exceed 360.
-                    try { ped.Heading = (float)((angle * 180.0 / Math.PI) + 180.0); } catch { }
+                    try { ped.Heading = (float)((angle * 180.0 / Math.PI) + 90.0); } catch { }
                     spawned++;
                 }
             }
@@ -374,7 +374,7 @@ namespace EltaRen.Callouts.Llm.Spawning
                 Ped stander = SpawnPedAt(spec, p, i, plan, calloutId, result);
                 if (stander != null)
                 {
-                    try { stander.Heading = (float)((angle * 180.0 / Math.PI) + 180.0); } catch { }
+                    try { stander.Heading = (float)((angle * 180.0 / Math.PI) + 90.0); } catch { }
                     spawned++;
                 }
             }
@@ -569,8 +569,8 @@ namespace EltaRen.Callouts.Llm.Spawning
                 Ped ped = SpawnPedAt(spec, p, i, plan, calloutId, result);
                 if (ped != null)
                 {
-                    // Adding 180° turns each ped to face the ring's centre.
-                    try { ped.Heading = (float)((angle * 180.0 / Math.PI) + 180.0); } catch { }
+                    // Adding 90° turns each ped to face the ring's centre.
+                    try { ped.Heading = (float)((angle * 180.0 / Math.PI) + 90.0); } catch { }
                     spawned++;
                 }
             }
@@ -607,7 +607,7 @@ namespace EltaRen.Callouts.Llm.Spawning
                     // The computed ring position is re-applied so each offset survives any
                     // placement done during the spawn.
                     try { ped.Position = p; } catch { }
-                    try { ped.Heading = (float)((angle * 180.0 / Math.PI) + 180.0); } catch { }
+                    try { ped.Heading = (float)((angle * 180.0 / Math.PI) + 90.0); } catch { }
                     // The scenario is applied last, after position and heading, so it starts from
                     // the final pose.
                     ApplyScenarioAnim(ped, scenarioName);
