@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 using EltaRen.Callouts;
 using EltaRen.Callouts.Llm;
+using EltaRen.Callouts.Llm.Spawning;
 using EltaRen.Data;
 using LSPD_First_Response.Mod.API;
 using LSPD_First_Response.StandIn;
@@ -65,6 +67,15 @@ namespace Tests.EltaRen.Callouts
 
         [Fact]
         public void CalloutEndedWithoutBeingAcceptedIsKeptAsNotAccepted() => host.Run<object>(typeof(CalloutSteps), nameof(CalloutSteps.NotAccepted));
+
+        /// <summary>A caller sent across the road: the node of a north-south street (heading 0) puts the spot 20 m to its side, not along it.</summary>
+        [Fact]
+        public void CallerAcrossTheRoadStandsBesideTheStreetNotDownIt()
+        {
+            var across = (Vector3)typeof(WorldBuilder).GetMethod("ComputeAcrossRoadHint", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { new Vector3(101f, 120f, 30f), 20f });
+            Assert.Equal((120f, 120f), (across.X, across.Y));
+        }
     }
 
     /// <summary>Test steps that run inside the host domain, where EltaRen's duty phase registered the callouts.</summary>

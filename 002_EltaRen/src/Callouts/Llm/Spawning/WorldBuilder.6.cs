@@ -199,7 +199,7 @@ namespace EltaRen.Callouts.Llm.Spawning
                     return global::Rage.Vector3.Zero;
                 }
                 // perpendicular (opposite side of road)
-                double relHeadingToNorth = heading + 90.0;
+                double relHeadingToNorth = heading;
                 double rad = relHeadingToNorth * Math.PI / 180.0;
                 global::Rage.Vector3 across = new global::Rage.Vector3(
                     nodePos.X + (float)(Math.Cos(rad) * distanceMeters),
@@ -426,8 +426,9 @@ namespace EltaRen.Callouts.Llm.Spawning
                 // Peds more than 7m from the node are left where they are.
                 if (nodeDist > 7.0f) return;  // ped clearly off-road
 
-                // Two candidate sides — either perpendicular to road heading.
-                double rad = (nodeHeading + 90.0) * Math.PI / 180.0;
+                // Two candidate sides — either perpendicular to road heading. The game heading
+                // (0 = +Y) read as a math angle (0 = +X) points sideways to the road.
+                double rad = nodeHeading * Math.PI / 180.0;
                 global::Rage.Vector3 sideDir = new global::Rage.Vector3(
                     (float)Math.Cos(rad),
                     (float)Math.Sin(rad),
