@@ -27,7 +27,12 @@ namespace EltaRen.Court
         /// elsewhere.
         /// </summary>
         private static volatile bool _running;
-        private static readonly Random _rng = new Random();
+        // Each thread gets its own Random, seeded from a shared one under a lock, because
+        // resolves run in parallel background tasks and Random is not thread-safe.
+        private static readonly Random _seedRng = new Random();
+        private static readonly System.Threading.ThreadLocal<Random> _tlRng =
+            new System.Threading.ThreadLocal<Random>(() => { lock (_seedRng) { return new Random(_seedRng.Next()); } });
+        private static Random _rng => _tlRng.Value;
 
         // Tracks case ids with an async LLM resolve currently in flight so a
         // poll tick never launches two concurrent resolves for the same case
@@ -124,12 +129,27 @@ namespace EltaRen.Court
             var c = CourtCaseStore.ById(caseId);
             if (c is null) return false;
             if (IsTerminal(c)) return false;
-            // The due time is pushed into the past, so the case reads as due to anything that
-            // checks it.
-            c.ResolutionDueAt = DateTime.Now.AddMilliseconds(-1);
-            // This resolves synchronously on the caller's thread rather than through the
-            // background dispatch used by Tick.
-            ResolveCase(c);
+            // Wait out a background resolve of the same case, then claim the id so none can run
+            // meanwhile.
+            while (true)
+            {
+                lock (_llmInFlightLock) { if (_llmInFlight.Add(c.Id)) break; }
+                System.Threading.Thread.Sleep(50);
+            }
+            try
+            {
+                if (IsTerminal(c)) return false;
+                // The due time is pushed into the past, so the case reads as due to anything that
+                // checks it.
+                c.ResolutionDueAt = DateTime.Now.AddMilliseconds(-1);
+                // This resolves synchronously on the caller's thread rather than through the
+                // background dispatch used by Tick.
+                ResolveCase(c);
+            }
+            finally
+            {
+                lock (_llmInFlightLock) { _llmInFlight.Remove(c.Id); }
+            }
             CourtCaseStore.NotifyChanged();
             return true;
         }
