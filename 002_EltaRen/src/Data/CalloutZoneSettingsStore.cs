@@ -25,6 +25,7 @@ namespace EltaRen.Data
         private static CalloutZoneSettings _settings = new CalloutZoneSettings();
         private static readonly object _lock = new object();
         private static readonly JavaScriptSerializer _json = new JavaScriptSerializer();
+        private static bool _loadFailed;
 
         /// <summary>
         /// Raised after <see cref="Initialize"/>, <see cref="UpdateDepartment"/>
@@ -160,6 +161,7 @@ namespace EltaRen.Data
                     lock (_lock)
                     {
                         _settings = new CalloutZoneSettings();
+                        _loadFailed = false;
                     }
                     return;
                 }
@@ -168,18 +170,20 @@ namespace EltaRen.Data
                 lock (_lock)
                 {
                     _settings = parsed ?? new CalloutZoneSettings();
+                    _loadFailed = false;
                 }
                 int n = parsed?.Departments?.Count ?? 0;
                 Log.Info($"CalloutZoneSettings: loaded {n} department override(s) from {_path}.");
             }
             catch (Exception ex)
             {
-                // After a parse failure the store is empty. The next save replaces the unreadable
-                // file with only the departments updated since then.
+                // After a parse failure the store is empty. The unreadable file is not overwritten
+                // until a later Initialize loads successfully.
                 Log.Error($"CalloutZoneSettings.Load failed for {_path} — using empty defaults.", ex);
                 lock (_lock)
                 {
                     _settings = new CalloutZoneSettings();
+                    _loadFailed = true;
                 }
             }
         }
@@ -191,6 +195,11 @@ namespace EltaRen.Data
         private static void SaveUnsafe()
         {
             if (string.IsNullOrEmpty(_path)) return;
+            if (_loadFailed)
+            {
+                Log.Info($"CalloutZoneSettings: not writing {_path} because it could not be loaded.");
+                return;
+            }
             try
             {
                 var dir = Path.GetDirectoryName(_path);
