@@ -96,7 +96,7 @@ namespace EltaRen.Data
             // Issued + expiry: 5-year renewal cadence typical.
             var issuedDaysAgo = rng.Next(365, 365 * 8); // 1 to 8 years ago
             var issued = DateTime.Today.AddDays(-issuedDaysAgo);
-            // Anyone issued over five years ago already has a past expiry, whatever the status.
+            // Expiry is five years after issue; Valid records past it are rolled forward below.
             var expires = issued.AddYears(5);
 
             // Align with status — Expired drivers have a past expiry, Suspended
@@ -112,6 +112,12 @@ namespace EltaRen.Data
             else if (status == "Suspended")
             {
                 statusReason = SuspendReasons[rng.Next(SuspendReasons.Length)];
+            }
+            else if (status == "Valid")
+            {
+                // Valid records follow the 5-year renewal cadence until the expiry is in the future.
+                while (expires <= DateTime.Today)
+                    expires = expires.AddYears(5);
             }
 
             // Endorsements: ~60% of drivers draw up to two, duplicates skipped.

@@ -232,6 +232,13 @@ namespace Tests.EltaRen.Services
         }
 
         [Fact]
+        public void ValidCdlExpiresInTheFuture()
+        {
+            foreach (var c in Enumerable.Range(0, 60).Select(i => CdlPool.Lookup("Cdl Person" + i)).Where(c => c.Status == "Valid"))
+                Assert.True(c.ExpiresOn > DateTime.Today, c.DriverName + " expires " + c.ExpiresOn.ToString("yyyy-MM-dd"));
+        }
+
+        [Fact]
         public void MedicalCertificatesMatchTheCdlAndChecksRepeat()
         {
             var names = Enumerable.Range(0, 20000).Select(i => "Medcert Person" + i);
