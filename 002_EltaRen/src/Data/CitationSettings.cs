@@ -396,9 +396,10 @@ namespace EltaRen.Data
             }
             catch (Exception ex)
             {
-                // On a read or parse failure the in-memory state is left as it was and only a
-                // warning is logged.
+                // On a read or parse failure the in-memory state is left as it was, a warning is
+                // logged, and saving is turned off so the unreadable file is not overwritten.
                 Log.Warn($"CitationSettings.Load failed: {ex.Message}");
+                _path = null;
             }
         }
 
@@ -417,8 +418,10 @@ namespace EltaRen.Data
                     Custom = new List<CitationDefinition>(_custom),
                 };
                 string json = _json.Serialize(shape);
-                // GetDirectoryName returns null for a root path, hence the fallback.
-                Directory.CreateDirectory(Path.GetDirectoryName(_path) ?? ".");
+                // GetDirectoryName returns null for a root path and empty for a bare file name;
+                // creation is skipped then.
+                string dir = Path.GetDirectoryName(_path);
+                if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
                 File.WriteAllText(_path, json);
             }
             catch (Exception ex)
