@@ -191,9 +191,10 @@ namespace EltaRen.Data
                 {
                     if (string.IsNullOrEmpty(i.Outcome)) { allChecked = false; break; }
                 }
-                // The status is never moved back from ReadyToFile when an outcome is cleared, so
-                // clearing an answer leaves the inspection fileable.
+                // Clearing an outcome moves the status back from ReadyToFile to InProgress, so the
+                // inspection is no longer fileable until every item is answered again.
                 if (allChecked) _active.Status = "ReadyToFile";
+                else if (_active.Status == "ReadyToFile") _active.Status = "InProgress";
             }
             if (changed) NotifyChanged();
             return changed;

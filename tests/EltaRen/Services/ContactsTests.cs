@@ -128,6 +128,22 @@ namespace Tests.EltaRen.Services
         }
 
         [Fact]
+        public void InspectionWithAnAnswerClearedAgainCannotBeFiled()
+        {
+            CommercialInspectionStore.Cancel();
+            Assert.NotNull(CommercialInspectionStore.Start(78u, "TRK456", "Jobuilt", "Hauler", "Commercial", ownerName: "Test Freight"));
+            try
+            {
+                foreach (var item in CommercialInspectionStore.Active.Items) Assert.True(CommercialInspectionStore.UpdateItem(item.Id, "Pass", null));
+                Assert.Equal("ReadyToFile", CommercialInspectionStore.Active.Status);
+                Assert.True(CommercialInspectionStore.UpdateItem("brakes", "", null));
+                Assert.Null(CommercialInspectionStore.Finalize(new CommercialInspectionFinal { Outcome = "Pass" }));
+                Assert.Equal("InProgress", CommercialInspectionStore.Active.Status);
+            }
+            finally { CommercialInspectionStore.Cancel(); }
+        }
+
+        [Fact]
         public void ExtraditionUnitIsDispatchedForAPedWithAnExtraditableWarrant()
         {
             var rec = Er.Person("Fugitive", r => r.Warrant != null && r.Warrant.Extradition != "County only");
