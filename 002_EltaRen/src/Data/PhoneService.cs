@@ -41,6 +41,8 @@ namespace EltaRen.Data
         // from piling up out of order.
         private static readonly HashSet<string> _inFlight = new HashSet<string>();
         private static readonly object _inFlightLock = new object();
+        // Threads that got a new officer message after the pending reply read the thread.
+        private static readonly HashSet<string> _replyAgain = new HashSet<string>();
 
         // No lifecycle work yet; kept as no-op stubs.
         public static void Start() { }
@@ -131,9 +133,9 @@ namespace EltaRen.Data
             string lockKey = officerName + "|" + phone;
             lock (_inFlightLock)
             {
-                // A message sent while a reply is pending schedules nothing new; the pending reply
-                // reads the thread only after its delay, so it still sees the later messages.
-                if (_inFlight.Contains(lockKey)) return;
+                // A message sent while a reply is pending is marked; if the pending reply has
+                // already read the thread, another reply is scheduled when it finishes.
+                if (_inFlight.Contains(lockKey)) { _replyAgain.Add(lockKey); return; }
                 _inFlight.Add(lockKey);
             }
 
@@ -155,7 +157,9 @@ namespace EltaRen.Data
                     {
                         // The gate is released in finally so a failed reply cannot block the
                         // thread forever.
-                        lock (_inFlightLock) { _inFlight.Remove(lockKey); }
+                        bool again;
+                        lock (_inFlightLock) { _inFlight.Remove(lockKey); again = _replyAgain.Remove(lockKey); }
+                        if (again) ScheduleReply(officerName, phone, kind, pedIdentityKey);
                     }
                 });
                 return;
@@ -174,6 +178,7 @@ namespace EltaRen.Data
 
                     // The thread is read only after the delay, so messages sent during the typing
                     // time go into the same prompt.
+                    lock (_inFlightLock) { _replyAgain.Remove(lockKey); }
                     GenerateAndAppendReply(officerName, phone, kind, pedIdentityKey);
                 }
 
@@ -183,7 +188,9 @@ namespace EltaRen.Data
                 }
                 finally
                 {
-                    lock (_inFlightLock) { _inFlight.Remove(lockKey); }
+                    bool again;
+                    lock (_inFlightLock) { _inFlight.Remove(lockKey); again = _replyAgain.Remove(lockKey); }
+                    if (again) ScheduleReply(officerName, phone, kind, pedIdentityKey);
                 }
             });
         }
