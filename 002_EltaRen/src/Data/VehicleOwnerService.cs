@@ -28,6 +28,11 @@ namespace EltaRen.Data {
         /// blocked.
         /// </summary>
         static readonly HashSet<string> _inFlight = new HashSet<string>();
+        /// <summary>
+        /// Holds in-flight keys that received a new officer message the pending reply may not
+        /// have read; one more reply is scheduled when that reply finishes.
+        /// </summary>
+        static readonly HashSet<string> _replyAgain = new HashSet<string>();
         static readonly object _inFlightLock = new object();
 
         // Typing-delay window (whole seconds, inclusive) before the owner's reply arrives.
@@ -121,9 +126,9 @@ namespace EltaRen.Data {
             // after the typing delay already contains it.
             var appended = OwnerThreadStore.Append(officerName, plate, vehicle.OwnerName ?? "", persona.Id, ownerName, officerMsg);
 
-            // If a reply is already pending for this officer and plate, no new one is queued; that
-            // pending reply will still see this message because it reads the thread only after its
-            // delay.
+            // If a reply is already pending for this officer and plate, no extra one is queued while
+            // it is still in its delay, since it reads the thread only afterwards; a message arriving
+            // later gets one follow-up reply.
             ScheduleReply(officerName, vehicle, persona, plate);
             return appended;
         }
@@ -135,7 +140,7 @@ namespace EltaRen.Data {
             // Check and add happen under one lock so two rapid messages can't both pass the check
             // and queue two replies.
             lock (_inFlightLock) {
-                if (_inFlight.Contains(lockKey)) return;
+                if (_inFlight.Contains(lockKey)) { _replyAgain.Add(lockKey); return; }
                 _inFlight.Add(lockKey);
             }
 
@@ -145,13 +150,19 @@ namespace EltaRen.Data {
                     // keeps the continuation on the thread pool, so reply generation never runs on
                     // the game thread.
                     await Task.Delay(_rng.Next(ActiveTypingMinSeconds, ActiveTypingMaxSeconds + 1) * 1000).ConfigureAwait(false);
+                    lock (_inFlightLock) _replyAgain.Remove(lockKey);
                     GenerateAndAppendReply(officerName, vehicle, persona, plate);
                 } catch (Exception ex) {
                     // Catches failures after the delay too, including store appends, so an
                     // exception never escapes the background task unobserved.
                     Log.Error($"VehicleOwnerService.ScheduleReply: typing-delay path threw for '{officerName}' → owner of {plate}.", ex);
                 } finally {
-                    lock (_inFlightLock) _inFlight.Remove(lockKey);
+                    bool again;
+                    lock (_inFlightLock) {
+                        _inFlight.Remove(lockKey);
+                        again = _replyAgain.Remove(lockKey);
+                    }
+                    if (again) ScheduleReply(officerName, vehicle, persona, plate);
                 }
             });
         }
