@@ -376,16 +376,18 @@ namespace EltaRen.Integration
 
         // Ask GTA for a sidewalk-side, ground-Z-correct spawn coord near the
         // landmark so the ped doesn't spawn inside building geometry. The
-        // native writes its result through the pointer passed in; results
+        // native's result comes back through the out vector; results
         // 25m or more from the target are rejected. Falls back to
         // GetGroundZ and finally the raw coord (won't error).
-        private static unsafe Vector3 ResolveSafeSpawnCoord(Vector3 target)
+        private static Vector3 ResolveSafeSpawnCoord(Vector3 target)
         {
             try
             {
-                var dest = new Vector3();
-                var retVal = NativeFunction.CallByName<bool>("GET_SAFE_COORD_FOR_PED",
-                    target.X, target.Y, target.Z, true, new IntPtr(&dest), 16);
+                // An out Vector3 lets the host convert the native's padded vector (X, Y and Z each
+                // in an 8-byte slot), as the other callers of this native do.
+                Vector3 dest;
+                bool retVal = NativeFunction.Natives.GET_SAFE_COORD_FOR_PED<bool>(
+                    target.X, target.Y, target.Z, true, out dest, 16);
                 // An all-zero result is treated as "no coordinate" even when the native reports
                 // success.
                 if (retVal && (dest.X != 0f || dest.Y != 0f || dest.Z != 0f))
