@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using EltaRen.Activity;
@@ -91,6 +93,24 @@ namespace Tests.Bridges
             var items = StpMetadataParser.Parse("~r~pistol~s~,~g~wallet~s~,~o~glass pipe~s~,~r~cocaine~s~");
             Assert.Equal(new[] { "pistol|r|Weapon", "wallet|g|Currency", "glass pipe|o|Paraphernalia", "cocaine|r|Drug" },
                 items.Select(i => i.Name + "|" + i.Color + "|" + i.SuggestedCategory));
+        }
+
+        /// <summary>NPCAI's action line, written to the host's log in two pieces with a scan of the log between them, is still captured.</summary>
+        [Fact]
+        public void NpcaiActionLineWrittenAcrossTwoScansIsCaptured()
+        {
+            const BindingFlags Static = BindingFlags.NonPublic | BindingFlags.Static;
+            string log = Path.Combine(Path.GetTempPath(), "npcai-" + Guid.NewGuid().ToString("N") + ".log");
+            File.WriteAllText(log, "");
+            typeof(NpcaiBridge).GetField("_logPath", Static).SetValue(null, log);
+            typeof(NpcaiBridge).GetField("_lastReadPosition", Static).SetValue(null, 0L);
+            var scan = typeof(NpcaiBridge).GetMethod("ScanForNewEvents", Static);
+            _ = Lines.All;   // capture what the host prints from here on
+            File.AppendAllText(log, "[NPC] Executing action: id_check on PED ");
+            scan.Invoke(null, null);
+            File.AppendAllText(log, "7a3f1\n");
+            scan.Invoke(null, null);
+            Assert.NotNull(Lines.WaitFor(1000, "NPCAI bridge: id_check on PED handle 0x7A3F1"));
         }
     }
 

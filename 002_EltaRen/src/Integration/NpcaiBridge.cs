@@ -13,6 +13,7 @@
 
 using System;
 using System.IO;
+using System.Text;
 using System.Text.RegularExpressions;
 using EltaRen.Core;
 using Rage;
@@ -113,17 +114,26 @@ namespace EltaRen.Integration
 
             string newContent;
             long bytesToRead = currentLength - _lastReadPosition;
+            byte[] buffer = new byte[bytesToRead];
+            int filled = 0;
             // FileShare.ReadWrite is needed because the hook keeps the log open for writing.
             using (var fs = new FileStream(_logPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 fs.Seek(_lastReadPosition, SeekOrigin.Begin);
-                using (var reader = new StreamReader(fs))
-                    newContent = reader.ReadToEnd();
+                while (filled < buffer.Length)
+                {
+                    int n = fs.Read(buffer, filled, buffer.Length - filled);
+                    if (n <= 0) break;
+                    filled += n;
+                }
             }
-            // The offset advances by the length measured before reading. Bytes written after that
-            // measurement are still read now and will be read again on the next scan. A line cut
-            // off at the read boundary is split into two pieces, and neither may match.
-            _lastReadPosition += bytesToRead;
+            if (filled == 0) return;
+            // Only complete lines are consumed. The offset advances past the last newline read, so
+            // a partially written line is read whole on the next scan.
+            int consumed = Array.LastIndexOf(buffer, (byte)'\n', filled - 1) + 1;
+            if (consumed == 0) return;
+            newContent = Encoding.UTF8.GetString(buffer, 0, consumed);
+            _lastReadPosition += consumed;
 
             // Split on \n and trim any trailing \r.
             var lines = newContent.Split('\n');
