@@ -29,7 +29,7 @@ namespace EltaRen.Integration
         private const int CA_CanInvestigate = 3;
         private const int CA_CanFightArmedPedsWhenNotArmed = 5;
         private const int CA_AlwaysFlee = 17;
-        private const int CA_CanChaseTargetOnFoot = 38;
+        private const int CA_CanChaseTargetOnFoot = 21;
         private const int CA_AlwaysFight = 46;
         private const int CA_DisableFleeFromIndirectThreats = 58;
 
