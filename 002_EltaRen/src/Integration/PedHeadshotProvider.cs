@@ -297,6 +297,9 @@ namespace EltaRen.Integration
             if (!wgcOk)
             {
                 Log.Warn("PedHeadshotProvider.Tick: '" + e.FullName + "' could not start WGC — abandoning.");
+                Entry removedWgc;
+                _byName.TryRemove(e.FullName, out removedWgc);
+                try { UnregisterNative(e.Handle); } catch { }
                 return;
             }
 
@@ -304,6 +307,9 @@ namespace EltaRen.Integration
             if (!ExtractPng(e))
             {
                 Log.Warn("PedHeadshotProvider.Tick: '" + e.FullName + "' PNG extract FAILED — abandoning.");
+                Entry removedPng;
+                _byName.TryRemove(e.FullName, out removedPng);
+                try { UnregisterNative(e.Handle); } catch { }
                 return;
             }
 
