@@ -120,6 +120,9 @@ namespace EltaRen.Integration
                     }
                 }
 
+                // Stop may have run while the dictionary was loading; do not play in that case.
+                if (!_active) return;
+
                 // PRIMARY: play the animation ONLY. No secondary/priority/clipset
                 //  calls here — anything else can stack a conflicting layer.
                 player.Tasks.PlayAnimation(dict, AnimName, 8.0f,
