@@ -87,6 +87,15 @@ namespace Tests.Bridges
         [Fact]
         public void StpMintsOnlyFirearmsAndTheSameGunOnTheSamePersonAlwaysRollsTheSame() => InHost(nameof(BridgeSteps.StpWeapon));
 
+        [Theory]
+        [InlineData(1593441988u, "Combat Pistol")]
+        [InlineData(984333226u, "Heavy Shotgun")]
+        [InlineData(2828843422u, "Musket")]
+        public void GunThePlayerPicksUpIsCataloguedUnderItsOwnModel(uint hash, string model)
+        {
+            Assert.Equal(model, host.Run<string>(typeof(BridgeSteps), nameof(BridgeSteps.GroundPickup), hash));
+        }
+
         [Fact]
         public void StpMetadataSplitsIntoItemsKeepingTheirColourAndCategory()
         {
@@ -159,6 +168,14 @@ namespace Tests.Bridges
             Assert.Equal((a.Status, a.SerialNumber, a.OwnerName), (b.Status, b.SerialNumber, b.OwnerName));
             Assert.Equal((Carrier.IdentityKey, "STP severity r"), (a.DiscoveredFromPedId, a.Notes));
             return null;
+        }
+
+        public static string GroundPickup(uint hash)
+        {
+            int before = WeaponsStore.All().Count(w => w.DiscoveredVia == "Ground Pickup");
+            Game.LocalPlayer.Character.Inventory.GiveNewWeapon(hash, 30, false);
+            HostAgent.Until(() => WeaponsStore.All().Count(w => w.DiscoveredVia == "Ground Pickup") > before, 5000);
+            return WeaponsStore.All().Where(w => w.DiscoveredVia == "Ground Pickup").OrderByDescending(w => w.DiscoveredAt).FirstOrDefault()?.Model;
         }
 
         public static object PedCheck(int chance, bool pushed)

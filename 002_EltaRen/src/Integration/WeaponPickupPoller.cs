@@ -402,7 +402,7 @@ namespace EltaRen.Integration
             // Skip non-firearms outright.
             string[] skipTokens = new[]
             {
-                "unarmed", "dagger", "bat", "bottle", "crowbar", "flashlight",
+                "unarmed", "dagger", "weapon_bat", "bottle", "crowbar", "flashlight",
                 "golfclub", "hammer", "hatchet", "knuckle", "knife", "machete",
                 "switchblade", "nightstick", "wrench", "battleaxe", "poolcue",
                 "stone_hatchet", "grenade", "bzgas", "molotov", "stickybomb",
@@ -544,10 +544,10 @@ namespace EltaRen.Integration
             { 2017895192,  "weapon_sawnoffshotgun"   },
             { 3800352039,  "weapon_assaultshotgun"   },
             { 2227010557,  "weapon_bullpupshotgun"   },
-            { 984333226,   "weapon_dbshotgun"        },
+            { 984333226,   "weapon_heavyshotgun"     },
             { 317205821,   "weapon_autoshotgun"      },
             { 94989220,    "weapon_combatshotgun"    },
-            { 2828843422,  "weapon_heavyshotgun"     },
+            { 2828843422,  "weapon_musket"           },
             { 2828843417,  "weapon_musket"           },
             { 100416529,   "weapon_sniperrifle"      },
             { 205991906,   "weapon_heavysniper"      },
