@@ -510,6 +510,12 @@ namespace EltaRen
                     {
                         try
                         {
+                            try { _htmlHost?.Shutdown(); }
+                            catch (Exception shutdownEx) { Log.Warn("OnDuty: previous _htmlHost.Shutdown threw — " + shutdownEx.Message); }
+                            _htmlHost = null;
+                            try { _canvas?.Shutdown(); }
+                            catch (Exception shutdownEx) { Log.Warn("OnDuty: previous _canvas.Shutdown threw — " + shutdownEx.Message); }
+                            _canvas = null;
                             // Only one of _htmlHost and _canvas is ever built here, chosen by
                             // Config.UiMode when the player goes on duty.
                             if (Config.UiMode == UiMode.Html)
