@@ -32,6 +32,7 @@ namespace EltaRen.Motorpool
         };
 
         private static string _path;
+        private static bool _loadFailed;
         /// <summary>
         /// Case-insensitive, so ids differing only in case share one thread.
         /// </summary>
@@ -184,6 +185,7 @@ namespace EltaRen.Motorpool
 
         private static void Load()
         {
+            _loadFailed = false;
             if (string.IsNullOrEmpty(_path)) return;
 
             try
@@ -215,10 +217,11 @@ namespace EltaRen.Motorpool
             catch (Exception ex)
             {
                 // A corrupt or unreadable file is logged and the store starts empty. The file
-                // stays on disk until the next save overwrites it.
+                // stays on disk and saves are skipped so it is not overwritten.
                 Log.Error($"MechanicThreadStore.Load failed for {_path} — starting empty.", ex);
                 lock (_lock)
                 {
+                    _loadFailed = true;
                     _threads = new Dictionary<string, MechanicThread>(StringComparer.OrdinalIgnoreCase);
                 }
             }
@@ -230,7 +233,7 @@ namespace EltaRen.Motorpool
         /// </summary>
         private static void SaveUnsafe()
         {
-            if (string.IsNullOrEmpty(_path)) return;
+            if (string.IsNullOrEmpty(_path) || _loadFailed) return;
 
             try
             {
