@@ -654,8 +654,11 @@ namespace EltaRen.Motorpool
             {
                 // A failed read or parse also leaves the fleet empty. The seed-on-empty step in
                 // Initialize or SwitchActiveProfileIfChanged then saves the default roster over
-                // that file.
+                // that file, so a copy of the unreadable file is kept beside it first. When no copy
+                // can be made, saving stops until the next profile load, so the file is kept.
                 Log.Error("MotorpoolFleetStore.Load failed for " + _path + " — starting empty.", ex);
+                try { if (File.Exists(_path)) File.Copy(_path, _path + ".unreadable", true); }
+                catch (Exception copyEx) { Log.Warn("MotorpoolFleetStore: could not keep a copy of " + _path + ": " + copyEx.Message); _path = null; }
                 lock (_lock) { _records = new Dictionary<string, MotorpoolVehicleRecord>(StringComparer.OrdinalIgnoreCase); }
             }
         }

@@ -103,6 +103,18 @@ namespace Tests.EltaRen.Core
         }
 
         [Fact]
+        public void UnreadableFleetFileIsKeptAsideBeforeTheDefaultFleetIsSeeded()
+        {
+            var dir = Tmp.Dir();
+            MotorpoolUnitTypeStore.Initialize(dir.In("motorpool-unit-types.json"));
+            ProfilesStore.Initialize(dir.In("profiles.json"));
+            File.WriteAllText(dir.In("motorpool-fleet.json"), "{\"records\":{\"unit-1\":");
+            MotorpoolFleetStore.Initialize(dir.In("motorpool-fleet.json"));
+            Assert.NotEmpty(MotorpoolFleetStore.Snapshot());
+            Assert.Equal("{\"records\":{\"unit-1\":", File.ReadAllText(dir.In("motorpool-fleet.json.unreadable")));
+        }
+
+        [Fact]
         public void CustomDepartmentAppearsWithItsRanks()
         {
             var dir = Tmp.Dir();
