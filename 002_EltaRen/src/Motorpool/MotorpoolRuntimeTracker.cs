@@ -28,6 +28,8 @@ namespace EltaRen.Motorpool
         /// volatile so a Stop() from another thread is seen by the loop's while check.
         /// </summary>
         private static volatile bool _running;
+        // Bumped by each Start() so a fiber from an earlier start exits instead of looping on.
+        private static volatile int _generation;
 
         /// <summary>
         /// The previous driver-seat position, used for the distance delta. Null means there is no
@@ -58,6 +60,7 @@ namespace EltaRen.Motorpool
             // Start is a no-op while running, so repeated calls never spawn a second fiber.
             if (_running) return;
             _running = true;
+            _generation++;
             _fiber = GameFiber.StartNew(Loop, "EltaRen.MotorpoolRuntimeTracker");
             Log.Info("MotorpoolRuntimeTracker: tick loop started.");
         }
@@ -76,8 +79,9 @@ namespace EltaRen.Motorpool
 
         private static void Loop()
         {
+            int generation = _generation;
             GameFiber.Sleep(3000); // small initial delay so we don't fire before game world is loaded
-            while (_running)
+            while (_running && generation == _generation)
             {
                 // Each stage has its own try/catch, so a failure in one does not skip the others
                 // or kill the loop.
