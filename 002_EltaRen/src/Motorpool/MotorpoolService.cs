@@ -160,9 +160,11 @@ namespace EltaRen.Motorpool
             }
 
             // ok and finalError are written on the game fiber and read after MainThreaded returns.
-            // If the 5 s ceiling elapses first, ok is still false and error stays null.
+            // If the 5 s ceiling elapses first, the caller gives up the claim and the fiber removes
+            // any vehicle it spawns instead of assigning it.
             bool ok = false;
             string finalError = null;
+            int claim = 0;
             MainThreaded(() =>
             {
                 try
@@ -226,6 +228,11 @@ namespace EltaRen.Motorpool
                     try { player.WarpIntoVehicle(veh, -1); }
                     catch (Exception exW) { Log.Warn("Motorpool: WarpIntoVehicle threw: " + exW.Message); }
 
+                    if (Interlocked.CompareExchange(ref claim, 1, 0) != 0)
+                    {
+                        try { veh.Delete(); } catch {}
+                        return;
+                    }
                     // Persist the holder pinning. ShiftStartSnapshot is the
                     // from-side anchor for the auto-status baseline deltas.
                     DateTime now = DateTime.UtcNow;
@@ -255,8 +262,13 @@ namespace EltaRen.Motorpool
                     Log.Error("Motorpool.CheckOut threw.", ex);
                 }
             });
-            // On a timeout or a silent failure, error keeps its initial null while the result is
-            // false.
+            // A fiber that already claimed the commit counts as success; otherwise a timeout
+            // reports its own error.
+            if (!ok && finalError == null)
+            {
+                if (Interlocked.CompareExchange(ref claim, 2, 0) == 1) ok = true;
+                else error = "Check-out did not finish in time.";
+            }
             if (!ok && finalError != null) error = finalError;
             return ok;
         }
@@ -308,6 +320,7 @@ namespace EltaRen.Motorpool
 
             bool ok = false;
             string finalError = null;
+            int claim = 0;
             MainThreaded(() =>
             {
                 try
@@ -347,6 +360,11 @@ namespace EltaRen.Motorpool
                     {
                         Log.Warn("Motorpool: Respawn WarpIntoVehicle threw: " + exW.Message);
                     }
+                    if (Interlocked.CompareExchange(ref claim, 1, 0) != 0)
+                    {
+                        try { veh.Delete(); } catch {}
+                        return;
+                    }
                     ok = true;
                 }
                 catch (Exception ex)
@@ -356,8 +374,9 @@ namespace EltaRen.Motorpool
                 }
             });
             // Nothing is persisted when the spawn failed or the fiber did not finish within the
-            // ceiling.
-            if (!ok && finalError != null) { error = finalError; return false; }
+            // ceiling; a fiber that already claimed the spawn counts as success.
+            if (!ok && finalError == null && Interlocked.CompareExchange(ref claim, 2, 0) == 1) ok = true;
+            if (!ok) { error = finalError ?? "Respawn did not finish in time."; return false; }
             // Status is left as-is (this is a recovery, not a check-out);
             // only seed ShiftStartSnapshot when it's missing.
             MotorpoolFleetStore.MutateRecord(vehicleId, r =>
@@ -784,7 +803,7 @@ namespace EltaRen.Motorpool
         private static Rage.Vehicle ResolveCheckInTarget(string plate)
         {
             if (string.IsNullOrWhiteSpace(plate)) return null;
-            string want = plate.Trim();
+            string want = NamespacePlate(plate, null);
             try
             {
                 Rage.Ped player = Rage.Game.LocalPlayer?.Character;
@@ -843,9 +862,9 @@ namespace EltaRen.Motorpool
                     string lp = null;
                     try { lp = v.LicensePlate; } catch {}
                     if (string.IsNullOrWhiteSpace(lp)) continue;
-                    // Both sides are trimmed and compared case-insensitively. Unlike ApplyConfig,
-                    // the configured plate is not truncated to 8 characters here.
-                    if (string.Equals(lp.Trim(), plate.Trim(), StringComparison.OrdinalIgnoreCase))
+                    // Both sides are trimmed and compared case-insensitively. As in ApplyConfig,
+                    // the configured plate is truncated to 8 characters here.
+                    if (string.Equals(lp.Trim(), NamespacePlate(plate, null), StringComparison.OrdinalIgnoreCase))
                         return v;
                 }
             }

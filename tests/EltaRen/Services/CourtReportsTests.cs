@@ -242,6 +242,20 @@ namespace Tests.EltaRen.Services
         }
 
         [Fact]
+        public void MotorpoolVehicleWithAPlateOverEightCharactersIsFoundAtCheckIn()
+        {
+            string profile = ProfilesStore.Active?.Id ?? "default";
+            var unit = MotorpoolFleetStore.Snapshot().First(r => r.Status == MotorpoolStatus.Available).Config;
+            string id = MotorpoolFleetStore.Add(new MotorpoolVehicle { DisplayName = "Long Plate 1", ModelName = unit.ModelName, UnitTypeName = unit.UnitTypeName, PlateText = "LONGPLATE1" }, out var err);
+            Assert.True(MotorpoolService.CheckOut(id, "Ofc. Long Plate", profile, out err), err);
+            var veh = Er.Player.CurrentVehicle;
+            Assert.Equal("LONGPLAT", veh.LicensePlate);
+            Assert.True(MotorpoolService.CheckIn(profile, out err), err);
+            Assert.False(veh.Exists());
+            Assert.True(MotorpoolFleetStore.Remove(id));
+        }
+
+        [Fact]
         public void FleetVehiclesNeedARegisteredUnitType()
         {
             var cfg = new MotorpoolVehicle { DisplayName = "Harbor 1", ModelName = "predator", UnitTypeName = "Marine Unit" };
