@@ -235,10 +235,21 @@ namespace EltaRen.Reports
             }
             catch (Exception ex)
             {
-                // Any failure, including unreadable JSON, drops everything read so far. The next
-                // save then writes the empty list over the file.
+                // Any failure, including unreadable JSON, drops everything read so far. A copy of the
+                // file is kept first, since the next save writes the empty list over it.
                 Log.Error("ReportStore.Load failed for " + _path + " — starting empty.", ex);
                 lock (_lock) _reports.Clear();
+                try
+                {
+                    if (System.IO.File.Exists(_path))
+                        System.IO.File.Copy(_path, _path + ".unreadable-" + DateTime.Now.ToString("yyyyMMddHHmmss"), false);
+                }
+                catch (Exception copyEx)
+                {
+                    // Without a copy the file must not be overwritten, so the store stays memory-only.
+                    Log.Error("ReportStore.Load could not copy " + _path + " — saving disabled.", copyEx);
+                    _path = null;
+                }
             }
         }
 

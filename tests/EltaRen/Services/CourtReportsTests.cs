@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using EltaRen.Chat;
 using EltaRen.Core;
@@ -128,6 +129,21 @@ namespace Tests.EltaRen.Services
             if (ai) Assert.Equal((true, null), (mail.Take.StartsWith("Copy: Incident Report " + r.ReportNumber + ": Shoplifting"), r.LastError));
             else Assert.Equal(new[] { "The narrative is thin; cover who, what, when, where and why.", "No subject linked; link the people involved.",
                 "Fill in the form fields; the narrative can't carry everything.", "Sign your paperwork." }, mail.Improvements);
+        }
+
+        [Fact]
+        public void UnreadableReportFileIsKeptAsideBeforeTheEmptyListIsSaved()
+        {
+            string path = Path.Combine(Tests.EltaRen.Core.Tmp.Dir(), "reports.json");
+            File.WriteAllText(path, "[{\"Id\":\"r1\",");
+            try
+            {
+                ReportStore.Initialize(path);
+                Assert.Equal(0, ReportStore.Count);
+                var copy = Directory.GetFiles(Path.GetDirectoryName(path), "reports.json.unreadable-*");
+                Assert.Equal("[{\"Id\":\"r1\",", File.ReadAllText(Assert.Single(copy)));
+            }
+            finally { ReportStore.Initialize(Er.Store("reports.json")); }
         }
 
         [Fact]
