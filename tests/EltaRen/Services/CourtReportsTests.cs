@@ -2,12 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Web.Script.Serialization;
 using EltaRen.Chat;
 using EltaRen.Core;
 using EltaRen.Court;
 using EltaRen.Inbox;
 using EltaRen.Motorpool;
 using EltaRen.Reports;
+using EltaRen.UI.Html;
 using Rage;
 using Xunit;
 
@@ -144,6 +148,26 @@ namespace Tests.EltaRen.Services
                 Assert.Equal("[{\"Id\":\"r1\",", File.ReadAllText(Assert.Single(copy)));
             }
             finally { ReportStore.Initialize(Er.Store("reports.json")); }
+        }
+
+        [Fact]
+        public void EditOfAPendingReportKeepsItsLinksUnlessItSendsNewOnes()
+        {
+            var r = new Report
+            {
+                Id = Guid.NewGuid().ToString("N"), Type = "incident", Title = "Linked", Status = "Pending Review", LinkedSubjects = new List<LinkedSubject>(),
+                LinkedCitationIds = new List<string> { "cit-1" }, LinkedArrestIds = new List<string> { "arr-1" }, LinkedReportIds = new List<string> { "rep-1" },
+            };
+            ReportStore.Add(r);
+            // The page's updateReport message, as the bridge receives it.
+            var bridge = FormatterServices.GetUninitializedObject(typeof(BridgeApi));
+            var handler = typeof(BridgeApi).GetMethod("HandleUpdateReport", BindingFlags.NonPublic | BindingFlags.Instance);
+            object Edit(string p) => handler.Invoke(bridge, new object[] { new JavaScriptSerializer().Deserialize<Dictionary<string, object>>("{\"params\":{\"id\":\"" + r.Id + "\"," + p + "}}") });
+
+            Assert.True((bool)((Dictionary<string, object>)Edit("\"narrative\":\"Added a witness.\""))["ok"]);
+            Assert.Equal(("Added a witness.", "cit-1 arr-1 rep-1"), (r.Narrative, string.Join(" ", r.LinkedCitationIds.Concat(r.LinkedArrestIds).Concat(r.LinkedReportIds))));
+            Edit("\"linkedCitationIds\":[],\"linkedArrestIds\":[],\"linkedReportIds\":[]");
+            Assert.Empty(r.LinkedCitationIds.Concat(r.LinkedArrestIds).Concat(r.LinkedReportIds));
         }
 
         [Fact]

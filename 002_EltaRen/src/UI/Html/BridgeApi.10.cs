@@ -433,8 +433,8 @@ namespace EltaRen.UI.Html
                         }
                     };
 
-                // Absent title, subjects, fields, narrative or signature keep their
-                // previous values; the linked id lists are always replaced.
+                // Absent title, subjects, linked id lists, fields, narrative or signature
+                // keep their previous values.
                 if (p.TryGetValue("title", out var tObj))
                     report.Title = tObj as string;
                 // Sending linkedSubjects also rewrites the legacy first-subject fields, keeping
@@ -445,14 +445,17 @@ namespace EltaRen.UI.Html
                     report.LinkedPedId = report.LinkedSubjects.Count > 0 ? report.LinkedSubjects[0].PedId : null;
                     report.LinkedPedName = report.LinkedSubjects.Count > 0 ? report.LinkedSubjects[0].PedName : null;
                 }
-                // These lists are always overwritten, so a payload that omits them clears the
-                // existing links instead of keeping them.
-                report.LinkedCitationIds = ExtractStringList(p, "linkedCitationIds");
-                report.LinkedArrestIds = ExtractStringList(p, "linkedArrestIds");
+                // These lists are overwritten only when sent, so a payload that omits them keeps
+                // the existing links.
+                if (p.ContainsKey("linkedCitationIds"))
+                    report.LinkedCitationIds = ExtractStringList(p, "linkedCitationIds");
+                if (p.ContainsKey("linkedArrestIds"))
+                    report.LinkedArrestIds = ExtractStringList(p, "linkedArrestIds");
                 // A report cannot link to itself; its own id is removed from the list, ignoring
                 // case.
-                report.LinkedReportIds = ExtractStringList(p, "linkedReportIds")
-                                        .FindAll(rid => !string.Equals(rid, report.Id, StringComparison.OrdinalIgnoreCase));
+                if (p.ContainsKey("linkedReportIds"))
+                    report.LinkedReportIds = ExtractStringList(p, "linkedReportIds")
+                                            .FindAll(rid => !string.Equals(rid, report.Id, StringComparison.OrdinalIgnoreCase));
                 if (p.TryGetValue("fields", out var fObj) && fObj is Dictionary<string, object> fDict)
                 {
                     var fields = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
