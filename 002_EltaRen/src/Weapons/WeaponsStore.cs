@@ -248,7 +248,11 @@ namespace EltaRen.Weapons
                 {
                     _items.Clear();
                     if (loaded != null)
+                    {
+                        foreach (var w in loaded)
+                            w.DiscoveredAt = w.DiscoveredAt.ToLocalTime();
                         _items.AddRange(loaded);
+                    }
                 }
                 // Count is read outside the lock and only feeds the log line.
                 Log.Info($"WeaponsStore: loaded {_items.Count} weapon{(_items.Count == 1 ? "" : "s")} from {_path}.");
