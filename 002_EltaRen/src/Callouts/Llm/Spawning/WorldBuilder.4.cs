@@ -312,9 +312,9 @@ namespace EltaRen.Callouts.Llm.Spawning
                 var ped = SpawnPedAt(p, spot, i, plan, calloutId, result);
                 if (ped != null)
                 {
-                    // Adds 180 degrees to the angle from the centre so each ped turns back toward
+                    // Adds 90 degrees to the angle from the centre so each ped turns back toward
                     // the anchor and the group faces inward.
-                    try { ped.Heading = (float)((angle * 180.0 / Math.PI) + 180.0); } catch { }
+                    try { ped.Heading = (float)((angle * 180.0 / Math.PI) + 90.0); } catch { }
                     ok++;
                 }
             }
