@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 using System.Text.RegularExpressions;
 using EltaRen.Activity;
 using EltaRen.Core;
@@ -141,11 +142,9 @@ namespace EltaRen.Integration
             }
 
             string chunk;
-            // The offset moves by the byte length measured before the read, not by what ReadToEnd
-            // returned. Bytes written between the length check and the read are read now and then
-            // read again on the next tick. A line that is only half written when it is read is
-            // split and can fail the regex.
             long chunkLen = len - _lastReadPosition;
+            byte[] buffer = new byte[chunkLen];
+            int filled = 0;
             try
             {
                 // FileShare.ReadWrite lets the file open while the game still holds it open for
@@ -154,9 +153,14 @@ namespace EltaRen.Integration
                     FileAccess.Read, FileShare.ReadWrite))
                 {
                     fs.Seek(_lastReadPosition, SeekOrigin.Begin);
-                    using (var sr = new StreamReader(fs))
+                    while (filled < buffer.Length)
                     {
-                        chunk = sr.ReadToEnd();
+                        int n = fs.Read(buffer, filled, buffer.Length - filled);
+                        if (n <= 0)
+                        {
+                            break;
+                        }
+                        filled += n;
                     }
                 }
             }
@@ -165,9 +169,16 @@ namespace EltaRen.Integration
                 Log.Warn("PrPickupLogTail: log read failed — " + ex.Message);
                 return;
             }
-            // The offset only moves forward after a successful read, so a failed read is retried
-            // in full on the next tick.
-            _lastReadPosition += chunkLen;
+            // Only complete lines are consumed. The offset advances past the last newline read, so
+            // a partially written line is read whole on the next tick, and a failed read is
+            // retried in full.
+            int consumed = filled == 0 ? 0 : Array.LastIndexOf(buffer, (byte)'\n', filled - 1) + 1;
+            if (consumed == 0)
+            {
+                return;
+            }
+            chunk = Encoding.UTF8.GetString(buffer, 0, consumed);
+            _lastReadPosition += consumed;
 
             foreach (string raw in chunk.Split('\n'))
             {
