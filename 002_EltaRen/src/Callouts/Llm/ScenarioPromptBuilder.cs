@@ -25,6 +25,8 @@ namespace EltaRen.Callouts.Llm
             AppendSystemPreamble(sb);
             AppendAgencyBlock(sb, context);
             AppendShellSeed(sb, context);
+            // A caller's template adds its prompt fragment, so the plan is generated for that template.
+            if (template != null) { sb.AppendLine(template.PromptFragment); sb.AppendLine(); }
             AppendZoneBlock(sb, context);
             AppendOutputShape(sb);
             AppendVariationDirective(sb, context);
