@@ -18,6 +18,8 @@ namespace EltaRen.Data
         private const int ContextMessageCount = 20;
         private static readonly Random _rng = new Random();
         private static readonly HashSet<string> _inFlight = new HashSet<string>();
+        // Keys that got a new officer text after the pending reply may have read the thread.
+        private static readonly HashSet<string> _replyAgain = new HashSet<string>();
 
         /// <summary>Stores the officer's text to the ped's PO and schedules the reply; null when the ped has no PO.</summary>
         public static PoMessage OnOfficerMessage(string officerName, PedRecord ped, string body, string reason)
@@ -36,11 +38,11 @@ namespace EltaRen.Data
             return saved;
         }
 
-        /// <summary>One pending reply per (officer, ped); texts sent meanwhile are read by that reply.</summary>
+        /// <summary>One pending reply per (officer, ped); texts sent during its delay are read by that reply, a later one gets one more reply.</summary>
         private static void ScheduleReply(string officer, PedRecord ped, ParoleOfficerRecord po)
         {
             string key = officer + "|" + ped.IdentityKey;
-            lock (_inFlight) { if (!_inFlight.Add(key)) return; }
+            lock (_inFlight) { if (!_inFlight.Add(key)) { _replyAgain.Add(key); return; } }
             int delayMs;
             lock (_rng) delayMs = _rng.Next(3, 13) * 1000;
             Task.Run(async () =>
@@ -48,6 +50,7 @@ namespace EltaRen.Data
                 try
                 {
                     await Task.Delay(delayMs).ConfigureAwait(false);
+                    lock (_inFlight) _replyAgain.Remove(key);
                     var recent = PoThreadStore.GetThread(officer, ped.IdentityKey)?.Messages ?? new List<PoMessage>();
                     recent = recent.Skip(Math.Max(0, recent.Count - ContextMessageCount)).ToList();
                     string reply = TryGenerateReply(officer, ped, po, recent);
@@ -60,7 +63,12 @@ namespace EltaRen.Data
                         new PoMessage { From = "po", Body = reply, SentAt = DateTime.Now, Status = "Delivered", IsRead = false });
                 }
                 catch (Exception ex) { Log.Error($"PoService: reply for '{ped.FullName}' failed.", ex); }
-                finally { lock (_inFlight) _inFlight.Remove(key); }
+                finally
+                {
+                    bool again;
+                    lock (_inFlight) { _inFlight.Remove(key); again = _replyAgain.Remove(key); }
+                    if (again) ScheduleReply(officer, ped, po);
+                }
             });
         }
 
