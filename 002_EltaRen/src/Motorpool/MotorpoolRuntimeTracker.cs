@@ -417,6 +417,9 @@ namespace EltaRen.Motorpool
         private static Vehicle FindVehicleByPlate(string plate)
         {
             if (string.IsNullOrWhiteSpace(plate)) return null;
+            // The spawned car carries the plate cut to 8 characters, as MotorpoolService.ApplyConfig sets it.
+            string want = plate.Trim();
+            if (want.Length > 8) want = want.Substring(0, 8);
             try
             {
                 // This is a linear scan of every world vehicle each tick, and the first plate
@@ -427,7 +430,7 @@ namespace EltaRen.Motorpool
                     string p = null;
                     try { p = v.LicensePlate; } catch { }
                     if (string.IsNullOrWhiteSpace(p)) continue;
-                    if (string.Equals(p.Trim(), plate.Trim(), StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(p.Trim(), want, StringComparison.OrdinalIgnoreCase))
                         return v;
                 }
             }
