@@ -21,7 +21,7 @@ namespace NexusDispatch {
         /// </summary>
         private bool isRunning = false;
 
-        private NexusDispatchCore gp;
+        private NexusDispatchCore core;
         #endregion Fields
 
         #region Methods
@@ -29,7 +29,7 @@ namespace NexusDispatch {
             Functions.OnOnDutyStateChanged += NexusDispatch_OnOnDutyStateChanged;
             // The core is built once here but only started on going on duty, so constructing it
             // must not touch game state.
-            gp = new NexusDispatchCore();
+            core = new NexusDispatchCore();
         }
 
         // Called when the plugin is terminated
@@ -37,7 +37,7 @@ namespace NexusDispatch {
             // Finally can run without ever going on duty; skipping Stop then avoids tearing down
             // handlers that never started.
             if (isRunning) {
-                gp.Stop();
+                core.Stop();
                 isRunning = false;
             }
         }
@@ -66,7 +66,7 @@ namespace NexusDispatch {
 
             if (CheckDependencies()) {
                 try {
-                    gp.Start();
+                    core.Start();
                     isRunning = true;
                 } catch (FileNotFoundException e) {
                     Logging.Error("Cannot start", "Main", e);

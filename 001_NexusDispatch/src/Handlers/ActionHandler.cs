@@ -75,11 +75,11 @@ namespace NexusDispatch.Handlers
             }
         }
 
-        internal void InvokeAction(string name, Guid g)
+        internal void InvokeAction(string name, Guid guid)
         {
             // Before a successful Initialize, _guid is Empty, so passing Guid.Empty would pass
             // this check.
-            if (g != _guid)
+            if (guid != _guid)
             {
                 Logging.Error("Invalid invoker source for action " + name, "ActionHandler");
                 return;

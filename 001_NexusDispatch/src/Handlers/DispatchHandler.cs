@@ -47,7 +47,7 @@ namespace NexusDispatch.Handlers
 
         private static bool IsPursuitCheckInIntervalReset;
 
-        private System.Guid _g;
+        private System.Guid _actionGuid;
 
         private ConcurrentQueue<string> ActionQueue;
 
@@ -87,9 +87,9 @@ namespace NexusDispatch.Handlers
                 Logging.Info("starting...", nameof(DispatchHandler));
 
                 // The action handler is initialized only once; a restart reuses the same Guid.
-                if (_g == System.Guid.Empty)
+                if (_actionGuid == System.Guid.Empty)
                 {
-                    _g = _actionHandler.Initialize();
+                    _actionGuid = _actionHandler.Initialize();
                 }
 
                 // Game state is read on the game thread; until this post runs, IsPlayerAlive keeps
@@ -612,7 +612,7 @@ namespace NexusDispatch.Handlers
             {
                 // The action is run right away on the event thread, and the dispatcher side reacts
                 // on its next tick.
-                _actionHandler.InvokeAction(action, _g);
+                _actionHandler.InvokeAction(action, _actionGuid);
 
                 Logging.Debug("adding to dispatcher queue", nameof(DispatchHandler));
                 ActionQueue.Enqueue(action);

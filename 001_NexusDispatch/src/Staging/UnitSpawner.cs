@@ -90,14 +90,14 @@ namespace NexusDispatch.Staging
             if (!unitType.HasValue) return false;
 
             // Every native request is made as Code 2, whatever the staged type.
-            var page = EBackupResponseType.Code2;
+            var responseType = EBackupResponseType.Code2;
 
             // LSPDFR's RequestBackup expects coordinates near a road node and returns the
             // spawned vehicle.
             var target = World.GetNextPositionOnStreet(stagingPos);
             // The vehicle is requested at the nearest street position to stagingPos, not at
             // stagingPos itself.
-            vehicle = Functions.RequestBackup(target, page, (EBackupUnitType)unitType.Value);
+            vehicle = Functions.RequestBackup(target, responseType, (EBackupUnitType)unitType.Value);
             if (vehicle == null || !vehicle.Exists())
             {
                 Logging.Warning($"Functions.RequestBackup returned null for {type}", "UnitSpawner");

@@ -280,7 +280,7 @@ namespace EltaRen.Integration
             // hash in our known-asset table. Tried first with an int return and a
             // bool argument, then with a bool return and an int argument; a hash
             // for which both fail is skipped.
-            bool nativeParsostSnapshot = false;
+            bool nativeSucceeded = false;
             try
             {
                 // Only hashes in the known-asset table can be found this way. Path B catches
@@ -315,7 +315,7 @@ namespace EltaRen.Integration
                 }
                 // Set only if the whole loop finishes. Hashes that fail both call shapes are
                 // skipped without failing the path.
-                nativeParsostSnapshot = true;
+                nativeSucceeded = true;
             }
             catch (Exception ex)
             {
@@ -356,7 +356,7 @@ namespace EltaRen.Integration
             // Null, rather than an empty set, means neither path could read the inventory. Tick
             // then returns before touching _lastSeen, so a failed read can't empty the baseline
             // and make every gun the player holds look new on the next tick.
-            if (!nativeParsostSnapshot && !sdkSucceeded) return null;
+            if (!nativeSucceeded && !sdkSucceeded) return null;
             return hashes;
         }
 

@@ -248,10 +248,9 @@ namespace EltaRen.Motorpool
         {
             uint h = Fnv1aOffset;
             if (string.IsNullOrEmpty(s)) return h;
-            var bytes = s;
-            for (int i = 0; i < bytes.Length; i++)
+            for (int i = 0; i < s.Length; i++)
             {
-                h ^= bytes[i];
+                h ^= s[i];
                 h *= Fnv1aPrime;
             }
             return h;

@@ -258,8 +258,8 @@ namespace EltaRen.Callouts.Llm.Spawning
         {
             if (plan.peds == null || plan.peds.Count < 2) return 0;
             if (plan.vehicles == null || plan.vehicles.Count < 2) return 0;
-            var lines = SceneDressing.SpawnParked(anchor, 1, plan.vehicles[0]?.model_category);
-            var a = lines.Count > 0 ? lines[0] : null;
+            var spawned = SceneDressing.SpawnParked(anchor, 1, plan.vehicles[0]?.model_category);
+            var a = spawned.Count > 0 ? spawned[0] : null;
             if (a == null) return 0;
             result.Vehicles.Add(a);
             // The heading is converted to radians. Adding sin and subtracting cos offsets the
