@@ -265,14 +265,14 @@ namespace NexusDispatch.UI.Radio
                 int w = (int)(ScreenInnerW * _activeScale);
                 int h = (int)(ScreenInnerH * _activeScale);
 
-                _screen = new ResRectangle(new Point(x, y), new Size(w, h), Color.FromArgb(0xFF, 0x18, 0x1E, TopBarH));
+                _screen = new ResRectangle(new Point(x, y), new Size(w, h), Color.FromArgb(0xFF, 0x18, 0x1E, 0x28));
                 // cy walks down the screen: each panel is placed at cy, then cy advances by its
                 // height plus the scaled PanelGap.
                 int cy = y;
                 int tbH = (int)(TopBarH * _activeScale);
                 _topBar = new ResRectangle(new Point(x, cy), new Size(w, tbH), Color.FromArgb(0xFF, 0x16, 0x1C, 0x24));
                 _topBarText = new ResText("BT  100%   00:00", new Point(x + 10, cy + (int)(8 * _activeScale)),
-                    _activeScale * 0.42f, Color.FromArgb(0xFF, 0xDC, ChannelKnobY, 250), EFont.ChaletLondon, ResText.Alignment.Left)
+                    _activeScale * 0.42f, Color.FromArgb(0xFF, 0xDC, 0xEB, 250), EFont.ChaletLondon, ResText.Alignment.Left)
                 { Outline = false };
 
                 // TX LED — top-bar right corner, square red/green indicator. Default red (transmitting).
@@ -280,7 +280,7 @@ namespace NexusDispatch.UI.Radio
                 int ledSize = (int)(10 * _activeScale);
                 int ledX = x + w - ledSize - (int)(8 * _activeScale);
                 int ledY = cy + (tbH - ledSize) / 2;
-                _txLed = new ResRectangle(new Point(ledX, ledY), new Size(ledSize, ledSize), Color.FromArgb(0xFF, 0xE6, TopBarH, TopBarH));
+                _txLed = new ResRectangle(new Point(ledX, ledY), new Size(ledSize, ledSize), Color.FromArgb(0xFF, 0xE6, 0x28, 0x28));
                 _txLedVisible = false;
 
                 // Signal bars: 4-bar indicator. Bars are anchored at the same baseline left of the LED
@@ -320,7 +320,7 @@ namespace NexusDispatch.UI.Radio
                 cy += sH + (int)(PanelGap * _activeScale);
 
                 int chH = (int)(ChannelPanelH * _activeScale);
-                _channelPanel = new ResRectangle(new Point(x, cy), new Size(w, chH), Color.FromArgb(0xFF, 0x24, PowerKnobH, 0x86));
+                _channelPanel = new ResRectangle(new Point(x, cy), new Size(w, chH), Color.FromArgb(0xFF, 0x24, 0x4E, 0x86));
                 _channelAgency = new ResText("LOS SANTOS PD", new Point(x + 12, cy + (int)(10 * _activeScale)),
                     _activeScale * 0.42f, Color.FromArgb(0xFF, 0xD7, 0xE6, 0xFF), EFont.ChaletLondon, ResText.Alignment.Left)
                 { Outline = false };
@@ -346,7 +346,7 @@ namespace NexusDispatch.UI.Radio
                 _noteLines = new ResText[maxLines];
                 for (int l = 0; l < maxLines; l++)
                     _noteLines[l] = new ResText("", new Point(x + 12, cy + noteCaptionH + l * noteLineH),
-                        _activeScale * 0.38f, Color.FromArgb(0xFF, 0x14, 0x1C, TopBarH), EFont.ChaletLondon, ResText.Alignment.Left)
+                        _activeScale * 0.38f, Color.FromArgb(0xFF, 0x14, 0x1C, 0x28), EFont.ChaletLondon, ResText.Alignment.Left)
                     { Outline = false };
                 cy += nH + (int)(PanelGap * _activeScale);
 
@@ -411,12 +411,12 @@ namespace NexusDispatch.UI.Radio
                 if (DockController.IsCharging)
                 {
                     _topBarText.Caption = $"CHG {bat,3}%   {gameNow:HH:mm}";
-                    _topBarText.Color = Color.FromArgb(0xFF, 0x8C, ChannelKnobY, 0x96);
+                    _topBarText.Color = Color.FromArgb(0xFF, 0x8C, 0xEB, 0x96);
                 }
                 else
                 {
                     _topBarText.Caption = $"BT  {bat,3}%   {gameNow:HH:mm}";
-                    _topBarText.Color = Color.FromArgb(0xFF, 0xDC, ChannelKnobY, 0xFA);
+                    _topBarText.Color = Color.FromArgb(0xFF, 0xDC, 0xEB, 0xFA);
                 }
                 DockController.ChargingTick();
 
@@ -439,7 +439,7 @@ namespace NexusDispatch.UI.Radio
                 else if (!string.IsNullOrEmpty(_targetPlate))
                 {
                     _channelTalkgroup.Caption = $"PLATE {_targetPlate}";
-                    _channelTalkgroup.Color = Color.FromArgb(0xFF, 0xFF, 0xE6, StatusPanelH);
+                    _channelTalkgroup.Color = Color.FromArgb(0xFF, 0xFF, 0xE6, 0x50);
                 }
                 else
                 {
@@ -476,7 +476,7 @@ namespace NexusDispatch.UI.Radio
                                 ts = now.ToString("HH:mm");
                             }
                             _noteLines[i].Caption = $"{ts}  {TruncateForPanel(entry.Text, charBudget)}";
-                            _noteLines[i].Color = entry.IsFallback ? Color.FromArgb(0xFF, 0x37, 0x46, 0x5F) : Color.FromArgb(0xFF, 0x14, 0x1C, TopBarH);
+                            _noteLines[i].Color = entry.IsFallback ? Color.FromArgb(0xFF, 0x37, 0x46, 0x5F) : Color.FromArgb(0xFF, 0x14, 0x1C, 0x28);
                         }
                         else if (i == 0)
                         {
@@ -647,7 +647,7 @@ namespace NexusDispatch.UI.Radio
                 // keeps alpha between 90 and 255, so the LED dims but never disappears.
                 int blinkA = (int)(172.5 + 82.5 * Math.Sin(cyc * Math.PI * 4));
                 Color c = isTx
-                    ? Color.FromArgb(blinkA, 0xE6, TopBarH, TopBarH)
+                    ? Color.FromArgb(blinkA, 0xE6, 0x28, 0x28)
                     : Color.FromArgb(blinkA, 0x46, 0xE1, 110);
                 e.Graphics.DrawRectangle(
                     new RectangleF(_txLed.Position.X, _txLed.Position.Y + _renderOffY, _txLed.Size.Width, _txLed.Size.Height),
@@ -1035,9 +1035,9 @@ namespace NexusDispatch.UI.Radio
             int chars = (int)(panelInnerWidthPx / charWidthPx);
             chars -= 7; // leave room for the "HH:mm  " prefix + ellipsis safety margin
             if (chars < 8) chars = 8;
-            // The upper clamp reuses StatusPanelH (80) as the 80-character cap. The result is
+            // The upper clamp is the 80-character cap. The result is
             // always in 8..80, so TruncateForPanel's maxLen − 1 never goes below 7.
-            if (chars > StatusPanelH) chars = StatusPanelH;
+            if (chars > 80) chars = 80;
             return chars;
         }
 
@@ -1149,7 +1149,7 @@ namespace NexusDispatch.UI.Radio
                 case "OutOfService":
                 case "ReturnToStation":
                 default:
-                    return Color.FromArgb(0xFF, TopBarH, 0x37, 0x4B);
+                    return Color.FromArgb(0xFF, 0x28, 0x37, 0x4B);
             }
         }
 
@@ -1199,8 +1199,8 @@ namespace NexusDispatch.UI.Radio
             string caption;
             Color captionColor;
             if (level >= 3) { barsFill = SigGreen; caption = "Signal"; captionColor = Color.FromArgb(0xFF, 0xB4, 0xE6, 0xB4); }
-            else if (level == 2) { barsFill = SigYellow; caption = "Weak"; captionColor = Color.FromArgb(0xFF, 0xF0, 0xC8, StatusPanelH); }
-            else if (level == 1) { barsFill = SigYellow; caption = "Poor"; captionColor = Color.FromArgb(0xFF, 0xF0, 0xC8, StatusPanelH); }
+            else if (level == 2) { barsFill = SigYellow; caption = "Weak"; captionColor = Color.FromArgb(0xFF, 0xF0, 0xC8, 0x50); }
+            else if (level == 1) { barsFill = SigYellow; caption = "Poor"; captionColor = Color.FromArgb(0xFF, 0xF0, 0xC8, 0x50); }
             else { barsFill = SigRed; caption = "NO SIGNAL"; captionColor = Color.FromArgb(0xFF, 0xE6, 0x5A, 0x5A); }
             for (int i = 0; i < _signalBars.Length; i++)
                 _signalBars[i].Color = (i < level) ? barsFill : SigDim;
