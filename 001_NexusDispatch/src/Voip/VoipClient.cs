@@ -124,7 +124,7 @@ namespace NexusDispatch.Voip
                         hello["desired_password"] = _desiredPassword;
                     // Capacity is sent only when it is in 1..15. Zero or an out-of-range value
                     // leaves the field out and lets the server choose.
-                    if (_desiredCapacity > 0 && _desiredCapacity <= 15)
+                    if (_desiredCapacity > 0 && _desiredCapacity <= VoipProtocol.MaxLobbyCapacity)
                         hello["desired_capacity"] = _desiredCapacity;
                 }
 
@@ -485,7 +485,7 @@ namespace NexusDispatch.Voip
                         AdvertisedVersions = GetIntArray(msg, "versions");
                         // When max_capacity is missing or not an integer, 15 is assumed. This
                         // matches the upper bound used for desired_capacity.
-                        AdvertisedMaxCapacity = GetInt(msg, "max_capacity", 15);
+                        AdvertisedMaxCapacity = GetInt(msg, "max_capacity", VoipProtocol.MaxLobbyCapacity);
                         OnServerHello?.Invoke();
                         break;
 

@@ -500,7 +500,7 @@ namespace NexusDispatch.Voip
         /// Empty when playback isn't running.</summary>
         public static List<PeerInfo> Snapshot()
         {
-            var list = new List<PeerInfo>(15);
+            var list = new List<PeerInfo>(VoipProtocol.MaxLobbyCapacity);
             VoipPlayback pb;
             lock (_gate) { pb = _playback; }
             if (pb == null) return list;
@@ -1011,7 +1011,7 @@ namespace NexusDispatch.Voip
             var pb = _playback;
             if (pb == null) return;
             // 15 matches the size of _slotCallsign, so every seat gets its mute and volume reset.
-            const int MaxSlotsToClear = 15;
+            const int MaxSlotsToClear = VoipProtocol.MaxLobbyCapacity;
             for (int i = 0; i < MaxSlotsToClear; i++)
             {
                 try { pb.SetPeerMute(i, false); pb.SetPeerVolume(i, 1.0f); }
@@ -1077,7 +1077,7 @@ namespace NexusDispatch.Voip
         // Per-slot callsign cache (15 seats) and the set of slots currently transmitting.
         // _talkingPeers is guarded by its own lock because OnPeerTalk runs on the client's
         // receive thread while Snapshot() runs elsewhere.
-        private static readonly string[] _slotCallsign = new string[15];
+        private static readonly string[] _slotCallsign = new string[VoipProtocol.MaxLobbyCapacity];
         private static readonly HashSet<int> _talkingPeers = new HashSet<int>();
     }
 }

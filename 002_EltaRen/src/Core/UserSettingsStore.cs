@@ -82,7 +82,7 @@ namespace EltaRen.Core
 
             if (_settings.ManualRankIndex < 0) _settings.ManualRankIndex = 0;
             // The manual rank index stays within 0 to 9, so -3 becomes 0 and 12 becomes 9.
-            if (_settings.ManualRankIndex > 9) _settings.ManualRankIndex = 9;
+            if (_settings.ManualRankIndex > Ranks.MaxRankIndex) _settings.ManualRankIndex = Ranks.MaxRankIndex;
 
             // Reject any department not in the framework catalogue.
             bool ok = false;

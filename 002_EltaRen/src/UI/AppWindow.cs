@@ -98,10 +98,9 @@ namespace EltaRen.UI
             };
             ((BaseWidget)_titleBar).Add(_titleLabel);
 
-            // The literal 9 equals CloseDotMargin; for a 400 px frame at x 0 the dot starts at
-            // 377.
-            int closeX = x + ((BaseWidget)_frame).Width - CloseDotSize - 9;
-            int closeY = y + 9;
+            // For a 400 px frame at x 0 the dot starts at 377.
+            int closeX = x + ((BaseWidget)_frame).Width - CloseDotSize - CloseDotMargin;
+            int closeY = y + CloseDotMargin;
 
             // The name comes from the title, so two windows with the same title share a button
             // name.

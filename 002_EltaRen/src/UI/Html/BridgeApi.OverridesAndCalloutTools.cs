@@ -63,7 +63,7 @@ namespace EltaRen.UI.Html {
                     if (newWall    != null) prof.DefaultWallpaperId = newWall.Trim();
                     if (newRank != null) {
                         // Clamp to the rank ladder range 0..9.
-                        prof.ManualRankIndex = Math.Max(0, Math.Min(9, newRank.Value));
+                        prof.ManualRankIndex = Math.Max(0, Math.Min(Ranks.MaxRankIndex, newRank.Value));
                     }
                 });
 
