@@ -296,7 +296,7 @@ namespace EltaRen.Integration
                         int r = NativeFunction.CallByName<int>("HAS_PED_GOT_WEAPON",
                             (NativeArgument)player,
                             (NativeArgument)testHash,
-                            (NativeArgument)(bool)false);
+                            (NativeArgument)false);
                         has = r != 0;
                     }
                     catch

@@ -461,14 +461,12 @@ namespace EltaRen.Motorpool
                 return h;
             }
 
-            string str = s;
-
-            for (int i = 0; i < str.Length; i++)
+            for (int i = 0; i < s.Length; i++)
             {
-                char c = str[i];
+                char c = s[i];
                 // Each UTF-16 char is hashed as one unit, not per byte. Keeping it this way keeps
                 // existing seeds stable.
-                h ^= (uint)c;
+                h ^= c;
                 // Unsigned multiplication wraps modulo 2^32, and the default unchecked context
                 // does not throw on overflow.
                 h *= Fnv1aPrime;

@@ -273,8 +273,7 @@ namespace EltaRen.Callouts.Llm.Spawning
             // The spot behind A is searched for clear ground before B spawns there, with B facing
             // the same way as A.
             Vector3 bSpot = FindClearSpotNear(behind, 6.0f, result, 25f);
-            var spawnedB = SceneDressing.SpawnAtExact(bSpot, a.Heading, plan.vehicles[1]?.model_category);
-            var b = spawnedB;
+            var b = SceneDressing.SpawnAtExact(bSpot, a.Heading, plan.vehicles[1]?.model_category);
             if (b != null) result.Vehicles.Add(b);
             // The midpoint between the two vehicles becomes the meeting point for both drivers. If
             // B failed to spawn, it falls back to A's position.
