@@ -23,7 +23,7 @@ using Events = NexusDispatch.API.Events;
 
 namespace Tests.Bridges
 {
-    /// <summary>Issue 12 jobs, with both parts loaded and on duty as the host runs them (see <see cref="HostDomain"/>).</summary>
+    /// <summary>Bridge jobs, with both parts loaded and on duty as the host runs them (see <see cref="HostDomain"/>).</summary>
     [Collection("servers")]
     public class BridgeTests : IClassFixture<HostDomain>
     {

@@ -8,7 +8,7 @@ using Functions = global::NexusDispatch.API.Functions;
 
 namespace Tests.Startup
 {
-    /// <summary>Issue 2 (the runner) and issue 6 (NexusDispatch from its start), asserted on one run of the real runner.</summary>
+    /// <summary>The runner and NexusDispatch from its start, asserted on one run of the real runner.</summary>
     public class StartupTests : IClassFixture<GameRun>
     {
         // Where the default settings put the status HUD (StatusTextPosX/Y) and the handset radio (RadioPosX/Y), 1920x1080.
@@ -17,7 +17,7 @@ namespace Tests.Startup
 
         public StartupTests(GameRun run) { this.run = run; }
 
-        #region Issue 2: the runner
+        #region The runner
         [Fact]
         public void DutyOnStartsBothPlugins()
         {
@@ -43,7 +43,7 @@ namespace Tests.Startup
         }
         #endregion
 
-        #region Issue 6: NexusDispatch from its start
+        #region NexusDispatch from its start
         [Fact]
         public void NumPad5ShowsTheHandsetRadio()
         {
@@ -90,7 +90,7 @@ namespace Tests.Startup
         #endregion
     }
 
-    /// <summary>Issue 6: the public API changes the player's status (NexusDispatch started in-process).</summary>
+    /// <summary>The public API changes the player's status (NexusDispatch started in-process).</summary>
     public class ApiStatusTests : IClassFixture<Tests.NexusDispatch.NexusFixture>
     {
         [Fact]

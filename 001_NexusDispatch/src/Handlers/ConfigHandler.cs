@@ -171,7 +171,7 @@ namespace NexusDispatch.Handlers
 		public static int MaxStagedPerType = 3;        // max staged units per backup type at once
 		public static int MdtPushChance = 35;		   // % chance backup has already run the plate
 		public static string MdtPushAudio = "auto";	   // "auto","beep","chirp","short","seq"
-		public static bool ShowRadioAnimation = true;  // full-screen radio prop animation (T9)
+		public static bool ShowRadioAnimation = true;  // full-screen radio prop animation
 		
 		//OpenAI / Whisper / Intent
 		public static string OpenAiApiKey = "";
@@ -195,12 +195,12 @@ namespace NexusDispatch.Handlers
 		// Speech
 		public static int MaxRecordingSeconds = 15;
 
-		// NexusNET VOIP (T1)
+		// NexusNET VOIP
 		public static bool EnableVoip = false;
 		public static string VoipServer = "wss://voip.radio-relay.example/ws";
 		public static string ActivationServer = "";
 
-		// T7: silence dispatcher/backup audio while the officer's NexusNET chatter
+		// Silence dispatcher/backup audio while the officer's NexusNET chatter
 		// is playing, so radio chatter and dispatch TTS do not overlap.
 		public static bool SilenceDispatchDuringChatter = true;
 
@@ -210,15 +210,15 @@ namespace NexusDispatch.Handlers
 		public static string VoipDefaultLobbyName = "";
 		public static int VoipDefaultLobbySize = 10;
 
-		// T13: radio FX on remote VOIP playback, toggleable.
+		// Radio FX on remote VOIP playback, toggleable.
 		public static bool VoipRadioFxEnabled = true;
 
-		// T16: talk-over leading-edge guard (ms). A remote talker is only heard once
+		// Talk-over leading-edge guard (ms). A remote talker is only heard once
 		// they have spoken continuously for this long, so a single click/bump does
 		// not fire 'X is talking'. Range 0-2000.
 		public static int TalkOverGuardMs = 150;
 
-		// T4.10: toggle VOIP radio list.
+		// Toggle VOIP radio list.
 		public static bool ShowRadioList = true;
 		public static bool RadioListAutoHide = true;
 

@@ -17,7 +17,7 @@ using Xunit;
 
 namespace Tests.EltaRen.Callouts
 {
-    /// <summary>Issue 11 jobs: the callouts in the runner, and the LLM callout with both parts on duty in-process (<see cref="HostDomain"/>).</summary>
+    /// <summary>Callout jobs: the callouts in the runner, and the LLM callout with both parts on duty in-process (<see cref="HostDomain"/>).</summary>
     [Collection("servers")]
     public class CalloutJobTests : IClassFixture<HostDomain>
     {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests.EltaRen.Services
 {
-    /// <summary>Issue 9: phone, parole officers, vehicle owners, meetups, commercial-driver papers, extradition.</summary>
+    /// <summary>Phone, parole officers, vehicle owners, meetups, commercial-driver papers, extradition.</summary>
     [Collection("servers")]
     public class ContactsTests
     {

@@ -17,7 +17,7 @@ using Xunit;
 
 namespace Tests.EltaRen.Services
 {
-    /// <summary>Issue 10: court, reports and supervision, squad chat, motorpool.</summary>
+    /// <summary>Court, reports and supervision, squad chat, motorpool.</summary>
     [Collection("servers")]
     public class CourtReportsTests
     {

@@ -20,10 +20,10 @@ namespace EltaRen.Callouts.Llm
         private Vector3 _spawnPoint;
         private Blip _areaBlip;
         private bool _sceneReached;
-        /// <summary>P40 — tracks whether the idle moving vehicle has yielded
+        /// <summary>Tracks whether the idle moving vehicle has yielded
         /// to the player's emergency lights. Once true, we stop trying.</summary>
         private bool _pulloverYielded;
-        /// <summary>P42 — periodic check for the "smoke should disappear when
+        /// <summary>Periodic check for the "smoke should disappear when
         /// fire goes out" rule. Throttled to every 2 s inside Process().</summary>
         private DateTime _lastSmokeFireCheck = DateTime.MinValue;
 
@@ -130,7 +130,7 @@ namespace EltaRen.Callouts.Llm
                     Log.Warn("LlmDynamicCallout: SET_NEW_WAYPOINT threw — " + ex.Message);
                 }
 
-                // P40 — attach a visible blip directly to the moving suspect
+                // Attach a visible blip directly to the moving suspect
                 // vehicle. Game's standard "SUSPECT VEHICLE" blip color (red,
                 // sprite 225 = SPRITE_CAR) so the player can pick it out and
                 // chase. Only for moving-scene plans, since static
@@ -184,7 +184,7 @@ namespace EltaRen.Callouts.Llm
 
         private static void KickoffBackgroundGen()
         {
-            // P14: snapshot the recent callout state on the main Rage thread
+            // Snapshot the recent callout state on the main Rage thread
             // (cheap), then do the LLM call inside a background Task.Run — the
             // main fiber must never block on an HTTP round trip. No-op if the
             // cache is full.
@@ -199,7 +199,7 @@ namespace EltaRen.Callouts.Llm
                     .Take(5)
                     .ToList() ?? new List<string>();
 
-                // P24: also seed the LLM with the recently generated
+                // Also seed the LLM with the recently generated
                 // scenario_types from the cache. Without this signal the LLM
                 // happily regenerates the same category from call to call.
                 List<string> cachedRecent = PreGenCache.RecentGeneratedTypes();
@@ -239,7 +239,7 @@ namespace EltaRen.Callouts.Llm
 
         private Vector3 PickSpawnPoint()
         {
-            // P21: if the LLM nominated a curated location_category AND we
+            // If the LLM nominated a curated location_category AND we
             // have pack coords for it near the player, use those coordinates
             // first. Falls back to the generic road/ped finder if the pack
             // lookup misses or the candidate position fails the safety nets.
@@ -248,7 +248,7 @@ namespace EltaRen.Callouts.Llm
                 Ped player = Game.LocalPlayer?.Character;
                 if (player != null && player.Exists() && !string.IsNullOrWhiteSpace(_plan?.location_category))
                 {
-                    // P23: policy snap. Runs unconditionally over the
+                    // Policy snap. Runs unconditionally over the
                     // scenario_type. The LLM may have shipped a
                     // trespass/break-in plan with a public location_category
                     // like "downtown_ls". Coerce to a nearby private property
@@ -297,7 +297,7 @@ namespace EltaRen.Callouts.Llm
         }
 
         /// <summary>
-        /// P23: override LLM-chosen location_category to a private-property
+        /// Override LLM-chosen location_category to a private-property
         /// category when scenario_type indicates a trespass / break-in /
         /// prowler class. Public streets are NEVER the right answer for
         /// trespass dispatches.
@@ -362,7 +362,7 @@ namespace EltaRen.Callouts.Llm
                 + "Keeping LLM's '" + plan.location_category + "'.");
         }
 
-        // P16: snaps a hint to a ped-safe coord so the curated-pack path keeps
+        // Snaps a hint to a ped-safe coord so the curated-pack path keeps
         // safety nets even though it bypasses SpawnLocationFinder.
         private static Vector3 TryMakeSpawnable(Vector3 hint)
         {
@@ -525,14 +525,14 @@ namespace EltaRen.Callouts.Llm
                     }
                 }
 
-                // P16: per-callout escalation state machine.
+                // Per-callout escalation state machine.
                 EscalationDriver.Tick(_world);
 
-                // P40: pull-over-yield for moving scenes. If the player is
+                // Pull-over-yield for moving scenes. If the player is
                 // close with their siren on, clear the suspect driver's task.
                 TickPulloverYield();
 
-                // P42: when a paired fire dies, also remove the smoke plume
+                // When a paired fire dies, also remove the smoke plume
                 // so the cop doesn't see "no fire + smoke" floating in midair.
                 TickSmokeAfterFireCleanup();
             }
@@ -571,7 +571,7 @@ namespace EltaRen.Callouts.Llm
         }
 
         /// <summary>
-        /// P24.5.10: after End, schedule a fiber that will hard-cleanup the
+        /// After End, schedule a fiber that will hard-cleanup the
         /// world entities after either 15 minutes OR when the player drives
         /// 750m away from the scene anchor — whichever comes first.
         /// </summary>
@@ -630,7 +630,7 @@ namespace EltaRen.Callouts.Llm
         }
 
         /// <summary>
-        /// P40 detection helper: determines if a plan should trigger the
+        /// Detection helper: determines if a plan should trigger the
         /// "put a suspect blip on the moving vehicle" path. Triggers on
         /// either the explicit <c>scene_motion=moving_focal_vehicle</c>
         /// declaration or the legacy scenario_type substring detection
@@ -657,7 +657,7 @@ namespace EltaRen.Callouts.Llm
         }
 
         /// <summary>
-        /// P42: remove paired smoke plumes when their co-located fire vanishes.
+        /// Remove paired smoke plumes when their co-located fire vanishes.
         /// Polled every 2 s: if any tracked PairedWithFire smoke handle has no
         /// burning fire within 5 m, release it — so the player stops seeing
         /// "smoke in mid-air with no fire".
@@ -700,7 +700,7 @@ namespace EltaRen.Callouts.Llm
         }
 
         /// <summary>
-        /// P40: when a moving-scene plan is active and the player pulls up
+        /// When a moving-scene plan is active and the player pulls up
         /// within 35 m of the suspect vehicle with the siren on, clear the
         /// driver's drive task and let GTA AI react. Fires once.
         /// </summary>

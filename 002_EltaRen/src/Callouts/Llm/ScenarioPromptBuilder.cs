@@ -48,7 +48,7 @@ namespace EltaRen.Callouts.Llm
         // Section builders
         // -----------------------------------------------------------------
 
-        // P33: scenario-shell seed mode — restore specialty-shell injection
+        // Scenario-shell seed mode — restore specialty-shell injection
         // that the freeform pivot disabled. Picks one shell from the
         // SpecialtyPlaybookRegistry pool weighted by current zone+time+department,
         // hands it to the LLM as a CREATIVE SEED. The LLM retains full freedom
@@ -193,7 +193,7 @@ namespace EltaRen.Callouts.Llm
             sb.AppendLine();
         }
 
-        // P33: per-agency prompt section so the LLM produces a call that fits
+        // Per-agency prompt section so the LLM produces a call that fits
         // the officer's law domain (Ranger an animal escape, not a vehicle pursuit;
         // Highway a vehicle theft on I-5, not a transit dispute).
         private static void AppendAgencyBlock(StringBuilder sb, ScenarioContext context)
@@ -594,14 +594,14 @@ namespace EltaRen.Callouts.Llm
             sb.AppendLine();
         }
 
-        // P31: hard anti-repetition. Earlier prompt was soft ("don't repeat") and
+        // Hard anti-repetition. Earlier prompt was soft ("don't repeat") and
         // the model still produced 3-in-a-row duplicates. Now we list the recent
         // callouts in the SYSTEM prompt (not just the user message), with an
         // explicit "refuse to produce any of these" rule + family-blocking by
         // category (DUI / wrong-way / drunk-driver are THE SAME call by nature).
         private static void AppendVariationDirective(StringBuilder sb, ScenarioContext context)
         {
-            // P33: scene-shape rotation — if a shape appeared in the recent
+            // Scene-shape rotation — if a shape appeared in the recent
             // 3 calls at all, or any shape appeared 2+ times across the recent
             // history, ban it from this call. This forces a non-trivial diversity
             // over a session instead of the same shape spammed.
@@ -630,7 +630,7 @@ namespace EltaRen.Callouts.Llm
             foreach (string rc in context.RecentCallouts)
                 sb.Append("  - ").AppendLine(rc);
             sb.AppendLine();
-            // P31: family-block. List the call FAMILIES so the model can't dodge
+            // Family-block. List the call FAMILIES so the model can't dodge
             // by renaming.
             sb.AppendLine("P31: SCENARIO-TYPE FAMILY blocklist — any call falling into one of the");
             sb.AppendLine("recent FAMILIES below is rejected. Pick from a DIFFERENT family:");
@@ -662,7 +662,7 @@ namespace EltaRen.Callouts.Llm
         }
 
         /// <summary>
-        /// P33: enforce varied scene_shape values across consecutive calls. The
+        /// Enforce varied scene_shape values across consecutive calls. The
         /// recent-history list (newest-first) lets us derive a forbidden set:
         ///   - Any shape in the 3 most recent calls → forbidden.
         ///   - Any shape used 2+ times anywhere in the history → forbidden.
@@ -803,7 +803,7 @@ namespace EltaRen.Callouts.Llm
             if (!string.IsNullOrWhiteSpace(context.Weather))
                 sb.AppendLine($"  Weather:             {context.Weather}");
 
-            // P33: ambient traffic density. Surface counts (and a derived qualitative
+            // Ambient traffic density. Surface counts (and a derived qualitative
             // tier) so the LLM picks scenarios that match how crowded the area really
             // is — a high-traffic city street should NOT produce a "vehicle parked
             // oddly" scenario when dispatch knows dozens of cars are already there.
@@ -816,7 +816,7 @@ namespace EltaRen.Callouts.Llm
             sb.AppendLine("      around; quiet-area scenarios (abandoned_vehicle, prowler, suspicious");
             sb.AppendLine("      vehicle parked) read wrong when the street is bustling.");
 
-            // P33: hard ban if the location itself signals heavy ambient traffic.
+            // Hard ban if the location itself signals heavy ambient traffic.
             // Spawning more focal vehicles on a busy street feels like the cop
             // just placed cars on the curb.
             bool isBusyStreet = (context.CurrentLocationKind == LocationKind.CityStreet
@@ -859,7 +859,7 @@ namespace EltaRen.Callouts.Llm
             if (context.ActivePatrolZones != null && context.ActivePatrolZones.Count > 0)
                 sb.AppendLine($"  Department patrols:  {string.Join(", ", context.ActivePatrolZones)}");
 
-            // P33: surface the available location categories explicitly so the LLM
+            // Surface the available location categories explicitly so the LLM
             // cross-references its scenario_type against reality. Without this the
             // model would pick a generic scenario_type and accept whatever category
             // the code falls back to.

@@ -21,7 +21,7 @@ namespace EltaRen.UI.Html
             // any record has been changed below.
             IReadOnlyList<EltaRen.Motorpool.MotorpoolVehicleRecord> snap = EltaRen.Motorpool.MotorpoolFleetStore.Snapshot();
 
-            // C28: lazy-repair tripwire. For any vehicle whose status is
+            // Lazy-repair tripwire. For any vehicle whose status is
             // Maintenance but has no repair start or ETA, start the lazy
             // repair now using the current Motorpool Fleet Budget. Lets an
             // admin set Maintenance in the editor and have the cap apply
@@ -57,7 +57,7 @@ namespace EltaRen.UI.Html
             // stays consistent with who actually holds the vehicle.
             string currentProfileId = Core.ProfilesStore.Active?.Id ?? "default";
 
-            // C19: overlay AI driver assignments + synthetic "InService" status for
+            // Overlay AI driver assignments + synthetic "InService" status for
             // fleet vehicles driven by an AI officer. The assignment table is
             // rebuilt on every call.
             Dictionary<string, string> aiAssignments;
@@ -105,7 +105,7 @@ namespace EltaRen.UI.Html
                     displayStatus = EltaRen.Motorpool.MotorpoolStatus.InService.ToString();
                 }
 
-                // Per-row "yours" flag (C27): operatorIsMine is true only when the
+                // Per-row "yours" flag: operatorIsMine is true only when the
                 // row is currently checked out by THIS officer on THIS profile.
                 bool operatorIsMine = rec.CurrentOperatorIsPlayer
                                    && string.Equals(rec.OperatorProfileId, currentProfileId, StringComparison.OrdinalIgnoreCase);
@@ -143,7 +143,7 @@ namespace EltaRen.UI.Html
                     ["collisionCount"]   = dyn.CollisionCount,
                     ["ticketsIssued"]    = dyn.TicketsIssued,
                     ["snapshotAt"]       = dyn.CapturedAtUtc.ToString("o"),
-                    // C28 (slice 2): per-vehicle repair plan. progress is
+                    // Per-vehicle repair plan. progress is
                     // computed server-side, so a refresh mid-repair picks up
                     // wherever the shop actually is.
                     ["repairProgress"]     = EltaRen.Motorpool.MotorpoolRepairPlanner.Progress(rec, DateTime.UtcNow),
@@ -457,7 +457,7 @@ namespace EltaRen.UI.Html
                 // The parse ignores case, so "maintenance" and "Maintenance" are the same request.
                 if (!Enum.TryParse<EltaRen.Motorpool.MotorpoolStatus>(statusStr, true, out EltaRen.Motorpool.MotorpoolStatus newStatus))
                     return new Dictionary<string, object> { ["ok"] = false, ["error"] = "Unknown status." };
-                // C28: route the Maintenance transition through the lazy-repair
+                // Route the Maintenance transition through the lazy-repair
                 // planner so the per-vehicle drift target picks up the active
                 // Motorpool Fleet Budget the moment the status flips. Any other
                 // transition clears any prior plan.
@@ -468,7 +468,7 @@ namespace EltaRen.UI.Html
                     // repair plan is not restarted.
                     if (r.Status == newStatus) return;
                     r.Status = newStatus;
-                    // C19: Available always releases anyone holding the slot.
+                    // Available always releases anyone holding the slot.
                     if (newStatus == EltaRen.Motorpool.MotorpoolStatus.Available)
                     {
                         r.CurrentOperator = "";
@@ -498,7 +498,7 @@ namespace EltaRen.UI.Html
             }
         }
 
-        // C28 (slice 2): Send To Shop. Takes a vehicle out of service for
+        // Send To Shop. Takes a vehicle out of service for
         // repair. The caller specifies only the vehicle id; the planner is
         // responsible for caps + ETA. Refuses while the player has the
         // vehicle checked out and when the vehicle is Destroyed.

@@ -119,7 +119,7 @@ namespace EltaRen.UI.Html
             Data.RecordsStore.RecordsChanged += OnRecordsChanged;
             Court.CourtCaseStore.CasesChanged += OnCourtCasesChanged;
             Activity.ActivityLog.LogChanged += OnActivityLogChanged;
-            // PR2-01: live-update listeners. Without these, the React side only
+            // Live-update listeners. Without these, the React side only
             // saw new data on tab remount (e.g. clicking Reports) — anyone with the
             // tab already open had to manually re-navigate. Pushing on save means
             // the user sees rows the moment a save completes regardless of tab.
@@ -321,7 +321,7 @@ namespace EltaRen.UI.Html
                         payload = new Dictionary<string, object> { { "ok", true } };
                         break;
 
-                    // PR2-05: Charge + Citation pool endpoints. Both front the
+                    // Charge + Citation pool endpoints. Both front the
                     // IssueDialog's combo box.
                     case "getCitationsPool":
                         payload = SerialiseCitationsPool();
@@ -339,7 +339,7 @@ namespace EltaRen.UI.Html
                         payload = HandleIssueArrest(envelope);
                         break;
 
-                    // PR2-03: Court Cases.
+                    // Court Cases.
                     case "getCourtCases":
                         payload = SerialiseCourtCases();
                         break;
@@ -354,7 +354,7 @@ namespace EltaRen.UI.Html
                         HandleSetInputFocused(envelope);
                         break;
 
-                    // PR2-07: native MDT window drag, started from the React title bar.
+                    // Native MDT window drag, started from the React title bar.
                     case "beginWindowDrag":
                         Main.BeginWindowDrag();
                         break;
@@ -369,7 +369,7 @@ namespace EltaRen.UI.Html
                         payload = SerialiseActivityLog();
                         break;
 
-                    // ── PR2-01 reports endpoints ──
+                    // ── Reports endpoints ──
                     case "getReports":
                         payload = SerialiseReports();
                         break;
@@ -416,7 +416,7 @@ namespace EltaRen.UI.Html
                         payload = HandleRequestLlmCallout();
                         break;
 
-                    // ── PR2-04 inbox endpoints ──
+                    // ── Inbox endpoints ──
                     case "getInbox":
                         payload = SerialiseInbox();
                         break;
@@ -429,7 +429,7 @@ namespace EltaRen.UI.Html
                         payload = HandleDeleteInboxItem(envelope);
                         break;
 
-                    // ── PR2-06 live lookup endpoints ──
+                    // ── Live lookup endpoints ──
                     case "getRecentVehicles":
                         payload = SerialiseRecentVehicles();
                         break;
@@ -463,7 +463,7 @@ namespace EltaRen.UI.Html
                         payload = HandleRemoveVehicleUserFlag(envelope);
                         break;
 
-                    // ── PR2-07: progression ──
+                    // ── Progression ──
                     case "getProgression":
                         payload = SerialiseProgression();
                         break;
@@ -485,7 +485,7 @@ namespace EltaRen.UI.Html
                         payload = HandleRestartSetupWizard();
                         break;
 
-                    // ── PR2-06 dev/operator: simulate a single phase-zero callout ──
+                    // ── Dev/operator: simulate a single phase-zero callout ──
                     case "triggerPhaseZeroCallout":
                         payload = HandleTriggerPhaseZeroCallout();
                         break;
@@ -512,7 +512,7 @@ namespace EltaRen.UI.Html
                         payload = HandleGetCalloutCast();
                         break;
 
-                    // ── PR2-08: settings profiles ──
+                    // ── Settings profiles ──
                     case "getProfiles":
                         payload = SerialiseProfiles();
                         break;
@@ -533,7 +533,7 @@ namespace EltaRen.UI.Html
                         payload = HandleDeleteProfile(envelope);
                         break;
 
-                    // ── PR2-09: department overrides ──
+                    // ── Department overrides ──
                     case "getDepartmentOverrides":
                         payload = SerialiseDepartmentOverrides();
                         break;
@@ -550,7 +550,7 @@ namespace EltaRen.UI.Html
                         payload = HandleResetProgression();
                         break;
 
-                    // ── PR2-10: evidence locker ──
+                    // ── Evidence locker ──
                     case "getEvidence":
                         payload = HandleGetEvidence(envelope);
                         break;
@@ -563,7 +563,7 @@ namespace EltaRen.UI.Html
                         payload = HandleRemoveEvidence(envelope);
                         break;
 
-                    // ── PR2-11: Weapons Repository ──
+                    // ── Weapons Repository ──
                     case "getRecentWeapons":
                         payload = SerialiseRecentWeapons();
                         break;
@@ -588,7 +588,7 @@ namespace EltaRen.UI.Html
                         payload = HandleGetPedWeapons(envelope);
                         break;
 
-                    // ── PR2-12: Ped Flag settings ──
+                    // ── Ped Flag settings ──
                     case "getPedFlagSettings":
                         payload = SerialisePedFlagSettings();
                         break;
@@ -1139,7 +1139,7 @@ namespace EltaRen.UI.Html
 
         private void OnActivityLogChanged()
         {
-            // PR2-01: same UI-dispatcher marshalling as OnRecordsChanged.
+            // Same UI-dispatcher marshalling as OnRecordsChanged.
             try
             {
                 // Same two-level pattern as OnRecordsChanged: the outer try guards queuing onto

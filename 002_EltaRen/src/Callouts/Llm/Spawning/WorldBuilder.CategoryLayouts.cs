@@ -9,7 +9,7 @@ namespace EltaRen.Callouts.Llm.Spawning
     /// <summary>
     /// Realizes a ScenarioPlan as actual GTA 5 peds, vehicles, and paperwork.
     ///
-    /// Design intent (v5):
+    /// Design intent:
     ///   - The JSON scenario content should BECOME the atmosphere. No decorative
     ///     transient spawners (ambulance, tow truck, random fire).
     ///   - The scene should be a shuffled combination of 2 to 6 scenario
