@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using EltaRen.Activity;
@@ -21,7 +23,7 @@ using Events = NexusDispatch.API.Events;
 
 namespace Tests.Bridges
 {
-    /// <summary>Issue 12 jobs, with both parts loaded and on duty as the host runs them (see <see cref="HostDomain"/>).</summary>
+    /// <summary>Bridge jobs, with both parts loaded and on duty as the host runs them (see <see cref="HostDomain"/>).</summary>
     [Collection("servers")]
     public class BridgeTests : IClassFixture<HostDomain>
     {
@@ -85,12 +87,39 @@ namespace Tests.Bridges
         [Fact]
         public void StpMintsOnlyFirearmsAndTheSameGunOnTheSamePersonAlwaysRollsTheSame() => InHost(nameof(BridgeSteps.StpWeapon));
 
+        [Theory]
+        [InlineData(1593441988u, "Combat Pistol")]
+        [InlineData(984333226u, "Heavy Shotgun")]
+        [InlineData(2828843422u, "Musket")]
+        public void GunThePlayerPicksUpIsCataloguedUnderItsOwnModel(uint hash, string model)
+        {
+            Assert.Equal(model, host.Run<string>(typeof(BridgeSteps), nameof(BridgeSteps.GroundPickup), hash));
+        }
+
         [Fact]
         public void StpMetadataSplitsIntoItemsKeepingTheirColourAndCategory()
         {
             var items = StpMetadataParser.Parse("~r~pistol~s~,~g~wallet~s~,~o~glass pipe~s~,~r~cocaine~s~");
             Assert.Equal(new[] { "pistol|r|Weapon", "wallet|g|Currency", "glass pipe|o|Paraphernalia", "cocaine|r|Drug" },
                 items.Select(i => i.Name + "|" + i.Color + "|" + i.SuggestedCategory));
+        }
+
+        /// <summary>NPCAI's action line, written to the host's log in two pieces with a scan of the log between them, is still captured.</summary>
+        [Fact]
+        public void NpcaiActionLineWrittenAcrossTwoScansIsCaptured()
+        {
+            const BindingFlags Static = BindingFlags.NonPublic | BindingFlags.Static;
+            string log = Path.Combine(Path.GetTempPath(), "npcai-" + Guid.NewGuid().ToString("N") + ".log");
+            File.WriteAllText(log, "");
+            typeof(NpcaiBridge).GetField("_logPath", Static).SetValue(null, log);
+            typeof(NpcaiBridge).GetField("_lastReadPosition", Static).SetValue(null, 0L);
+            var scan = typeof(NpcaiBridge).GetMethod("ScanForNewEvents", Static);
+            _ = Lines.All;   // capture what the host prints from here on
+            File.AppendAllText(log, "[NPC] Executing action: id_check on PED ");
+            scan.Invoke(null, null);
+            File.AppendAllText(log, "7a3f1\n");
+            scan.Invoke(null, null);
+            Assert.NotNull(Lines.WaitFor(1000, "NPCAI bridge: id_check on PED handle 0x7A3F1"));
         }
     }
 
@@ -139,6 +168,14 @@ namespace Tests.Bridges
             Assert.Equal((a.Status, a.SerialNumber, a.OwnerName), (b.Status, b.SerialNumber, b.OwnerName));
             Assert.Equal((Carrier.IdentityKey, "STP severity r"), (a.DiscoveredFromPedId, a.Notes));
             return null;
+        }
+
+        public static string GroundPickup(uint hash)
+        {
+            int before = WeaponsStore.All().Count(w => w.DiscoveredVia == "Ground Pickup");
+            Game.LocalPlayer.Character.Inventory.GiveNewWeapon(hash, 30, false);
+            HostAgent.Until(() => WeaponsStore.All().Count(w => w.DiscoveredVia == "Ground Pickup") > before, 5000);
+            return WeaponsStore.All().Where(w => w.DiscoveredVia == "Ground Pickup").OrderByDescending(w => w.DiscoveredAt).FirstOrDefault()?.Model;
         }
 
         public static object PedCheck(int chance, bool pushed)

@@ -95,6 +95,22 @@ namespace Tests.NexusDispatch
             global::NexusDispatch.API.Functions.Busy(false, false);
             Assert.NotNull(Lines.WaitFor(5000, "starting officer check"));
         }
+
+        /// <summary>Busy ends the pursuit: its check-in stops, so the next pursuit starts a fresh one.</summary>
+        [Fact]
+        public void BusyEndsThePursuitCheckIn()
+        {
+            Assert.NotNull(Fire("available", 5000, "detected player status: Available"));
+            try
+            {
+                Lines.Clear();
+                Assert.NotNull(Fire("pursuit", 5000, "starting pursuit check"));
+                Assert.NotNull(Fire("busy", 5000, "detected player status: Busy"));
+                Lines.Clear();
+                Assert.NotNull(Fire("pursuit", 5000, "starting pursuit check"));
+            }
+            finally { Fire("available", 5000, "detected player status: Available"); }
+        }
         #endregion Jobs
 
         #region Rules
@@ -117,6 +133,7 @@ namespace Tests.NexusDispatch
         [InlineData("1 Adam 12 dispatch requesting a sergeant for a complaint", "1-ADAM-12", "complaint")]
         [InlineData("Nexus 9 need a supervisor to my location because of a use of force", "NEXUS-9", "a use of force")]
         [InlineData("Nexus 9 send me a supervisor", "NEXUS-9", "")]
+        [InlineData("Nexus 9 need a sergeant to meet the victim", "NEXUS-9", "to meet the victim")]
         [InlineData("   ", "NEXUS-9", "")]
         public void SupervisorReasonIsWhatFollowsTheRequest(string transcript, string callsign, string reason)
         {

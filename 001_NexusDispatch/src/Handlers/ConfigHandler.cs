@@ -27,14 +27,14 @@ namespace NexusDispatch.Handlers
 		public static bool EnableSpeechRecognition = true;
 
 		//Controls
-        public static Keys DispatchKey = Keys.None;
+        public static Keys DispatchKey = Keys.RMenu;
         public static Keys UnitTalkKey = Keys.None;
         public static Keys RadioToggleKey = Keys.NumPad5;
-        public static Keys InterfaceKey = Keys.None;
-        public static Keys InterfaceModifierKey = Keys.None;
+        public static Keys InterfaceKey = Keys.F3;
+        public static Keys InterfaceModifierKey = Keys.LControlKey;
 		public static Keys SettingsKey = Keys.F2;
 		public static Keys SettingsModifierKey = Keys.LControlKey;
-		public static Keys RadioKey = Keys.None;
+		public static Keys RadioKey = Keys.C;
 		public static Keys RadioModifierKey = Keys.None;
 
 		// Shortcuts
@@ -171,7 +171,7 @@ namespace NexusDispatch.Handlers
 		public static int MaxStagedPerType = 3;        // max staged units per backup type at once
 		public static int MdtPushChance = 35;		   // % chance backup has already run the plate
 		public static string MdtPushAudio = "auto";	   // "auto","beep","chirp","short","seq"
-		public static bool ShowRadioAnimation = true;  // full-screen radio prop animation (T9)
+		public static bool ShowRadioAnimation = true;  // full-screen radio prop animation
 		
 		//OpenAI / Whisper / Intent
 		public static string OpenAiApiKey = "";
@@ -195,12 +195,12 @@ namespace NexusDispatch.Handlers
 		// Speech
 		public static int MaxRecordingSeconds = 15;
 
-		// NexusNET VOIP (T1)
+		// NexusNET VOIP
 		public static bool EnableVoip = false;
 		public static string VoipServer = "wss://voip.radio-relay.example/ws";
 		public static string ActivationServer = "";
 
-		// T7: silence dispatcher/backup audio while the officer's NexusNET chatter
+		// Silence dispatcher/backup audio while the officer's NexusNET chatter
 		// is playing, so radio chatter and dispatch TTS do not overlap.
 		public static bool SilenceDispatchDuringChatter = true;
 
@@ -210,15 +210,15 @@ namespace NexusDispatch.Handlers
 		public static string VoipDefaultLobbyName = "";
 		public static int VoipDefaultLobbySize = 10;
 
-		// T13: radio FX on remote VOIP playback, toggleable.
+		// Radio FX on remote VOIP playback, toggleable.
 		public static bool VoipRadioFxEnabled = true;
 
-		// T16: talk-over leading-edge guard (ms). A remote talker is only heard once
+		// Talk-over leading-edge guard (ms). A remote talker is only heard once
 		// they have spoken continuously for this long, so a single click/bump does
 		// not fire 'X is talking'. Range 0-2000.
 		public static int TalkOverGuardMs = 150;
 
-		// T4.10: toggle VOIP radio list.
+		// Toggle VOIP radio list.
 		public static bool ShowRadioList = true;
 		public static bool RadioListAutoHide = true;
 
@@ -472,21 +472,20 @@ namespace NexusDispatch.Handlers
 			Language = SafeRead(() => ini.ReadString("General", "Language", Language), Language, "General:Language");
 			AgencyCodes = SafeRead(() => ini.ReadString("General", "AgencyCodes", AgencyCodes), AgencyCodes, "General:AgencyCodes");
 			EnableSpeechRecognition = SafeRead(() => ini.ReadBoolean("General", "EnableSpeechRecognition", EnableSpeechRecognition), EnableSpeechRecognition, "General:EnableSpeechRecognition");
-			// Unlike most reads, DispatchKey, UnitTalkKey, InterfaceKey, InterfaceModifier and
-			// RadioKey pass a fixed key name as the INI default rather than the current value.
-			// When custom.ini lacks one of them, the binding becomes that fixed name (for example
-			// F3 for InterfaceKey), not what default.ini set. The current value is used only when
-			// the text does not convert.
-			DispatchKey = SafeRead(() => GetKeysFromString(ini.ReadString("Controls", "DispatchKey", "RMenu"), DispatchKey), DispatchKey, "Controls:DispatchKey");
-			UnitTalkKey = SafeRead(() => GetKeysFromString(ini.ReadString("Controls", "UnitTalkKey", "None"), UnitTalkKey), UnitTalkKey, "Controls:UnitTalkKey");
+			// DispatchKey, UnitTalkKey, InterfaceKey, InterfaceModifier and RadioKey pass the
+			// current key's name as the INI default, so when custom.ini lacks one of them the
+			// binding keeps what default.ini (or the field initializer) set. The current value is
+			// also used when the text does not convert.
+			DispatchKey = SafeRead(() => GetKeysFromString(ini.ReadString("Controls", "DispatchKey", DispatchKey.ToString()), DispatchKey), DispatchKey, "Controls:DispatchKey");
+			UnitTalkKey = SafeRead(() => GetKeysFromString(ini.ReadString("Controls", "UnitTalkKey", UnitTalkKey.ToString()), UnitTalkKey), UnitTalkKey, "Controls:UnitTalkKey");
 			// The current key's name, for example "NumPad5", is the INI default. KeysConverter
 			// parses that name back, so an absent key keeps the existing binding.
 			RadioToggleKey = SafeRead(() => GetKeysFromString(ini.ReadString("Controls", "RadioToggleKey", RadioToggleKey.ToString()), RadioToggleKey), RadioToggleKey, "Controls:RadioToggleKey");
-			InterfaceKey = SafeRead(() => GetKeysFromString(ini.ReadString("Controls", "InterfaceKey", "F3"), InterfaceKey), InterfaceKey, "Controls:InterfaceKey");
-			InterfaceModifierKey = SafeRead(() => GetKeysFromString(ini.ReadString("Controls", "InterfaceModifier", "LControlKey"), InterfaceModifierKey), InterfaceModifierKey, "Controls:InterfaceModifierKey");
+			InterfaceKey = SafeRead(() => GetKeysFromString(ini.ReadString("Controls", "InterfaceKey", InterfaceKey.ToString()), InterfaceKey), InterfaceKey, "Controls:InterfaceKey");
+			InterfaceModifierKey = SafeRead(() => GetKeysFromString(ini.ReadString("Controls", "InterfaceModifier", InterfaceModifierKey.ToString()), InterfaceModifierKey), InterfaceModifierKey, "Controls:InterfaceModifierKey");
 			SettingsKey = SafeRead(() => GetKeysFromString(ini.ReadString("Controls", "SettingsKey", SettingsKey.ToString()), SettingsKey), SettingsKey, "Controls:SettingsKey");
 			SettingsModifierKey = SafeRead(() => GetKeysFromString(ini.ReadString("Controls", "SettingsModifier", SettingsModifierKey.ToString()), SettingsModifierKey), SettingsModifierKey, "Controls:SettingsModifierKey");
-			RadioKey = SafeRead(() => GetKeysFromString(ini.ReadString("Controls", "RadioKey", "C"), RadioKey), RadioKey, "Controls:RadioKey");
+			RadioKey = SafeRead(() => GetKeysFromString(ini.ReadString("Controls", "RadioKey", RadioKey.ToString()), RadioKey), RadioKey, "Controls:RadioKey");
 			RadioModifierKey = SafeRead(() => GetKeysFromString(ini.ReadString("Controls", "RadioModifier", ""), RadioModifierKey), RadioModifierKey, "Controls:RadioModifierKey");
 
 			HotkeysModifierKey = SafeRead(() => GetKeysFromString(ini.ReadString("Hotkeys", "HotkeysModifierKey", ""), HotkeysModifierKey), HotkeysModifierKey, "Hotkeys:HotkeysModifierKey");
@@ -767,13 +766,11 @@ namespace NexusDispatch.Handlers
 		{
 			InitializationFile ini = new InitializationFile("plugins/LSPDFR/NexusDispatch/custom.ini");
 			
-			// Deleting and recreating the file means custom.ini afterwards holds only the keys
-			// written below. Any other key a player had put there is gone. That includes
-			// RadioToggleKey, ShowRadio, EnableRadio, RadioStartPower, the [OpenAI], [Voip],
-			// [Audio], [Staging] and [MDT] settings, and [Backup] Handler. On the next load each
-			// of those comes from default.ini or the field initializer.
-			if (ini.Exists()) ini.Delete();
-			ini.Create();
+			// The file is created only when missing. The keys written below overwrite their
+			// values in custom.ini, and any other key a player had put there is kept. That
+			// includes RadioToggleKey, ShowRadio, EnableRadio, RadioStartPower, the [OpenAI],
+			// [Voip], [Audio], [Staging] and [MDT] settings, and [Backup] Handler.
+			if (!ini.Exists()) ini.Create();
 			//General
 			ini.Write("General", "Callsign", Callsign);
 			ini.Write("General", "Language", Language);

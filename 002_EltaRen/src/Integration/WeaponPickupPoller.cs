@@ -280,7 +280,7 @@ namespace EltaRen.Integration
             // hash in our known-asset table. Tried first with an int return and a
             // bool argument, then with a bool return and an int argument; a hash
             // for which both fail is skipped.
-            bool nativeParsostSnapshot = false;
+            bool nativeSucceeded = false;
             try
             {
                 // Only hashes in the known-asset table can be found this way. Path B catches
@@ -296,7 +296,7 @@ namespace EltaRen.Integration
                         int r = NativeFunction.CallByName<int>("HAS_PED_GOT_WEAPON",
                             (NativeArgument)player,
                             (NativeArgument)testHash,
-                            (NativeArgument)(bool)false);
+                            (NativeArgument)false);
                         has = r != 0;
                     }
                     catch
@@ -315,7 +315,7 @@ namespace EltaRen.Integration
                 }
                 // Set only if the whole loop finishes. Hashes that fail both call shapes are
                 // skipped without failing the path.
-                nativeParsostSnapshot = true;
+                nativeSucceeded = true;
             }
             catch (Exception ex)
             {
@@ -356,7 +356,7 @@ namespace EltaRen.Integration
             // Null, rather than an empty set, means neither path could read the inventory. Tick
             // then returns before touching _lastSeen, so a failed read can't empty the baseline
             // and make every gun the player holds look new on the next tick.
-            if (!nativeParsostSnapshot && !sdkSucceeded) return null;
+            if (!nativeSucceeded && !sdkSucceeded) return null;
             return hashes;
         }
 
@@ -402,7 +402,7 @@ namespace EltaRen.Integration
             // Skip non-firearms outright.
             string[] skipTokens = new[]
             {
-                "unarmed", "dagger", "bat", "bottle", "crowbar", "flashlight",
+                "unarmed", "dagger", "weapon_bat", "bottle", "crowbar", "flashlight",
                 "golfclub", "hammer", "hatchet", "knuckle", "knife", "machete",
                 "switchblade", "nightstick", "wrench", "battleaxe", "poolcue",
                 "stone_hatchet", "grenade", "bzgas", "molotov", "stickybomb",
@@ -544,10 +544,10 @@ namespace EltaRen.Integration
             { 2017895192,  "weapon_sawnoffshotgun"   },
             { 3800352039,  "weapon_assaultshotgun"   },
             { 2227010557,  "weapon_bullpupshotgun"   },
-            { 984333226,   "weapon_dbshotgun"        },
+            { 984333226,   "weapon_heavyshotgun"     },
             { 317205821,   "weapon_autoshotgun"      },
             { 94989220,    "weapon_combatshotgun"    },
-            { 2828843422,  "weapon_heavyshotgun"     },
+            { 2828843422,  "weapon_musket"           },
             { 2828843417,  "weapon_musket"           },
             { 100416529,   "weapon_sniperrifle"      },
             { 205991906,   "weapon_heavysniper"      },

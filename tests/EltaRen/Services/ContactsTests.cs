@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests.EltaRen.Services
 {
-    /// <summary>Issue 9: phone, parole officers, vehicle owners, meetups, commercial-driver papers, extradition.</summary>
+    /// <summary>Phone, parole officers, vehicle owners, meetups, commercial-driver papers, extradition.</summary>
     [Collection("servers")]
     public class ContactsTests
     {
@@ -128,6 +128,22 @@ namespace Tests.EltaRen.Services
         }
 
         [Fact]
+        public void InspectionWithAnAnswerClearedAgainCannotBeFiled()
+        {
+            CommercialInspectionStore.Cancel();
+            Assert.NotNull(CommercialInspectionStore.Start(78u, "TRK456", "Jobuilt", "Hauler", "Commercial", ownerName: "Test Freight"));
+            try
+            {
+                foreach (var item in CommercialInspectionStore.Active.Items) Assert.True(CommercialInspectionStore.UpdateItem(item.Id, "Pass", null));
+                Assert.Equal("ReadyToFile", CommercialInspectionStore.Active.Status);
+                Assert.True(CommercialInspectionStore.UpdateItem("brakes", "", null));
+                Assert.Null(CommercialInspectionStore.Finalize(new CommercialInspectionFinal { Outcome = "Pass" }));
+                Assert.Equal("InProgress", CommercialInspectionStore.Active.Status);
+            }
+            finally { CommercialInspectionStore.Cancel(); }
+        }
+
+        [Fact]
         public void ExtraditionUnitIsDispatchedForAPedWithAnExtraditableWarrant()
         {
             var rec = Er.Person("Fugitive", r => r.Warrant != null && r.Warrant.Extradition != "County only");
@@ -229,6 +245,13 @@ namespace Tests.EltaRen.Services
             Assert.Equal("Pending", MeetupStore.ById(m.Id).Status);
             MeetupStore.Update(m.Id, x => x.ScheduledFor = DateTime.Now.AddMinutes(-31));
             Assert.True(Er.Until(() => MeetupStore.ById(m.Id).Status == "Missed", 6000), "not Missed");
+        }
+
+        [Fact]
+        public void ValidCdlExpiresInTheFuture()
+        {
+            foreach (var c in Enumerable.Range(0, 60).Select(i => CdlPool.Lookup("Cdl Person" + i)).Where(c => c.Status == "Valid"))
+                Assert.True(c.ExpiresOn > DateTime.Today, c.DriverName + " expires " + c.ExpiresOn.ToString("yyyy-MM-dd"));
         }
 
         [Fact]

@@ -1,18 +1,23 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Web.Script.Serialization;
 using EltaRen.Chat;
 using EltaRen.Core;
 using EltaRen.Court;
 using EltaRen.Inbox;
 using EltaRen.Motorpool;
 using EltaRen.Reports;
+using EltaRen.UI.Html;
 using Rage;
 using Xunit;
 
 namespace Tests.EltaRen.Services
 {
-    /// <summary>Issue 10: court, reports and supervision, squad chat, motorpool.</summary>
+    /// <summary>Court, reports and supervision, squad chat, motorpool.</summary>
     [Collection("servers")]
     public class CourtReportsTests
     {
@@ -131,6 +136,41 @@ namespace Tests.EltaRen.Services
         }
 
         [Fact]
+        public void UnreadableReportFileIsKeptAsideBeforeTheEmptyListIsSaved()
+        {
+            string path = Path.Combine(Tests.EltaRen.Core.Tmp.Dir(), "reports.json");
+            File.WriteAllText(path, "[{\"Id\":\"r1\",");
+            try
+            {
+                ReportStore.Initialize(path);
+                Assert.Equal(0, ReportStore.Count);
+                var copy = Directory.GetFiles(Path.GetDirectoryName(path), "reports.json.unreadable-*");
+                Assert.Equal("[{\"Id\":\"r1\",", File.ReadAllText(Assert.Single(copy)));
+            }
+            finally { ReportStore.Initialize(Er.Store("reports.json")); }
+        }
+
+        [Fact]
+        public void EditOfAPendingReportKeepsItsLinksUnlessItSendsNewOnes()
+        {
+            var r = new Report
+            {
+                Id = Guid.NewGuid().ToString("N"), Type = "incident", Title = "Linked", Status = "Pending Review", LinkedSubjects = new List<LinkedSubject>(),
+                LinkedCitationIds = new List<string> { "cit-1" }, LinkedArrestIds = new List<string> { "arr-1" }, LinkedReportIds = new List<string> { "rep-1" },
+            };
+            ReportStore.Add(r);
+            // The page's updateReport message, as the bridge receives it.
+            var bridge = FormatterServices.GetUninitializedObject(typeof(BridgeApi));
+            var handler = typeof(BridgeApi).GetMethod("HandleUpdateReport", BindingFlags.NonPublic | BindingFlags.Instance);
+            object Edit(string p) => handler.Invoke(bridge, new object[] { new JavaScriptSerializer().Deserialize<Dictionary<string, object>>("{\"params\":{\"id\":\"" + r.Id + "\"," + p + "}}") });
+
+            Assert.True((bool)((Dictionary<string, object>)Edit("\"narrative\":\"Added a witness.\""))["ok"]);
+            Assert.Equal(("Added a witness.", "cit-1 arr-1 rep-1"), (r.Narrative, string.Join(" ", r.LinkedCitationIds.Concat(r.LinkedArrestIds).Concat(r.LinkedReportIds))));
+            Edit("\"linkedCitationIds\":[],\"linkedArrestIds\":[],\"linkedReportIds\":[]");
+            Assert.Empty(r.LinkedCitationIds.Concat(r.LinkedArrestIds).Concat(r.LinkedReportIds));
+        }
+
+        [Fact]
         public void ArrestAndCourtOutcomeReviewsReachTheInboxWhenDue()
         {
             Er.Key(false);
@@ -239,6 +279,20 @@ namespace Tests.EltaRen.Services
             Assert.Contains(InboxStore.All().First(i => i.Subject.Contains("(" + car.Config.PlateText + ")")).Improvements, s => s.StartsWith("Engine took"));
             Assert.False(MotorpoolService.CheckOut(car.Config.Id, "Ofc. Wreck", profile, out err));
             Assert.StartsWith("This vehicle is destroyed", err);
+        }
+
+        [Fact]
+        public void MotorpoolVehicleWithAPlateOverEightCharactersIsFoundAtCheckIn()
+        {
+            string profile = ProfilesStore.Active?.Id ?? "default";
+            var unit = MotorpoolFleetStore.Snapshot().First(r => r.Status == MotorpoolStatus.Available).Config;
+            string id = MotorpoolFleetStore.Add(new MotorpoolVehicle { DisplayName = "Long Plate 1", ModelName = unit.ModelName, UnitTypeName = unit.UnitTypeName, PlateText = "LONGPLATE1" }, out var err);
+            Assert.True(MotorpoolService.CheckOut(id, "Ofc. Long Plate", profile, out err), err);
+            var veh = Er.Player.CurrentVehicle;
+            Assert.Equal("LONGPLAT", veh.LicensePlate);
+            Assert.True(MotorpoolService.CheckIn(profile, out err), err);
+            Assert.False(veh.Exists());
+            Assert.True(MotorpoolFleetStore.Remove(id));
         }
 
         [Fact]

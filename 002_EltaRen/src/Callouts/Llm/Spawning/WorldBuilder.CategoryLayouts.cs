@@ -9,7 +9,7 @@ namespace EltaRen.Callouts.Llm.Spawning
     /// <summary>
     /// Realizes a ScenarioPlan as actual GTA 5 peds, vehicles, and paperwork.
     ///
-    /// Design intent (v5):
+    /// Design intent:
     ///   - The JSON scenario content should BECOME the atmosphere. No decorative
     ///     transient spawners (ambulance, tow truck, random fire).
     ///   - The scene should be a shuffled combination of 2 to 6 scenario
@@ -312,9 +312,9 @@ namespace EltaRen.Callouts.Llm.Spawning
                 var ped = SpawnPedAt(p, spot, i, plan, calloutId, result);
                 if (ped != null)
                 {
-                    // Adds 180 degrees to the angle from the centre so each ped turns back toward
+                    // Adds 90 degrees to the angle from the centre so each ped turns back toward
                     // the anchor and the group faces inward.
-                    try { ped.Heading = (float)((angle * 180.0 / Math.PI) + 180.0); } catch { }
+                    try { ped.Heading = (float)((angle * 180.0 / Math.PI) + 90.0); } catch { }
                     ok++;
                 }
             }

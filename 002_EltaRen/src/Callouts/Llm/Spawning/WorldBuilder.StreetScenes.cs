@@ -258,8 +258,8 @@ namespace EltaRen.Callouts.Llm.Spawning
         {
             if (plan.peds == null || plan.peds.Count < 2) return 0;
             if (plan.vehicles == null || plan.vehicles.Count < 2) return 0;
-            var lines = SceneDressing.SpawnParked(anchor, 1, plan.vehicles[0]?.model_category);
-            var a = lines.Count > 0 ? lines[0] : null;
+            var spawned = SceneDressing.SpawnParked(anchor, 1, plan.vehicles[0]?.model_category);
+            var a = spawned.Count > 0 ? spawned[0] : null;
             if (a == null) return 0;
             result.Vehicles.Add(a);
             // The heading is converted to radians. Adding sin and subtracting cos offsets the
@@ -273,8 +273,7 @@ namespace EltaRen.Callouts.Llm.Spawning
             // The spot behind A is searched for clear ground before B spawns there, with B facing
             // the same way as A.
             Vector3 bSpot = FindClearSpotNear(behind, 6.0f, result, 25f);
-            var spawnedB = SceneDressing.SpawnAtExact(bSpot, a.Heading, plan.vehicles[1]?.model_category);
-            var b = spawnedB;
+            var b = SceneDressing.SpawnAtExact(bSpot, a.Heading, plan.vehicles[1]?.model_category);
             if (b != null) result.Vehicles.Add(b);
             // The midpoint between the two vehicles becomes the meeting point for both drivers. If
             // B failed to spawn, it falls back to A's position.
