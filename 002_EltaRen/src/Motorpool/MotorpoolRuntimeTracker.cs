@@ -418,8 +418,7 @@ namespace EltaRen.Motorpool
         {
             if (string.IsNullOrWhiteSpace(plate)) return null;
             // The spawned car carries the plate cut to 8 characters, as MotorpoolService.ApplyConfig sets it.
-            string want = plate.Trim();
-            if (want.Length > 8) want = want.Substring(0, 8);
+            string want = MotorpoolService.NamespacePlate(plate, null);
             try
             {
                 // This is a linear scan of every world vehicle each tick, and the first plate

@@ -783,7 +783,7 @@ namespace EltaRen.Motorpool
         /// truncated to the 8-char plate limit. The profile id is not
         /// part of the plate.
         /// </summary>
-        private static string NamespacePlate(string plate, string profileId)
+        internal static string NamespacePlate(string plate, string profileId)
         {
             if (string.IsNullOrWhiteSpace(plate)) return null;
             string p = plate.Trim().ToUpperInvariant();
@@ -852,6 +852,8 @@ namespace EltaRen.Motorpool
         private static Rage.Vehicle FindByPlate(string plate)
         {
             if (string.IsNullOrWhiteSpace(plate)) return null;
+            // As in ApplyConfig, the configured plate is truncated to 8 characters.
+            string want = NamespacePlate(plate, null);
             try
             {
                 Rage.Ped player = Rage.Game.LocalPlayer?.Character;
@@ -862,9 +864,8 @@ namespace EltaRen.Motorpool
                     string lp = null;
                     try { lp = v.LicensePlate; } catch {}
                     if (string.IsNullOrWhiteSpace(lp)) continue;
-                    // Both sides are trimmed and compared case-insensitively. As in ApplyConfig,
-                    // the configured plate is truncated to 8 characters here.
-                    if (string.Equals(lp.Trim(), NamespacePlate(plate, null), StringComparison.OrdinalIgnoreCase))
+                    // Both sides are trimmed and compared case-insensitively.
+                    if (string.Equals(lp.Trim(), want, StringComparison.OrdinalIgnoreCase))
                         return v;
                 }
             }
