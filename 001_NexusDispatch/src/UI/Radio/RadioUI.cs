@@ -48,6 +48,10 @@ namespace NexusDispatch.UI.Radio
         private static int _activePosY;
         private static float _activeScale;
         private static int _activeScaleSrc;
+
+        /// <summary>The configured radio scale, clamped to 25..200 percent as Rebuild uses it.</summary>
+        private static int ClampedScale() => Math.Max(25, Math.Min(200, ConfigHandler.RadioScale));
+
         private static float _renderOffY;
         // Radio body image (radio_body.png from the texture folder), loaded on Start() and dropped on
         // Stop(). When it's missing the body is drawn as a plain dark rectangle.
@@ -254,7 +258,7 @@ namespace NexusDispatch.UI.Radio
                 _activePosY = ConfigHandler.RadioPosY;
                 // Scale is clamped to 25..200 percent before use. For example, RadioScale 150
                 // gives _activeScale 1.5, and 10 is raised to 25, giving 0.25.
-                _activeScaleSrc = Math.Max(25, Math.Min(200, ConfigHandler.RadioScale));
+                _activeScaleSrc = ClampedScale();
                 _activeScale = _activeScaleSrc / 100f;
 
                 // Panels are laid out inside the body image's screen area, scaled and offset
@@ -528,7 +532,7 @@ namespace NexusDispatch.UI.Radio
             // When any of them changes, rebuild all elements at the new geometry in one shot.
             if (_activePosX != ConfigHandler.RadioPosX
                 || _activePosY != ConfigHandler.RadioPosY
-                || _activeScaleSrc != Math.Max(25, Math.Min(200, ConfigHandler.RadioScale)))
+                || _activeScaleSrc != ClampedScale())
             {
                 Rebuild();
                 return;
