@@ -13,7 +13,6 @@
 
 using System;
 using System.IO;
-using System.Text;
 using System.Text.RegularExpressions;
 using EltaRen.Core;
 using Rage;
@@ -112,28 +111,10 @@ namespace EltaRen.Integration
             }
             if (currentLength == _lastReadPosition) return;
 
-            string newContent;
-            long bytesToRead = currentLength - _lastReadPosition;
-            byte[] buffer = new byte[bytesToRead];
-            int filled = 0;
-            // FileShare.ReadWrite is needed because the hook keeps the log open for writing.
-            using (var fs = new FileStream(_logPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            {
-                fs.Seek(_lastReadPosition, SeekOrigin.Begin);
-                while (filled < buffer.Length)
-                {
-                    int n = fs.Read(buffer, filled, buffer.Length - filled);
-                    if (n <= 0) break;
-                    filled += n;
-                }
-            }
-            if (filled == 0) return;
-            // Only complete lines are consumed. The offset advances past the last newline read, so
-            // a partially written line is read whole on the next scan.
-            int consumed = Array.LastIndexOf(buffer, (byte)'\n', filled - 1) + 1;
-            if (consumed == 0) return;
-            newContent = Encoding.UTF8.GetString(buffer, 0, consumed);
-            _lastReadPosition += consumed;
+            // Only complete lines are consumed, so a partially written line is read whole on the
+            // next scan.
+            string newContent = LogTail.ReadCompleteLines(_logPath, ref _lastReadPosition, currentLength);
+            if (newContent == null) return;
 
             // Split on \n and trim any trailing \r.
             var lines = newContent.Split('\n');

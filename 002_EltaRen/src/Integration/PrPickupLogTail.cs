@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
 using System.Text.RegularExpressions;
 using EltaRen.Activity;
 using EltaRen.Core;
@@ -142,43 +141,22 @@ namespace EltaRen.Integration
             }
 
             string chunk;
-            long chunkLen = len - _lastReadPosition;
-            byte[] buffer = new byte[chunkLen];
-            int filled = 0;
             try
             {
-                // FileShare.ReadWrite lets the file open while the game still holds it open for
-                // writing.
-                using (var fs = new FileStream(_logPath, FileMode.Open,
-                    FileAccess.Read, FileShare.ReadWrite))
-                {
-                    fs.Seek(_lastReadPosition, SeekOrigin.Begin);
-                    while (filled < buffer.Length)
-                    {
-                        int n = fs.Read(buffer, filled, buffer.Length - filled);
-                        if (n <= 0)
-                        {
-                            break;
-                        }
-                        filled += n;
-                    }
-                }
+                chunk = LogTail.ReadCompleteLines(_logPath, ref _lastReadPosition, len);
             }
             catch (Exception ex)
             {
                 Log.Warn("PrPickupLogTail: log read failed — " + ex.Message);
                 return;
             }
-            // Only complete lines are consumed. The offset advances past the last newline read, so
-            // a partially written line is read whole on the next tick, and a failed read is
+            // Only complete lines are consumed, so a partially written line is read whole on the
+            // next tick. The offset only moves forward after a successful read, so a failed read is
             // retried in full.
-            int consumed = filled == 0 ? 0 : Array.LastIndexOf(buffer, (byte)'\n', filled - 1) + 1;
-            if (consumed == 0)
+            if (chunk == null)
             {
                 return;
             }
-            chunk = Encoding.UTF8.GetString(buffer, 0, consumed);
-            _lastReadPosition += consumed;
 
             foreach (string raw in chunk.Split('\n'))
             {
