@@ -44,6 +44,9 @@ namespace Tests.Bridges
         public void PrPatDownAndArrestLandInRecordsEvidenceAndWeapons() => InHost(nameof(BridgeSteps.PrPatDownAndArrest));
 
         [Fact]
+        public void PrVehicleSearchItemsAddedAfterTheBagShrankAreCaptured() => InHost(nameof(BridgeSteps.PrVehicleSearchAfterShrink));
+
+        [Fact]
         public void StpPatDownLandsItsItemsAsEvidenceAndFirearmsAsWeapons() => InHost(nameof(BridgeSteps.StpPatDown));
 
         [Fact]
@@ -269,6 +272,27 @@ namespace Tests.Bridges
             Assert.Equal("Arrest", RecordsStore.FindByPed(ped).ContactType);
             Assert.Contains(ActivityLog.All(), a => a.Type == "arrest_logged" && a.PedId == rec.IdentityKey);
             ped.Delete();
+            return null;
+        }
+
+        /// <summary>PR's bag for a stopped car holds two items, is emptied, then gets one new item: the poller captures it.</summary>
+        public static object PrVehicleSearchAfterShrink()
+        {
+            var veh = new Vehicle("police", Game.LocalPlayer.Character.GetOffsetPositionFront(5f), 0f);
+            var bags = (System.Collections.Generic.Dictionary<uint, System.Collections.Generic.List<SearchItem>>)typeof(SearchItemsAPI)
+                .GetField("Vehicles", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            void Bag(params string[] values) { lock (bags) bags[veh.Handle.Value] = values.Select(v => new SearchItem { Value = v + " " + veh.LicensePlate }).ToList(); }
+            try
+            {
+                Bag("Keys", "Wallet");
+                Thread.Sleep(1500);
+                Bag();
+                Thread.Sleep(1500);
+                HostAgent.ClearLines();
+                Bag("Crowbar");
+                Assert.NotNull(HostAgent.WaitFor(5000, "PR vehicle search captured 1 item(s)"));
+            }
+            finally { lock (bags) bags.Remove(veh.Handle.Value); veh.Delete(); }
             return null;
         }
 

@@ -41,7 +41,7 @@ namespace EltaRen.Integration
         private class VehicleState
         {
             /// <summary>
-            /// This is the PR bag size at the last capture or baseline, and it is used as the start
+            /// This is the PR bag size at the last capture, baseline or shrink, and it is used as the start
             /// index of the new items.
             /// </summary>
             public int LastSeenItemCount;
@@ -219,9 +219,13 @@ namespace EltaRen.Integration
                 s.LastInRangeAt = now;
             }
 
-            // Only growth is captured. When the bag shrinks or stays the same, the stored count is
-            // left as it was.
-            if (count <= lastSeen) return; // shrink or unchanged
+            // Only growth is captured. When the bag shrinks, the stored count drops to the new size,
+            // so items added after the shrink are read from the right index.
+            if (count <= lastSeen)
+            {
+                lock (_lock) { s.LastSeenItemCount = count; }
+                return;
+            }
 
             // Example: the stored count is 3 and the bag now holds 5. That gives 2 new items,
             // taken from indexes 3 and 4. This assumes PR appends to the end of the bag.
