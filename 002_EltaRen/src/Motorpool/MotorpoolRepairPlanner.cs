@@ -123,23 +123,26 @@ namespace EltaRen.Motorpool
             if (!record.RepairStartedAtUtc.HasValue || !record.RepairEtaUtc.HasValue)
                 return false;
 
-            // p is the overall fraction of the whole window, but each tick lerps from the
-            // already-advanced snapshot values. The visible restoration therefore runs ahead of p,
-            // and it lands exactly on the target only when p reaches 1.
+            // p is the overall fraction of the whole window. The snapshot already holds the values
+            // reached at its capture time, so each tick covers only the share of the remaining work
+            // that falls between that time and now, which keeps the restoration linear over the ETA.
             double p = Progress(record, nowUtc);
             var snap = record.LastSnapshot;
+            double reached = Progress(record, snap.CapturedAtUtc);
+            double step = reached >= 1.0 ? 1.0 : Math.Max(0.0, (p - reached) / (1.0 - reached));
 
-            // Lerp up from the snapshot's start values to the cap-bound target.
-            snap.EngineHealth = LerpUp(snap.EngineHealth, record.RepairTargetEngineHp, p);
-            snap.BodyHealth   = LerpUp(snap.BodyHealth,   record.RepairTargetBodyHp,   p);
-            snap.TankHealth   = LerpUp(snap.TankHealth,   record.RepairTargetTankHp,   p);
+            // Lerp up from the snapshot's current values to the cap-bound target.
+            snap.EngineHealth = LerpUp(snap.EngineHealth, record.RepairTargetEngineHp, step);
+            snap.BodyHealth   = LerpUp(snap.BodyHealth,   record.RepairTargetBodyHp,   step);
+            snap.TankHealth   = LerpUp(snap.TankHealth,   record.RepairTargetTankHp,   step);
 
             // Dirt washes off as the work progresses.
-            snap.DirtLevel = (float)Math.Max(0.0, snap.DirtLevel * (1.0 - p));
+            snap.DirtLevel = (float)Math.Max(0.0, snap.DirtLevel * (1.0 - step));
 
             // Oil life climbs toward full as the work progresses.
             snap.OilLifePct = (float)Math.Min(100.0,
-                snap.OilLifePct + (100.0 - snap.OilLifePct) * p);
+                snap.OilLifePct + (100.0 - snap.OilLifePct) * step);
+            snap.CapturedAtUtc = nowUtc;
 
             // Repairs only finish once Progress reaches exactly 1.0, which happens only when the
             // elapsed time reaches the ETA.

@@ -296,6 +296,19 @@ namespace Tests.EltaRen.Services
         }
 
         [Fact]
+        public void ShopRepairRestoresTheUnitLinearlyOverItsEta()
+        {
+            var start = new DateTime(2026, 1, 1, 8, 0, 0, DateTimeKind.Utc);
+            var rec = new MotorpoolVehicleRecord { LastSnapshot = new MotorpoolVehicleStateSnapshot { EngineHealth = 400f, DirtLevel = 10f, CapturedAtUtc = start } };
+            MotorpoolRepairPlanner.StartRepair(rec, "high", start);   // 600 points to restore: 8 h + 10 h
+            Assert.False(MotorpoolRepairPlanner.Tick(rec, start.AddHours(4.5)));
+            Assert.False(MotorpoolRepairPlanner.Tick(rec, start.AddHours(9)));
+            Assert.Equal((700.0, 5.0), (Math.Round(rec.LastSnapshot.EngineHealth, 2), Math.Round(rec.LastSnapshot.DirtLevel, 2)));
+            Assert.True(MotorpoolRepairPlanner.Tick(rec, start.AddHours(18)));
+            Assert.Equal(1000f, rec.LastSnapshot.EngineHealth);
+        }
+
+        [Fact]
         public void FleetVehiclesNeedARegisteredUnitType()
         {
             var cfg = new MotorpoolVehicle { DisplayName = "Harbor 1", ModelName = "predator", UnitTypeName = "Marine Unit" };
