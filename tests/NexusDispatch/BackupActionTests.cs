@@ -44,6 +44,16 @@ namespace Tests.NexusDispatch
             Assert.NotNull(Fire("suspect_lost", 5000, "[scanner]", "GP_SUSPECT_LOST"));
         }
 
+        [Theory]
+        [InlineData("traffic_control_stop", "Traffic Control: Stop")]
+        [InlineData("traffic_control_slow", "Traffic Control: Slow")]
+        public void TrafficControlActionStartsItsOwnMode(string action, string banner)
+        {
+            Lines.Clear();
+            try { Assert.NotNull(Fire(action, 5000, banner)); }
+            finally { TrafficHandler.Stop(); }
+        }
+
         /// <summary>The staged unit is released once the real unit responds (moved to its spot when the swap sees it spawn).</summary>
         [Fact]
         public void StageThenBringSpawnsAUnitAndBringsAResponder()
