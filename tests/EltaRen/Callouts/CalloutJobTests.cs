@@ -122,7 +122,7 @@ namespace Tests.EltaRen.Callouts
             var at = new Vector3(entry.LocationX, entry.LocationY, entry.LocationZ);
             Assert.Equal(("Finished", plan.scenario_display_name, plan.scenario_display_name, plan.dispatch_text), (entry.Status, entry.Name, entry.Messages.Single(), entry.Description));
             Assert.Equal((World.GetStreetName(at), ZoneDefinitions.FriendlyNameFor(Functions.GetZoneAtPosition(at).GameName)), (entry.StreetName, entry.Area));
-            Assert.InRange(spawned.Min(p => p.DistanceTo(at)), 0f, 60f);
+            Assert.InRange(spawned.Min(p => p.DistanceTo2D(at)), 0f, 60f);   // level: the stand-in world is flat, a location keeps its map height
             Assert.True(entry.AcceptedAtUtc > DateTime.MinValue && entry.FinishedAtUtc >= entry.AcceptedAtUtc);
 
             // The scene stays until the player is far away, then it is released.
