@@ -85,8 +85,9 @@ namespace Tests.EltaRen.Callouts
 
         public static object LlmCallout()
         {
-            try { return LlmCalloutSteps(); }
-            finally { HostCommands.Callout("end"); }
+            PreGenScheduler.Stop();   // the steps fill the cache themselves; a scheduled plan landing would be offered instead
+            try { HostAgent.Until(() => PreGenScheduler.InFlightCount == 0, 30000); return LlmCalloutSteps(); }
+            finally { HostCommands.Callout("end"); PreGenScheduler.Start(); }
         }
 
         private static object LlmCalloutSteps()
@@ -116,8 +117,9 @@ namespace Tests.EltaRen.Callouts
             Assert.InRange(cars.Length, plan.vehicles.Count, 99);
 
             Assert.True(HostAgent.Until(() => CalloutTracker.Current?.InternalName == Llm && CalloutTracker.Current.AcceptedAt != null, 3000), HostAgent.Tail());
+            int before = CalloutHistoryStore.Snapshot().Count;   // a declined offer the tracker saw is kept too
             HostCommands.Callout("end");
-            Assert.True(HostAgent.Until(() => CalloutHistoryStore.Snapshot().FirstOrDefault()?.InternalName == Llm, 3000), HostAgent.Tail());
+            Assert.True(HostAgent.Until(() => CalloutHistoryStore.Snapshot().Count == before + 1, 3000), HostAgent.Tail());
             var entry = CalloutHistoryStore.Snapshot()[0];
             var at = new Vector3(entry.LocationX, entry.LocationY, entry.LocationZ);
             Assert.Equal(("Finished", plan.scenario_display_name, plan.scenario_display_name, plan.dispatch_text), (entry.Status, entry.Name, entry.Messages.Single(), entry.Description));
@@ -138,6 +140,7 @@ namespace Tests.EltaRen.Callouts
         public static object NotAccepted()
         {
             HostCommands.Callout("end");
+            HostAgent.Until(() => CalloutTracker.Current == null, 3000);   // the tracker has kept the ended one
             int before = CalloutHistoryStore.Snapshot().Count;
             Functions.StartCallout(PhaseZero);
             Assert.True(HostAgent.Until(() => CalloutTracker.Current?.Name == PhaseZero, 5000), HostAgent.Tail());
